@@ -14,14 +14,20 @@ namespace MelveVo.Plugin.Misc.FattureInCloud
         /// <summary>Scheduled task name.</summary>
         public const string TaskName = "Fatture in Cloud (export orders)";
 
-        /// <summary>the fixed API v2 base URL</summary>
-        public const string ApiBaseUrl = "https://api-v2.fattureincloud.it";
+        /// <summary>environment variable that points the plugin at another API host, e.g. a local replacement</summary>
+        public const string ApiBaseUrlVariable = "FIC_API_URL";
+
+        /// <summary>the API v2 base URL, unless <see cref="ApiBaseUrlVariable"/> names another</summary>
+        public static string ApiBaseUrl => (Environment.GetEnvironmentVariable(ApiBaseUrlVariable) is { Length: > 0 } url ? url : "https://api-v2.fattureincloud.it").TrimEnd('/');
 
         /// <summary>OAuth 2.0 authorization endpoint.</summary>
-        public const string OAuthAuthorizeUrl = "https://api-v2.fattureincloud.it/oauth/authorize";
+        public static string OAuthAuthorizeUrl => ApiBaseUrl + "/oauth/authorize";
 
         /// <summary>OAuth 2.0 token endpoint.</summary>
-        public const string OAuthTokenUrl = "https://api-v2.fattureincloud.it/oauth/token";
+        public static string OAuthTokenUrl => ApiBaseUrl + "/oauth/token";
+
+        /// <summary>route, relative to the store location, of the OAuth redirect target</summary>
+        public const string OAuthCallbackRoute = "Admin/FattureInCloudSettings/OAuthCallback";
 
         /// <summary>the space-separated scopes this plugin requests</summary>
         public const string OAuthScopes = "situation:r settings:r entity.clients:a products:a issued_documents.invoices:a issued_documents.credit_notes:a issued_documents.receipts:a";
@@ -212,6 +218,92 @@ namespace MelveVo.Plugin.Misc.FattureInCloud
         {
             ("TP01", "MP01")
         };
+
+        /// <summary>display name of the plugin in notes and logs</summary>
+        public const string PluginFriendlyName = "Fatture in Cloud";
+
+        /// <summary>prefix of the messages written to the nopCommerce log</summary>
+        public const string LogPrefix = "FattureInCloud:";
+
+        /// <summary>
+        /// Subject and body of the invoice email to the customer.
+        /// </summary>
+        public const string MESSAGE_TEMPLATE_SUBJECT = "%Store.Name%. Invoice %FIC.InvoiceNumber% for order #%Order.OrderNumber%";
+        public const string MESSAGE_TEMPLATE_BODY = "<p>Hello %Customer.FullName%,</p><p>attached is the document %FIC.InvoiceNumber% (total %FIC.InvoiceTotal%) for your order #%Order.OrderNumber%.</p><p>%Store.Name%</p>";
+
+        /// <summary>culture prefix of the languages that get the localized template (empty: all)</summary>
+        public const string ALL_LOCALES = "";
+
+        /// <summary>the plan that lacks what the plugin needs</summary>
+        public const string ProfessionalCompanyPlan = "professional";
+
+        /// <summary>date format of the admin messages</summary>
+        public const string DateFormat = "dd/MM/yyyy";
+
+        /// <summary>ei_data vat_kind (esigibilità IVA): immediate</summary>
+        public const string EiVatKind = "I";
+
+        /// <summary>text when the SdI gives no rejection reason</summary>
+        public const string UnknownRejectionReason = "reason not given";
+
+        /// <summary>raw e-invoice statuses (ei_status) of the API</summary>
+        public static class EInvoiceStatus
+        {
+            public const string NotSent = "not_sent";
+            public const string Sent = "sent";
+        }
+
+        /// <summary>texts of the e-invoice log entries</summary>
+        public static class LogLog
+        {
+            public const string eInvNotReceived = "E-invoice not delivered";
+            public const string eInvRejectedReason = "rejected by SdI:";
+            public const string correctAndResend = "- correct the document on Fatture in Cloud and send it again.";
+            public const string eInvNotSent = "not sent to SdI yet";
+            public const string eInvSent = "sent to SdI.";
+            public const string waitApprove = "Waiting for the SdI outcome.";
+            public const string eInvChangedStatus = "SdI status changed";
+            public const string nCrEInvNotReceived = "Credit note e-invoice not delivered";
+            public const string nCrEInvRejectedReason = "credit note rejected by SdI:";
+        }
+
+        /// <summary>texts of the e-invoice order notes</summary>
+        public static class OrderNote
+        {
+            public const string eInvReadyToBeSend = "E-invoice";
+            public const string correctAndResend = "Correct it on Fatture in Cloud and send it again";
+            public const string eInvSent = "sent to SdI.";
+        }
+
+        /// <summary>tokens of the document texts</summary>
+        public static class Tokens
+        {
+            public const string DocumentNumber = "{DocumentNumber}";
+        }
+
+        /// <summary>downloaded document files</summary>
+        public const string PdfContentType = "application/pdf";
+        public const string PdfExtension = ".pdf";
+
+        /// <summary>culture prefix of the Italian customers</summary>
+        public const string ItalianLanguageCode = "it";
+
+        /// <summary>customer order note that carries the document PDF, {0} is the document number</summary>
+        public const string OrderNoteMessageFormatEn = "Your document {0} is attached.";
+        public const string OrderNoteMessageFormatIt = "In allegato il documento {0}.";
+
+        /// <summary>texts of the document delivery log</summary>
+        public const string FormatLogSuccessMessage = "Document {0} of order {1} delivered";
+        public const string FormatMessageSeparator = ", ";
+        public const string OrderNoteAddedMessage = "PDF added to the order notes";
+        public const string EmailMessage = "invoice email queued";
+        public const string HttpResponseGetDocumentErrorField = "PDF download";
+        public const string HttpResponseQueueErrorField = "Invoice email";
+
+        /// <summary>views of the order widgets</summary>
+        public const string OrderDetailsButtonsViewComponent = "~/Plugins/Misc.FattureInCloud/Views/Components/OrderDetailsButtons.cshtml";
+        public const string OrderListButtonsViewComponent = "~/Plugins/Misc.FattureInCloud/Views/Components/OrderListButtons.cshtml";
+        public const string OrderDetailsBlockViewComponent = "~/Plugins/Misc.FattureInCloud/Views/Components/OrderDetailsBlock.cshtml";
 
         /// <summary>delays between retries of a failed export</summary>
         public static TimeSpan[] RetryDelays { get; } = new[]

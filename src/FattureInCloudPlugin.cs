@@ -85,14 +85,14 @@ public class FattureInCloudPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
     /// </summary>
     private async Task EnsureMessageTemplateAsync()
     {
-        var templates = await _messageTemplateService.GetMessageTemplatesByNameAsync(FattureInCloudDefaults.MESSAGE_TEMPLATE_NAME);
+        var templates = await _messageTemplateService.GetMessageTemplatesByNameAsync(FattureInCloudDefaults.InvoiceEmailTemplateName);
 
         if (templates.Any())
             return;
 
         var template = new MessageTemplate
         {
-            Name = FattureInCloudDefaults.MESSAGE_TEMPLATE_NAME,
+            Name = FattureInCloudDefaults.InvoiceEmailTemplateName,
             Subject = FattureInCloudDefaults.MESSAGE_TEMPLATE_SUBJECT,
             Body = FattureInCloudDefaults.MESSAGE_TEMPLATE_BODY,
             IsActive = true,
@@ -125,11 +125,11 @@ public class FattureInCloudPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
 
         //the legacy split settings are gone as well
         var legacyTokenKeys = new[] { "ficapikey", "ficcompanyid", "ficuid" }
-            .Select(name => $"{FattureInCloudDefaults.SETTINGS_PREFIX}{name}")
+            .Select(name => $"{FattureInCloudDefaults.LegacySettingPrefix}{name}")
             .ToList();
 
         var settings = (await _settingService.GetAllSettingsAsync())
-            .Where(setting => setting.Name.StartsWith(FattureInCloudDefaults.SETTINGS_PREFIX, StringComparison.InvariantCultureIgnoreCase)
+            .Where(setting => setting.Name.StartsWith(FattureInCloudDefaults.LegacySettingPrefix, StringComparison.InvariantCultureIgnoreCase)
                 || legacyTokenKeys.Contains(setting.Name, StringComparer.InvariantCultureIgnoreCase))
             .ToList();
 
@@ -138,7 +138,7 @@ public class FattureInCloudPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
 
         //the markers written next to persisted orders
         await _genericAttributeRepository.DeleteAsync(attribute =>
-            attribute.Key.StartsWith(FattureInCloudDefaults.ORDER_ATTRIBUTE_PREFIX));
+            attribute.Key.StartsWith(FattureInCloudDefaults.AdminPageAttributePrefix));
     }
 
     /// <inheritdoc/>
@@ -164,11 +164,11 @@ public class FattureInCloudPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
     public bool HideInWidgetList => true;
 
     /// <summary>
-    /// Gets the link to the executed integration log.
+    /// Gets the link to the configuration page.
     /// </summary>
     public override string GetConfigurationPageUrl()
     {
-        return $"{_webHelper.GetStoreLocation()}Admin/FattureInCloud/ExecutedIntegrationLog";
+        return $"{_webHelper.GetStoreLocation()}Admin/FattureInCloudSettings/Configure";
     }
 
     /// <summary>
@@ -257,14 +257,14 @@ public class FattureInCloudPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
             await _settingService.SaveSettingAsync(_widgetSettings);
         }
 
-        if (await _scheduleTaskService.GetTaskByTypeAsync(FattureInCloudDefaults.CheckTaskType) is null)
+        if (await _scheduleTaskService.GetTaskByTypeAsync(FattureInCloudDefaults.TaskType) is null)
         {
             //schedule task
             await _scheduleTaskService.InsertTaskAsync(new ScheduleTask
             {
-                Name = FattureInCloudDefaults.CheckTaskName,
+                Name = FattureInCloudDefaults.TaskName,
                 Seconds = 600,
-                Type = FattureInCloudDefaults.CheckTaskType,
+                Type = FattureInCloudDefaults.TaskType,
                 Enabled = true,
                 StopOnError = false
             });
@@ -282,7 +282,7 @@ public class FattureInCloudPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
         await MelveVo.Plugin.Misc.FattureInCloud.Logger.InstallLocaleResources.UnInstallAsync();
 
         //schedule task
-        var task = await _scheduleTaskService.GetTaskByTypeAsync(FattureInCloudDefaults.CheckTaskType);
+        var task = await _scheduleTaskService.GetTaskByTypeAsync(FattureInCloudDefaults.TaskType);
         if (task != null)
             await _scheduleTaskService.DeleteTaskAsync(task);
 
@@ -293,7 +293,7 @@ public class FattureInCloudPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
         }
 
         //message template
-        var messageTemplates = await _messageTemplateService.GetMessageTemplatesByNameAsync(FattureInCloudDefaults.MESSAGE_TEMPLATE_NAME);
+        var messageTemplates = await _messageTemplateService.GetMessageTemplatesByNameAsync(FattureInCloudDefaults.InvoiceEmailTemplateName);
         foreach (var messageTemplate in messageTemplates)
             await _messageTemplateService.DeleteMessageTemplateAsync(messageTemplate);
 

@@ -39,16 +39,33 @@ public static class FicDocumentTexts
         [Order] = ("Ordine", "Order"),
         [OrderOf] = ("Ordine del", "Order of"),
         [CreditNote] = ("Nota di credito", "Credit note"),
-        [CreditNoteSubject] = ("Nota di credito", "Credit note"),
-        [CancellationSubject] = ("Storno", "Cancellation"),
+        [CreditNoteSubject] = ("Nota di credito per il documento n. {0} dell'ordine {1}", "Credit note for document no. {0} of order {1}"),
+        [CancellationSubject] = ("Storno del documento n. {0} dell'ordine {1}", "Cancellation of document no. {0} of order {1}"),
         [Refund] = ("Rimborso", "Refund"),
         [InvoiceNote] = ("Fattura elettronica interna.", "Internal electronic invoice."),
+        ["Difference due to currency conversion"] = ("Differenza dovuta alla conversione di valuta", "Difference due to currency conversion"),
+        ["Order {0} - {1}"] = ("Ordine {0} - {1}", "Order {0} - {1}"),
         [DefaultUnit] = ("n.", "unit")
+    };
+
+    /// <summary>
+    /// Other names the invoice builder uses for the keys above.
+    /// </summary>
+    private static readonly Dictionary<string, string> Aliases = new(StringComparer.InvariantCultureIgnoreCase)
+    {
+        ["PieceUnit"] = DefaultUnit,
+        ["ProductPlaceholderName"] = CheckoutAttributes,
+        ["CatalogDiscount"] = Discount,
+        ["ShippingPlaceholderName"] = Shipping,
+        ["PaymentPlaceholderName"] = PaymentFee,
+        ["CouponPlaceholderName"] = OrderDiscount,
+        ["GiftCardPlaceholderName"] = GiftCard,
+        ["RewardPointsPlaceholderName"] = RewardPoints
     };
 
     public static string Get(string language, string key)
     {
-        return Texts.TryGetValue(key, out var text) ? IsItalian(language) ? text.Italian : text.English : key;
+        return Texts.TryGetValue(Aliases.GetValueOrDefault(key, key), out var text) ? IsItalian(language) ? text.Italian : text.English : key;
     }
 
     public static string Format(string language, string key, params object[] args)
@@ -58,7 +75,7 @@ public static class FicDocumentTexts
 
     public static string FormatDate(string language, DateTime date)
     {
-        return date.ToString("d MMMM yyyy", CultureInfo.InvariantCulture);
+        return date.ToString("d MMMM yyyy", GetCulture(language));
     }
 
     public static string FormatRate(string language, decimal rate)

@@ -130,7 +130,7 @@ public class FattureInCloudViewComponent : NopViewComponent
             additionalData is not OrderModel orderModel || orderModel.Id == 0)
             return Content(string.Empty);
 
-        if (!await _permissionService.AuthorizeAsync(FattureInCloudDefaults.ORDER_SYNC_PERMISSION))
+        if (!await _permissionService.AuthorizeAsync(StandardPermission.Orders.ORDERS_VIEW))
             return Content(string.Empty);
 
         var order = await _orderService.GetOrderByIdAsync(orderModel.Id);
@@ -149,7 +149,7 @@ public class FattureInCloudViewComponent : NopViewComponent
                 return Content(string.Empty);
 
             var canEdit = await _permissionService.AuthorizeAsync(StandardPermission.Orders.ORDERS_EDIT);
-            var canViewLog = await _permissionService.AuthorizeAsync(FattureInCloudDefaults.ORDER_SYNC_PERMISSION);
+            var canViewLog = await _permissionService.AuthorizeAsync(StandardPermission.Orders.ORDERS_VIEW);
             var refunds = await _orderSyncService.GetRefundsByOrderIdAsync(order.Id);
 
             FicOrderSyncModel model;
@@ -177,7 +177,7 @@ public class FattureInCloudViewComponent : NopViewComponent
 
             ViewBag.PluginDebug =
                 await _genericAttributeService.GetAttributeAsync<bool>(await _workContext.GetCurrentCustomerAsync(),
-                    FattureInCloudDefaults.PLUGIN_SYSTEM_NAME);
+                    PluginLog.SystemName);
 
             return View(FattureInCloudDefaults.OrderDetailsBlockViewComponent, model);
         }

@@ -58,7 +58,7 @@ public class FattureInCloudLogController : BaseAdminController
 
     private static string GetViewPath(string file)
     {
-        return "~/Plugins/MelveVo.Plugin.Misc.FattureInCloud/Areas/Admin/Views/FattureInCloudLog/" + file + ".cshtml";
+        return "~/Plugins/Misc.FattureInCloud/Views/FattureInCloudLog/" + file + ".cshtml";
     }
 
     #endregion

@@ -58,7 +58,7 @@ public class FattureInCloudOrderSyncController : BaseAdminController
     /// </summary>
     private static string GetViewName(string name)
     {
-        return "MelveVo.Plugin.Misc.FattureInCloud." + name + ".cshtml";
+        return "~/Plugins/Misc.FattureInCloud/Views/FattureInCloudOrderSync/" + name.Replace("Views.", string.Empty) + ".cshtml";
     }
 
     /// <summary>
@@ -172,7 +172,7 @@ public class FattureInCloudOrderSyncController : BaseAdminController
             paymentStatusId: searchModel.PaymentStatusId >= 0 ? searchModel.PaymentStatusId : null,
             eInvoiceStatusId: searchModel.EInvoiceStatusId >= 0 ? searchModel.EInvoiceStatusId : null,
             orderId: searchModel.OrderId > 0 ? searchModel.OrderId : null,
-            documentNumber: searchModel.DocumentText,
+            documentText: searchModel.DocumentText,
             pageIndex: searchModel.Page - 1,
             pageSize: searchModel.PageSize);
 

@@ -1,6 +1,13 @@
+using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
+using System.Threading.Tasks;
+using MelveVo.Plugin.Misc.FattureInCloud;
 using MelveVo.Plugin.Misc.FattureInCloud.Api;
 using MelveVo.Plugin.Misc.FattureInCloud.Domain;
+using MelveVo.Plugin.Misc.FattureInCloud.Infrastructure;
 using MelveVo.Plugin.Misc.FattureInCloud.Logger;
 using MelveVo.Plugin.Misc.FattureInCloud.Models;
 using MelveVo.Plugin.Misc.FattureInCloud.Services;
@@ -9,22 +16,32 @@ using Microsoft.AspNetCore.Mvc.Rendering;
 using Newtonsoft.Json.Linq;
 using Nop.Core;
 using Nop.Core.Caching;
+using Nop.Core.Configuration;
+using Nop.Core.Http.Extensions;
 using Nop.Core.Infrastructure;
 using Nop.Data;
 using Nop.Services;
 using Nop.Services.Configuration;
+using Nop.Services.Customers;
 using Nop.Services.Helpers;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
 using Nop.Services.Payments;
+using Nop.Services.Plugins;
 using Nop.Services.Security;
 using Nop.Web.Areas.Admin.Controllers;
+using Nop.Web.Areas.Admin.Models.Common;
 using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
+using Nop.Web.Framework.Filters;
+using Nop.Web.Framework.Models.Extensions;
 using Nop.Web.Framework.Mvc.Filters;
  
 namespace MelveVo.Plugin.Misc.FattureInCloud.Controllers;
  
+/// <summary>
+/// Backs the plugin's configuration page in the NopCommerce admin UI.
+/// </summary>
 public partial class FattureInCloudSettingsController(
     FicInvoiceBuilder invoiceBuilder,
     ZENDATRALogger zendatraLogger,
@@ -41,6 +58,33 @@ public partial class FattureInCloudSettingsController(
     IStoreContext storeContext,
     TestDataPlugin testDataPlugin) : BaseAdminController
 {
+    private ZENDATRALogger cuy => zendatraLogger;
+    private INopFileProvider cve => fileProvider;
+    private TestDataPlugin n => testDataPlugin;
+    private TestDataPlugin _license => testDataPlugin;
+    private TestDataPlugin _licenseService => testDataPlugin;
+    private INotificationService cvf => notificationService;
+    private INotificationService _m_notification => notificationService;
+    private INotificationService _notifications => notificationService;
+    private IDateTimeHelper cuz => dateTimeHelper;
+    private IFattureInCloudService _m_api => fattureInCloudService;
+    private IFattureInCloudService _ficConnectionService => fattureInCloudService;
+    private IFattureInCloudService _ficApiService => fattureInCloudService;
+    private ILocalizationService _m_locales => localizationService;
+    private ILocalizationService _localization => localizationService;
+    private ILocalizationService _localizationService => localizationService;
+    private FicInvoiceBuilder _client => invoiceBuilder;
+    private FicInvoiceBuilder _attributeNameProvider => invoiceBuilder;
+    private ISettingService _settingService => settingService;
+    private IFicStateService _ficTokenProvider => stateService;
+    private IFicStateService _ficTokenService => stateService;
+    private IMessageTemplateService _messageTemplateService => messageTemplateService;
+    private IPaymentPluginManager _paymentPluginManager => paymentPluginManager;
+    private IStaticCacheManager _staticCacheManager => staticCacheManager;
+ 
+    /// <summary>value of the "none" option of the dropdowns bound to an int *Id</summary>
+    private const string InvariantNone = "0";
+ 
     private static string ViewPath(string viewName)
     {
         return "~/Plugins/Misc.FattureInCloud/Views/Admin/" + viewName + ".cshtml";
@@ -48,7 +92,7 @@ public partial class FattureInCloudSettingsController(
  
     private IActionResult RedirectToConfigure()
     {
-        return RedirectToAction(nameof(Configure), "MiscPlugin", new { area = AreaNames.ADMIN });
+        return RedirectToAction(nameof(Configure));
     }
  
     private static async Task<IList<SelectListItem>> BuildSelectListAsync<TEnum>(TEnum value)
@@ -107,301 +151,319 @@ public partial class FattureInCloudSettingsController(
             .ToList();
     }
  
-    private async Task<IList<string>> GetAvailableAttributeNamesAsync(
-        FattureInCloudSettings settings,
-        bool isConnected,
-        IList<FicVatType> vatTypes,
-        IList<string> attributeNames)
-    {
-        if (!isConnected || vatTypes.Count == 0)
-        {
-            return attributeNames;
-        }
+    private static Task<IList<SelectListItem>> EnumItems<TEnum>(TEnum value) where TEnum : struct, Enum => BuildSelectListAsync(value);
  
-        if (string.IsNullOrEmpty(settings.CompanyId) ||
-            string.IsNullOrEmpty(settings.AccessToken))
-        {
-            return attributeNames;
-        }
+    private static void EnsureSelectedOption(IList<SelectListItem> items, string? value) => AddMissingSelectListItem(items, value);
  
-        var company = new FicCompany
-        {
-            Id = settings.CompanyId,
-            ApiUid = settings.ApiUid,
-            ApiKey = settings.ApiKey,
-            AccessToken = settings.AccessToken,
-            RefreshToken = settings.RefreshToken,
-            TokenExpiresAt = settings.TokenExpiresAt
-        };
-        var probeClient = new FicApiClient(settings, zendatraLogger, company);
-        var probeDocument = new FicDocument
-        {
-            Date = await dateTimeHelper.ConvertToUserTimeAsync(DateTime.UtcNow),
-            Currency = new FicCurrency { Id = 124 },
-            VatTypes = vatTypes
-        };
-        var detectedAttributes = await invoiceBuilder.GetAttributeNamesAsync(
-            probeDocument,
-            settings,
-            probeClient);
+    private static TEnum ParseEnum<TEnum>(int value, TEnum defaultValue) where TEnum : struct, Enum => ToEnum(value, defaultValue);
  
-        return attributeNames
-            .Concat(detectedAttributes)
-            .Distinct()
-            .ToList();
-    }
- 
+    /// <summary>
+    /// Builds the plugin configuration model, pre-populated with the stored settings,
+    /// connection status and every dropdown list shown by the form. Under a store scope
+    /// the per-store override flags are filled in as well.
+    /// </summary>
+    /// <param name="storeScope">
+    /// Nop store identifier providing the per-store configuration context; zero or omitted
+    /// for the global configuration.
+    /// </param>
     private async Task<ConfigurationModel> PrepareConfigurationModelAsync(int storeScope)
     {
-        var settings = await settingService.LoadSettingAsync<FattureInCloudSettings>(storeScope);
-        var isConnected = !string.IsNullOrWhiteSpace(settings.CompanyId) &&
-            !string.IsNullOrWhiteSpace(settings.AccessToken);
- 
-        var paymentMethods = await paymentPluginManager.LoadAllPluginsAsync(storeId: storeScope);
-        var paymentMethodScope = storeScope;
-        if (paymentMethods.Count == 0 && storeScope != 0)
-        {
-            paymentMethods = await paymentPluginManager.LoadAllPluginsAsync(storeId: 0);
-            paymentMethodScope = 0;
-        }
- 
-        var paymentMethodItems = new List<SelectListItem>();
-        foreach (var paymentMethod in paymentMethods
-                     .Where(method => method.IsPaymentMethodActive(paymentMethodScope))
-                     .OrderBy(method => method.PluginDescriptor.DisplayOrder)
-                     .ThenBy(method => method.PluginDescriptor.FriendlyName ?? method.PluginDescriptor.SystemName))
-        {
-            paymentMethodItems.Add(new SelectListItem(
-                paymentMethod.PluginDescriptor.FriendlyName ?? paymentMethod.PluginDescriptor.SystemName,
-                paymentMethod.PluginDescriptor.SystemName));
-        }
-        AddMissingSelectListItem(paymentMethodItems, settings.PaymentMethod);
- 
-        var documentTypeItems = ((FicDocumentType[])Enum.GetValues(typeof(FicDocumentType)))
-            .Select(value => new SelectListItem(value.GetText(), value.ToString()))
-            .ToList();
-        var documentType = FattureInCloudDefaults.NormalizeDocumentType(settings.DocumentType);
-        AddMissingSelectListItem(documentTypeItems, documentType);
- 
-        IList<string> companyNamesWhenInvoice = new List<string> { "Fattura" };
-        IList<string> companyNamesWhenReceipt = new List<string> { "Ricevuta" };
-        IList<string> companyNamesWhenDelivery = new List<string> { "Nota di consegna" };
-        IList<string> companyNamesWhenOrder = new List<string> { "Ordine" };
-        IList<string> companyNamesWhenCreditNote = new List<string> { "Nota di credito" };
-        if (isConnected)
-        {
-            var companyClient = new FicApiClient(settings, zendatraLogger);
-            var companyInfoLoaded = false;
-            try
-            {
-                var company = await companyClient.GetCompanyInfoAsync();
-                if (company?.DocTypes?.Count > 0)
-                {
-                    var invoice = company.DocTypes.Invoices.Select(item => item.Name)?.ToList();
-                    if (invoice?.Count > 0) companyNamesWhenInvoice = invoice;
-                    var receipt = company.DocTypes.Receipts.Select(item => item.Name)?.ToList();
-                    if (receipt?.Count > 0) companyNamesWhenReceipt = receipt;
-                    var delivery = company.DocTypes.DeliveryNotes.Select(item => item.Name)?.ToList();
-                    if (delivery?.Count > 0) companyNamesWhenDelivery = delivery;
-                    var order = company.DocTypes.Orders.Select(item => item.Name)?.ToList();
-                    if (order?.Count > 0) companyNamesWhenOrder = order;
-                    var creditNote = company.DocTypes.CreditNotes.Select(item => item.Name)?.ToList();
-                    if (creditNote?.Count > 0) companyNamesWhenCreditNote = creditNote;
-                    companyInfoLoaded = true;
-                }
-            }
-            catch (Exception exception)
-            {
-                await zendatraLogger.ErrorAsync("Impossibile recuperare la company Fatture in Cloud", exception);
-            }
- 
-            if (!companyInfoLoaded)
-            {
-                notificationService.WarningNotification(
-                    "Impossibile recuperare i tipi documento della company Fatture in Cloud. Verranno proposti i valori attualmente selezionati.");
-            }
-        }
- 
-        var answers = new QuestionsAnswers();
-        var preloadedLists = new QuestionsAnswers();
-        var classificationName = string.Empty;
-        var paymentAccountName = string.Empty;
-        var measurementUnit = FattureInCloudDefaults.DefaultMeasurementUnit;
-        var notificationMethod = FattureInCloudDefaults.DefaultNotificationMethod;
-        var useContactEmailAsNcPec = FattureInCloudDefaults.DefaultUseContactEmailAsNcPec;
-        var notificationSubject = FattureInCloudDefaults.GetDefaultNotificationSubject(await dateTimeHelper.GetCurrentTimeZoneAsync());
-        var notificationBody = FattureInCloudDefaults.GetDefaultNotificationBody(await dateTimeHelper.GetCurrentTimeZoneAsync());
-        IList<FicVatType> vatTypes = [];
-        IList<FicLanguage> languages = [];
-        IList<FicNumerationScope> numerationScopes = [];
-        IList<FicClassificationType> classificationTypes = [];
-        IList<FicPaymentAccount> paymentAccounts = [];
-        IList<FicPaymentMethod> paymentCompanyMethods = [];
-        IList<FicCashAccount> cashAccounts = (isConnected &&
-            FattureInCloudDefaults.SupportsCashAccounts(documentType))
-            ? await stateService.GetCashAccountsAsync(storeScope, false)
-            : [];
-        IList<FicStockWarehouse> stockWarehouses = isConnected
-            ? await stateService.GetStockWarehousesAsync(storeScope, false)
-            : [];
-        IList<FicStockMovement> stockMovements = isConnected
-            ? await stateService.GetStockMovementsAsync(storeScope, false)
-            : [];
-        IList<SelectListItem> languageItems = [];
-        IList<SelectListItem> numerationItems = [];
-        IList<SelectListItem> classificationTypeItems = [];
- 
-        if (isConnected)
-        {
-            answers = await stateService.GetQuestionsAnswersAsync(storeScope, false);
- 
-            preloadedLists = await stateService.GetAllDropdownsAsync(storeScope, false);
-            vatTypes = (await stateService.GetCachedVatTypeItemsAsync(storeScope, false)).ToList();
-            languages = await stateService.GetLanguagesAsync(storeScope, false);
-            numerationScopes = await stateService.GetNumerationScopesAsync(storeScope, false);
-            classificationTypes = await stateService.GetClassificationTypesAsync(storeScope, false);
-            paymentAccounts = await stateService.GetPaymentAccountsAsync(storeScope, false);
-            paymentCompanyMethods = await stateService.GetPaymentMethodsAsync(storeScope, false);
- 
-            if (answers.DefaultMeasurementUnit != null)
-            {
-                var defaultUnit = preloadedLists.MeasurementUnits.FirstOrDefault(x => x.Value == answers.DefaultMeasurementUnit);
-                if (defaultUnit != null)
-                {
-                    measurementUnit = defaultUnit.Value;
-                }
-            }
- 
-            if (answers.NotificationName != null)
-            {
-                var notificationMethods = answers.TransmissionMethods ?? preloadedLists.NotificationMethods;
-                var notification = notificationMethods.FirstOrDefault(x => x.Name == answers.NotificationName);
-                if (notification != null)
-                {
-                    notificationMethod = notification.Id;
-                }
-            }
- 
-            if (answers.NotificationSubjectCustom != null)
-            {
-                notificationSubject = answers.NotificationSubjectCustom;
-            }
- 
-            if (answers.NotificationBody != null)
-            {
-                notificationBody = answers.NotificationBody;
-            }
- 
-            useContactEmailAsNcPec = answers.NotificationCustomPec ?? FattureInCloudDefaults.DefaultUseContactEmailAsNcPec;
-            languageItems = languages.Select(item => new SelectListItem(item.Name, item.Code)).ToList();
-            numerationItems = numerationScopes.Select(item => new SelectListItem(item.Name, item.Id.ToString())).ToList();
-            classificationTypeItems = classificationTypes.Select(item => new SelectListItem($"{item.Name} - {item.Description}", item.Id)).ToList();
-        }
- 
+        // Log retention, debug output and the serial number are always read from the
+        // global configuration.
+        var settings = await _settingService.LoadSettingAsync<FattureInCloudSettings>(storeScope);
+        var globalSettings = storeScope > 0
+            ? await _settingService.LoadSettingAsync<FattureInCloudSettings>(0)
+            : settings;
+
+        var deleteButtonText = await _localizationService.GetResourceAsync("MelveVo.Plugin.Misc.FattureInCloud.RemoveSelected");
+        var deleteConfirmMessage = await _localizationService.GetResourceAsync("MelveVo.Plugin.Misc.FattureInCloud.RemoveSelected.Confirm");
+
+        var token = await _ficTokenProvider.GetTokenAsync(storeScope);
+        var isConnected = await _ficConnectionService.IsConnectedAsync(settings, storeScope);
+        var hasToken = token.HasToken;
+
         var model = new ConfigurationModel
         {
-            AuthModeId = settings.AuthMode,
-            AccessToken = settings.AccessToken,
-            RefreshToken = settings.RefreshToken,
-            TokenExpiresAt = settings.TokenExpiresAt,
-            RedirectUri = FattureInCloudDefaults.BuildAbsoluteRoute(
-                storeContext,
-                FattureInCloudDefaults.OAuthCallbackRoute),
-            GrantedScopes = settings.GrantedScopes,
-            ApiUid = settings.ApiUid,
-            ApiKey = settings.ApiKey,
+            ActiveStoreScopeConfiguration = storeScope,
+            Enabled = settings.Enabled,
+            AuthModeId = (int)settings.AuthMode,
+            HasManualToken = !string.IsNullOrWhiteSpace(settings.ManualAccessToken),
+            ClientId = settings.ClientId,
+            HasClientSecret = !string.IsNullOrWhiteSpace(settings.ClientSecret),
+            RedirectUrl = _ficConnectionService.GetRedirectUrl(),
             CompanyId = settings.CompanyId,
-            DefaultCashAccountName = settings.DefaultCashAccountName,
-            StockWarehouseId = settings.StockWarehouseId,
-            SubjectText = settings.SubjectText,
-            NoteText = settings.NoteText,
-            DocumentType = documentType,
+            HasToken = hasToken,
             IsConnected = isConnected,
-            AvailablePaymentMethods = paymentMethodItems,
-            DocumentTypes = documentTypeItems,
-            TrackingNumField = settings.TrackingNumField,
-            PlaceCarrierDetails = settings.PlaceCarrierDetails,
-            IssueProformaInvoice = settings.IssueProformaInvoice,
-            NotificationMethod = notificationMethod.ToString(),
-            NotificationCustomSubject = settings.NotificationCustomSubject,
-            NotificationCustomBody = settings.NotificationCustomBody,
-            PaymentMethod = settings.PaymentMethod,
-            UseGlobalCurrency = settings.UseGlobalCurrency,
-            UseContactEmailAsElectronicInvoicePec = useContactEmailAsNcPec,
-            NotificationSubject = notificationSubject,
-            NotificationBody = notificationBody,
-            MeasurementUnit = measurementUnit,
-            AttributeName = settings.AttributeName,
-            AttributeValue = settings.AttributeValue,
-            AttachOrderPdf = settings.AttachOrderPdf,
-            ExcludeRefundedFromSending = settings.ExcludeRefundedFromSending,
-            UseGrossPriceWithVat = settings.UseGrossPriceWithVat,
-            SyncInterval = settings.SyncInterval,
-            OrderTagField = settings.OrderTagField,
-            ContactTagField = settings.ContactTagField,
-            CrLineAssistant = settings.CrLineAssistant,
-            DdtBasePath = settings.DdtBasePath,
-            DdtTestRelative = settings.DdtTestRelative,
-            InvoiceBasePath = settings.InvoiceBasePath,
-            InvoiceTestRelative = settings.InvoiceTestRelative,
-            NcBasePath = settings.NcBasePath,
-            NcTestRelative = settings.NcTestRelative,
-            RicBasePath = settings.RicBasePath,
-            RicTestRelative = settings.RicTestRelative
+            CompanyName = settings.CompanyName,
+            CompanyVatNumber = settings.CompanyVatNumber,
+            CompanyPlan = settings.CompanyPlan,
+            LicenseExpireOn = settings.LicenseExpireOnUtc,
+            EInvoiceFunction = settings.EInvoiceFunction,
+            ConnectionCheckedOn = await GetUserTimeAsync(settings.ConnectionCheckedOnUtc),
+            AccessTokenExpiresOn = settings.AuthMode == FicAuthMode.OAuth ? await GetUserTimeAsync(token.AccessTokenExpiresOnUtc) : null,
+            DocumentTypeId = (int)settings.DocumentType,
+            ExportTriggerId = (int)settings.ExportTrigger,
+            ExportFromDateUtc = settings.ExportFromDateUtc,
+            SelectedExcludedPaymentMethods = (settings.ExcludedPaymentMethods ?? string.Empty).Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).ToList(),
+            SkipZeroTotalOrders = settings.SkipZeroTotalOrders,
+            MaxUploadAttempts = settings.MaxUploadAttempts,
+            Numeration = settings.Numeration,
+            InvoiceDateSourceId = (int)settings.InvoiceDateSource,
+            TaxModeId = (int)settings.TaxMode,
+            DocumentLanguageId = (int)settings.DocumentLanguage,
+            TemplateId = settings.TemplateId,
+            VisibleSubject = settings.VisibleSubject,
+            DocumentNotes = settings.DocumentNotes,
+            UnitName = settings.UnitName,
+            PaymentTermDays = settings.PaymentTermDays,
+            VerifyTotals = settings.VerifyTotals,
+            ClientModeId = (int)settings.ClientMode,
+            UseCompanyAsClient = settings.UseCompanyAsClient,
+            TaxCodeAttributeName = settings.TaxCodeAttributeName,
+            PecAttributeName = settings.PecAttributeName,
+            SdiCodeAttributeName = settings.SdiCodeAttributeName,
+            ItemSyncModeId = (int)settings.ItemSyncMode,
+            ProductKeyId = (int)settings.ProductKey,
+            TaxRegimeId = (int)settings.TaxRegime,
+            SalesTypeId = (int)settings.SalesType,
+            ZeroRateVatTypeId = settings.ZeroRateVatTypeId,
+            ForfettarioVatTypeId = settings.ForfettarioVatTypeId,
+            IntraEuGoodsVatTypeId = settings.IntraEuGoodsVatTypeId,
+            IntraEuServicesVatTypeId = settings.IntraEuServicesVatTypeId,
+            ExportGoodsVatTypeId = settings.ExportGoodsVatTypeId,
+            ExportServicesVatTypeId = settings.ExportServicesVatTypeId,
+            ApplyStampDuty = settings.ApplyStampDuty,
+            StampDutyAmount = settings.StampDutyAmount,
+            DefaultPaymentMethodId = settings.DefaultPaymentMethodId,
+            DefaultPaymentAccountId = settings.DefaultPaymentAccountId,
+            PaymentMethodMappings = settings.PaymentMethodMappings,
+            EInvoicePaymentCode = settings.EInvoicePaymentCode,
+            MarkOrdersPaid = settings.MarkOrdersPaid,
+            SyncRefunds = settings.SyncRefunds,
+            VoidCancelledOrders = settings.VoidCancelledOrders,
+            AddInvoiceToOrderNotes = settings.AddInvoiceToOrderNotes,
+            SendInvoiceEmail = settings.SendInvoiceEmail,
+            MessageTemplateId = (await _messageTemplateService.GetMessageTemplatesByNameAsync(FattureInCloudDefaults.InvoiceEmailTemplateName))
+                .FirstOrDefault()?.Id ?? 0,
+            CreateAsEInvoice = settings.CreateAsEInvoice,
+            SendEInvoiceToSdi = settings.SendEInvoiceToSdi,
+            VerifyEInvoiceXml = settings.VerifyEInvoiceXml,
+            EInvoiceDryRun = settings.EInvoiceDryRun,
+            LogRetentionDays = globalSettings.LogRetentionDays,
+            showDebugInfo = globalSettings.showDebugInfo,
+            SerialNumber = globalSettings.SerialNumber,
+            LogModeId = (int)settings.LogMode,
+            LicenseStatus = await _licenseService.GetLicenseStatusAsync(),
+            StoreUrl = await _licenseService.GetStoreUrlAsync(),
+            TrialPeriodEnd = _licenseService.GetTrialPeriodEnd(),
+            AvailableAuthModes = await EnumItems<FicAuthMode>(settings.AuthMode),
+            AvailableDocumentTypes = await EnumItems<DocumentType>(settings.DocumentType),
+            AvailableExportTriggers = await EnumItems<ExportTrigger>(settings.ExportTrigger),
+            AvailableInvoiceDateSources = await EnumItems<InvoiceDateSource>(settings.InvoiceDateSource),
+            AvailableTaxModes = await EnumItems<TaxMode>(settings.TaxMode),
+            AvailableDocumentLanguages = await EnumItems<DocumentLanguage>(settings.DocumentLanguage),
+            AvailableClientModes = await EnumItems<ClientMode>(settings.ClientMode),
+            AvailableItemSyncModes = await EnumItems<ItemSyncMode>(settings.ItemSyncMode),
+            AvailableProductKeys = await EnumItems<ProductKey>(settings.ProductKey),
+            AvailableTaxRegimes = await EnumItems<TaxRegime>(settings.TaxRegime),
+            AvailableSalesTypes = await EnumItems<SalesType>(settings.SalesType),
+            AvailableLogModes = await EnumItems<IntegrationLogMode>(settings.LogMode),
         };
- 
+
+        var listErrors = new List<string>();
+        var availableVatTypes = new List<FicVatType>();
+
+        if (hasToken)
+        {
+            var (companies, companiesError) = await _ficConnectionService.GetCompaniesAsync(settings, storeScope);
+            if (!string.IsNullOrEmpty(companiesError))
+            {
+                listErrors.Add(companiesError);
+            }
+
+            model.AvailableCompanies = companies.OrderBy(company => company.Name)
+                .Select(company => new SelectListItem($"{company.Name} ({company.Id})", company.Id?.ToString(System.Globalization.CultureInfo.InvariantCulture))).ToList();
+        }
+
+        if (settings.CompanyId > 0)
+        {
+            EnsureSelectedOption(model.AvailableCompanies, settings.CompanyId.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        }
+
+        model.AvailableCompanies.Insert(0, new SelectListItem(deleteButtonText, InvariantNone));
+
         if (isConnected)
         {
-            AddMissingSelectListItem(languageItems, answers.Language?.Id ?? settings.LanguageCode);
-            AddMissingSelectListItem(numerationItems, answers.NumerationScope?.Id.ToString() ?? settings.NumerationId);
-            AddMissingSelectListItem(classificationTypeItems, answers.ClassificationType?.Id ?? settings.ClassificationTypeId);
+            // VAT types, payment methods, payment accounts and templates are read-only lookups
+            // from the connected account; each failure is collected and shown once.
+            var (vatTypes, vatTypesError) = await _ficConnectionService.GetVatTypesAsync(settings, storeScope);
+            if (!string.IsNullOrEmpty(vatTypesError))
+            {
+                listErrors.Add(vatTypesError);
+            }
+
+            availableVatTypes = vatTypes.ToList();
+
+            var (ficPaymentMethods, ficPaymentMethodsError) = await _ficConnectionService.GetPaymentMethodsAsync(settings, storeScope);
+            if (!string.IsNullOrEmpty(ficPaymentMethodsError))
+            {
+                listErrors.Add(ficPaymentMethodsError);
+            }
+
+            model.AvailableFicPaymentMethods = ficPaymentMethods.Where(method => method.Id.HasValue).OrderBy(method => method.Name)
+                .Select(method => new SelectListItem(method.Name, method.Id!.Value.ToString(System.Globalization.CultureInfo.InvariantCulture))).ToList();
+            // Entries are "id||name" pairs for the payment method mapping editor.
+            model.PaymentMethodList = ficPaymentMethods.Where(method => method.Id.HasValue)
+                .Select(method => $"{method.Id}||{method.Name}{(string.IsNullOrWhiteSpace(method.EiPaymentMethod) ? string.Empty : $" — eI: {method.EiPaymentMethod}")}").ToList();
+
+            var (paymentAccounts, paymentAccountsError) = await _ficConnectionService.GetPaymentAccountsAsync(settings, storeScope);
+            if (!string.IsNullOrEmpty(paymentAccountsError))
+            {
+                listErrors.Add(paymentAccountsError);
+            }
+
+            model.AvailableFicPaymentAccounts = paymentAccounts.Where(account => account.Id.HasValue).OrderBy(account => account.Name)
+                .Select(account => new SelectListItem(account.Name, account.Id!.Value.ToString(System.Globalization.CultureInfo.InvariantCulture))).ToList();
+            model.PaymentAccountList = paymentAccounts.Where(account => account.Id.HasValue)
+                .Select(account => $"{account.Id}||{account.Name}").ToList();
+
+            // Templates are looked up for the configured document type.
+            var templateResourceName = settings.DocumentType != DocumentType.Receipt
+                ? "invoice"
+                : "receipt";
+            var (ficTemplates, ficTemplatesError) = await _ficConnectionService.GetPreCreateInfoAsync(settings, storeScope, templateResourceName);
+            if (!string.IsNullOrEmpty(ficTemplatesError))
+            {
+                listErrors.Add(ficTemplatesError);
+            }
+
+            model.AvailableTemplates = (ficTemplates?.TemplatesList ?? [])
+                .Where(template => template.Id.HasValue).OrderBy(template => template.Name)
+                .Select(template => new SelectListItem(template.Name, template.Id!.Value.ToString(System.Globalization.CultureInfo.InvariantCulture))).ToList();
+
+            var knownNumerations = GetAvailableAttributeNames(ficTemplates?.Numerations);
+            model.KnownNumerations = knownNumerations.Any() ? string.Join(", ", knownNumerations) : null;
         }
- 
-        model.AuthModes = await BuildSelectListAsync(ToEnum<FicAuthMode>(settings.AuthMode, default));
-        model.LanguageCodes = languageItems;
-        model.Numerations = numerationItems;
-        model.ClassificationTypes = classificationTypeItems;
-        model.AttachOrderPdfs = await BuildSelectListAsync(
-            ToEnum<FicOrderPdfAttachment>((int)settings.AttachOrderPdf, default));
-        model.NotificationMethods = await BuildSelectListAsync(
-            ToEnum<FicNotificationMethod>(notificationMethod, default));
-        model.CrLineAssistants = await BuildSelectListAsync(
-            ToEnum<FicCrLineAssistant>((int)settings.CrLineAssistant, default));
-        model.EInvoiceSupport = await BuildSelectListAsync(
-            ToEnum<FicTriState>((int)settings.EInvoiceSupport, default));
-        model.TaxFreeAssistance = await BuildSelectListAsync(
-            ToEnum<FicTriState>((int)settings.TaxFreeAssistance, default));
-        var attributeNames = GetAvailableAttributeNames(answers.Attributes);
- 
-        if (isConnected)
+
+        // Zero-rate VAT types feed the six zero/exempt VAT type dropdowns.
+        model.AvailableZeroVatTypes = availableVatTypes
+            .Where(vatType => vatType.Id.HasValue && vatType.Value.GetValueOrDefault() == 0m && vatType.IsDisabled != true)
+            .OrderBy(vatType => vatType.EiType).ThenBy(vatType => vatType.Description)
+            .Select(vatType => new SelectListItem(FicInvoiceBuilder.DescribeVatType(vatType), vatType.Id!.Value.ToString(System.Globalization.CultureInfo.InvariantCulture))).ToList();
+
+        foreach (var configuredZeroVatTypeId in new[] { settings.ZeroRateVatTypeId, settings.ForfettarioVatTypeId, settings.IntraEuGoodsVatTypeId, settings.IntraEuServicesVatTypeId, settings.ExportGoodsVatTypeId, settings.ExportServicesVatTypeId }.Where(id => id > 0))
         {
-            model.CompanyNamesWhenInvoice = companyNamesWhenInvoice.Select(name => new SelectListItem(name, name)).ToList();
-            model.CompanyNamesWhenReceipt = companyNamesWhenReceipt.Select(name => new SelectListItem(name, name)).ToList();
-            model.CompanyNamesWhenDelivery = companyNamesWhenDelivery.Select(name => new SelectListItem(name, name)).ToList();
-            model.CompanyNamesWhenOrder = companyNamesWhenOrder.Select(name => new SelectListItem(name, name)).ToList();
-            model.CompanyNamesWhenCreditNote = companyNamesWhenCreditNote.Select(name => new SelectListItem(name, name)).ToList();
-            model.DefaultCashAccounts = [
-                new SelectListItem { Value = null, Text = await localizationService.GetResourceAsync("Admin.Common.None") },
-                .. cashAccounts.Select(item => new SelectListItem(item.Name, item.Name))];
+            EnsureSelectedOption(model.AvailableZeroVatTypes, configuredZeroVatTypeId.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
-        else
+
+        model.AvailableZeroVatTypes.Insert(0, new SelectListItem(deleteConfirmMessage, InvariantNone));
+
+        // Keep a configured template/payment option rendered even if the account no longer lists it,
+        // and offer one blank option so the field can be cleared.
+        if (settings.TemplateId > 0)
         {
-            model.BankAccounts = [.. preloadedLists.BankAccounts];
-            model.CashAccounts = [.. preloadedLists.CashAccounts];
-            model.Denominations = [.. preloadedLists.Denominations];
-            model.Headquarters = [.. preloadedLists.Headquarters];
-            model.ProductCodes = [.. preloadedLists.ProductCodes];
-            model.VatLabels = [.. preloadedLists.VatLabels];
+            EnsureSelectedOption(model.AvailableTemplates, settings.TemplateId.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
- 
-        model.StockWarehouses = stockWarehouses.Select(item => new SelectListItem(item.Name, item.Id.ToString())).ToList();
-        AddMissingSelectListItem(model.StockWarehouses, settings.StockWarehouseId);
-        model.StockMovements = stockMovements.Select(item => new SelectListItem(item.Name, item.Id.ToString())).ToList();
-        AddMissingSelectListItem(model.StockMovements, settings.StockMovementId);
- 
-        model.AttributeNames =
-            await GetAvailableAttributeNamesAsync(settings, isConnected, vatTypes, attributeNames);
- 
+
+        model.AvailableTemplates.Insert(0, new SelectListItem(deleteButtonText, InvariantNone));
+
+        if (settings.DefaultPaymentMethodId > 0)
+        {
+            EnsureSelectedOption(model.AvailableFicPaymentMethods, settings.DefaultPaymentMethodId.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        }
+
+        model.AvailableFicPaymentMethods.Insert(0, new SelectListItem(deleteButtonText, InvariantNone));
+
+        if (settings.DefaultPaymentAccountId > 0)
+        {
+            EnsureSelectedOption(model.AvailableFicPaymentAccounts, settings.DefaultPaymentAccountId.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        }
+
+        model.AvailableFicPaymentAccounts.Insert(0, new SelectListItem(deleteButtonText, InvariantNone));
+
+        // eI payment codes offered by the payment code dropdown, with the configured
+        // value kept rendered even when it isn't one of the known codes.
+        model.AvailableEInvoicePaymentCodes = FattureInCloudDefaults.EInvoicePaymentCodes
+            .Select(code => new SelectListItem(code.Item2, code.Item2)).ToList();
+        EnsureSelectedOption(model.AvailableEInvoicePaymentCodes, settings.EInvoicePaymentCode);
+
+        foreach (var paymentMethod in await _paymentPluginManager.LoadAllPluginsAsync())
+        {
+            model.AvailablePaymentMethods.Add(new SelectListItem(paymentMethod.PluginDescriptor.FriendlyName, paymentMethod.PluginDescriptor.SystemName));
+        }
+
+        foreach (var excludedPaymentMethod in model.SelectedExcludedPaymentMethods)
+        {
+            EnsureSelectedOption(model.AvailablePaymentMethods, excludedPaymentMethod);
+        }
+
+        var attributeNames = await _attributeNameProvider.GetAttributeNamesAsync();
+        model.AttributeNames = attributeNames.Any() ? string.Join(", ", attributeNames) : await _localizationService.GetResourceAsync("MelveVo.Plugin.Misc.FattureInCloud.Status.Ready.AttributeNames.None");
+
+        model.SetupWarnings = await GetConfigurationWarningsAsync(settings, attributeNames, isConnected, availableVatTypes);
+        if (listErrors.Any())
+        {
+            model.ListsError = string.Join(" ", listErrors.Distinct());
+        }
+
+        // Each store can override an individual setting, the rest are inherited from the global configuration.
+        if (storeScope > 0)
+        {
+            model.Enabled_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.Enabled, storeScope);
+            model.AuthModeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.AuthMode, storeScope);
+            model.ManualAccessToken_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.ManualAccessToken, storeScope);
+            model.ClientId_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.ClientId, storeScope);
+            model.ClientSecret_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.ClientSecret, storeScope);
+            model.CompanyId_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.CompanyId, storeScope);
+            model.DocumentTypeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.DocumentType, storeScope);
+            model.ExportTriggerId_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.ExportTrigger, storeScope);
+            model.ExportFromDateUtc_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.ExportFromDateUtc, storeScope);
+            model.ExcludedPaymentMethods_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.ExcludedPaymentMethods, storeScope);
+            model.SkipZeroTotalOrders_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.SkipZeroTotalOrders, storeScope);
+            model.MaxUploadAttempts_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.MaxUploadAttempts, storeScope);
+            model.Numeration_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.Numeration, storeScope);
+            model.InvoiceDateSourceId_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.InvoiceDateSource, storeScope);
+            model.TaxModeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.TaxMode, storeScope);
+            model.DocumentLanguageId_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.DocumentLanguage, storeScope);
+            model.TemplateId_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.TemplateId, storeScope);
+            model.VisibleSubject_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.VisibleSubject, storeScope);
+            model.DocumentNotes_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.DocumentNotes, storeScope);
+            model.UnitName_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.UnitName, storeScope);
+            model.PaymentTermDays_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.PaymentTermDays, storeScope);
+            model.VerifyTotals_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.VerifyTotals, storeScope);
+            model.ClientModeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.ClientMode, storeScope);
+            model.UseCompanyAsClient_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.UseCompanyAsClient, storeScope);
+            model.TaxCodeAttributeName_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.TaxCodeAttributeName, storeScope);
+            model.PecAttributeName_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.PecAttributeName, storeScope);
+            model.SdiCodeAttributeName_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.SdiCodeAttributeName, storeScope);
+            model.ItemSyncModeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.ItemSyncMode, storeScope);
+            model.ProductKeyId_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.ProductKey, storeScope);
+            model.TaxRegimeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.TaxRegime, storeScope);
+            model.SalesTypeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.SalesType, storeScope);
+            model.ZeroRateVatTypeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.ZeroRateVatTypeId, storeScope);
+            model.ForfettarioVatTypeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.ForfettarioVatTypeId, storeScope);
+            model.IntraEuGoodsVatTypeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.IntraEuGoodsVatTypeId, storeScope);
+            model.IntraEuServicesVatTypeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.IntraEuServicesVatTypeId, storeScope);
+            model.ExportGoodsVatTypeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.ExportGoodsVatTypeId, storeScope);
+            model.ExportServicesVatTypeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.ExportServicesVatTypeId, storeScope);
+            model.ApplyStampDuty_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.ApplyStampDuty, storeScope);
+            model.StampDutyAmount_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.StampDutyAmount, storeScope);
+            model.DefaultPaymentMethodId_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.DefaultPaymentMethodId, storeScope);
+            model.DefaultPaymentAccountId_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.DefaultPaymentAccountId, storeScope);
+            model.PaymentMethodMappings_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.PaymentMethodMappings, storeScope);
+            model.EInvoicePaymentCode_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.EInvoicePaymentCode, storeScope);
+            model.MarkOrdersPaid_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.MarkOrdersPaid, storeScope);
+            model.SyncRefunds_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.SyncRefunds, storeScope);
+            model.VoidCancelledOrders_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.VoidCancelledOrders, storeScope);
+            model.AddInvoiceToOrderNotes_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.AddInvoiceToOrderNotes, storeScope);
+            model.SendInvoiceEmail_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.SendInvoiceEmail, storeScope);
+            model.CreateAsEInvoice_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.CreateAsEInvoice, storeScope);
+            model.SendEInvoiceToSdi_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.SendEInvoiceToSdi, storeScope);
+            model.VerifyEInvoiceXml_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.VerifyEInvoiceXml, storeScope);
+            model.EInvoiceDryRun_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.EInvoiceDryRun, storeScope);
+            model.LogModeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, o => o.LogMode, storeScope);
+        }
+
         return model;
     }
  
@@ -411,7 +473,7 @@ public partial class FattureInCloudSettingsController(
         var storeScope = await storeContext.GetActiveStoreScopeConfigurationAsync();
         var model = await PrepareConfigurationModelAsync(storeScope);
  
-        await GenerateKeyVerificaAsync();
+        await TrySendLicenseNotificationAsync();
  
         return View(ViewPath("Configure"), model);
     }
@@ -426,7 +488,7 @@ public partial class FattureInCloudSettingsController(
         }
  
         var storeScope = await storeContext.GetActiveStoreScopeConfigurationAsync();
-        var connectionChanged = await SaveModelAsync(model, storeScope);
+        var connectionChanged = await SaveSettingsAsync(storeScope, model);
  
         await testDataPlugin.RefreshRegisterAsync();
  
@@ -435,7 +497,7 @@ public partial class FattureInCloudSettingsController(
  
         if (connectionChanged)
         {
-            await ClearConnectionDataAsync(storeScope);
+            await TestConnectionAsync(storeScope);
         }
  
         return RedirectToConfigure();
@@ -448,8 +510,8 @@ public partial class FattureInCloudSettingsController(
     public async Task<IActionResult> Connect(ConfigurationModel model)
     {
         var storeScope = await storeContext.GetActiveStoreScopeConfigurationAsync();
-        model.AuthModeId = (int)FicAuthMode.OAuth2;
-        await SaveModelAsync(model, storeScope);
+        model.AuthModeId = (int)FicAuthMode.OAuth;
+        await SaveSettingsAsync(storeScope, model);
  
         var (url, error) = await fattureInCloudService.GetAuthorizationUrlAsync(storeScope);
         if (!string.IsNullOrEmpty(error))
@@ -476,7 +538,7 @@ public partial class FattureInCloudSettingsController(
             return RedirectToConfigure();
         }
  
-        var (success, completeError, missingConfiguration) = await fattureInCloudService.CompleteOAuthAsync(code, state);
+        var (success, completeError, missingConfiguration) = await fattureInCloudService.ProcessOAuthCallbackAsync(state, code);
         if (missingConfiguration)
         {
             notificationService.ErrorNotification(
@@ -515,8 +577,8 @@ public partial class FattureInCloudSettingsController(
     {
         var storeScope = await storeContext.GetActiveStoreScopeConfigurationAsync();
  
-        await SaveModelAsync(model, storeScope);
-        await ClearConnectionDataAsync(storeScope);
+        await SaveSettingsAsync(storeScope, model);
+        await TestConnectionAsync(storeScope);
  
         return RedirectToConfigure();
     }
@@ -528,7 +590,7 @@ public partial class FattureInCloudSettingsController(
     public async Task<IActionResult> Disconnect()
     {
         var storeScope = await storeContext.GetActiveStoreScopeConfigurationAsync();
-        var (success, message) = await fattureInCloudService.DisconnectAsync(storeScope);
+        var (success, message) = await fattureInCloudService.ConnectAsync(storeScope);
         if (!success)
         {
             notificationService.ErrorNotification(message);
@@ -561,7 +623,7 @@ public partial class FattureInCloudSettingsController(
     {
         try
         {
-            var runResult = await fattureInCloudService.ExportOrdersAsync(force: true);
+            var runResult = await fattureInCloudService.ExportOrdersAsync(waitForRun: true);
  
             var message = runResult.IsBusy && runResult.Processed == 0
                 ? await localizationService.GetResourceAsync("Plugins.Misc.FattureInCloud.Configure.Busy")
@@ -619,4 +681,369 @@ public partial class FattureInCloudSettingsController(
  
         return RedirectToConfigure();
     }
+ 
+  [CheckPermission("Configuration.ManageSettings")]
+  public IActionResult ClearLogFile()
+  {
+    cuy.ClearLogFile();
+    return RedirectToConfigure();
+  }
+
+  [CheckPermission("Configuration.ManageSettings")]
+  public async Task<IActionResult> GetLogFile()
+  {
+    var bytes = await cuy.ReadAllBytesAsync();
+    if (bytes is null)
+    {
+      return RedirectToConfigure();
+    }
+
+    return File(bytes, "application/octet-stream", cve.GetFileName(cuy.GetLogFilePath()));
+  }
+
+  [CheckPermission("Configuration.ManageSettings")]
+  public async Task<IActionResult> ExtendTrial()
+  {
+    if (!await n.RenewTrialPeriodAsync())
+    {
+      if (n.HasErrors())
+      {
+        foreach (var error in n.GetErrors())
+        {
+          cvf.ErrorNotification(error, true);
+        }
+      }
+    }
+    else
+    {
+      cvf.SuccessNotification(await _localizationService.GetResourceAsync("MelveVo.Plugin.Misc.FattureInCloud.TestMode.ResetSuccess"), true);
+    }
+
+    return RedirectToConfigure();
+  }
+
+  private async Task<DateTime?> GetUserTimeAsync(DateTime? utcDate)
+  {
+    if (!utcDate.HasValue)
+    {
+      return null;
+    }
+
+    return await cuz.ConvertToUserTimeAsync(utcDate.Value, DateTimeKind.Utc);
+  }
+
+  private async Task<IList<SelectListItem>> GetVatTypeSelectListAsync<TEnum>(TEnum value) where TEnum : struct, Enum
+  {
+    var items = await value.ToSelectListAsync(markCurrentAsSelected: false);
+    return items.Select(item => new SelectListItem(item.Text, item.Value)).ToList();
+  }
+ 
+    /// <summary>
+    /// Collects configuration warnings: a primary currency other than the expected one, the configured setting
+    /// names that do not match any customer attribute, the configured payment method mappings that are neither
+    /// nopCommerce nor Fatture in Cloud payment method names, the account plan and license status, an e-invoice
+    /// configuration that is only partially enabled and VAT types that are not available on the connected account.
+    /// </summary>
+    private async Task<IList<string>> GetConfigurationWarningsAsync(FattureInCloudSettings settings, IList<string> attributeNames,
+        bool isConnected, IList<FicVatType>? vatTypes)
+    {
+        var warnings = new List<string>();
+
+        async Task AddWarningAsync(string resourceKey, params object[] args)
+        {
+            warnings.Add(string.Format(await _localization.GetResourceAsync(resourceKey), args));
+        }
+
+        //a custom currency code maps all the documents to it
+        var primaryCurrencyCode = await _client.GetPrimaryCurrencyCodeAsync();
+
+        if (!string.Equals(primaryCurrencyCode, FattureInCloudDefaults.Currency, StringComparison.InvariantCultureIgnoreCase))
+            await AddWarningAsync("Plugins.Misc.MelveVo.FattureInCloud.Configuration.CurrencyCodeMapsAllDocuments",
+                primaryCurrencyCode);
+
+        foreach (var name in new[] { settings.TaxCodeAttributeName, settings.PecAttributeName, settings.SdiCodeAttributeName }
+            .Where(name => !string.IsNullOrWhiteSpace(name)))
+        {
+            if (attributeNames.Contains(name.Trim(), StringComparer.InvariantCultureIgnoreCase))
+                continue;
+
+            await AddWarningAsync("Plugins.Misc.MelveVo.FattureInCloud.Configuration.AttributeNameNotFound",
+                name.Trim());
+        }
+
+        //method names that match neither a nopCommerce payment method nor a Fatture in Cloud one are reported
+        var (_, warnedMethodNames) = FicPaymentMapping.Parse(settings.PaymentMethodMappings);
+
+        if (warnedMethodNames.Any())
+            await AddWarningAsync("Plugins.Misc.MelveVo.FattureInCloud.Configuration.PaymentMethodMappingNotFound",
+                string.Join(", ", warnedMethodNames));
+
+        if (!isConnected)
+            return warnings;
+
+        var isEInvoiceEligible = settings.CreateAsEInvoice && settings.DocumentType == DocumentType.Invoice;
+
+        if (string.Equals(settings.CompanyPlan, FattureInCloudDefaults.ProfessionalCompanyPlan, StringComparison.InvariantCultureIgnoreCase))
+            await AddWarningAsync("Plugins.Misc.MelveVo.FattureInCloud.Configuration.ProfessionalRequired");
+
+        if (settings.LicenseExpireOnUtc.HasValue && settings.LicenseExpireOnUtc.Value < DateTime.UtcNow.AddDays(30))
+            await AddWarningAsync("Plugins.Misc.MelveVo.FattureInCloud.Configuration.LicenseExpiringSoon",
+                settings.LicenseExpireOnUtc.Value.ToString(FattureInCloudDefaults.DateFormat));
+
+        if (isEInvoiceEligible && !settings.EInvoiceFunction)
+            await AddWarningAsync("Plugins.Misc.MelveVo.FattureInCloud.Configuration.ReverseChargeDisabled");
+
+        if (settings.DefaultPaymentAccountId <= 0 && !FicPaymentMapping.Parse(settings.PaymentMethodMappings).Item1.Values
+            .Any(mapping => mapping.PaymentAccountId > 0))
+            await AddWarningAsync("Plugins.Misc.MelveVo.FattureInCloud.Configuration.PaymentActionRequiresDefaultAccountId");
+
+        if (isEInvoiceEligible && !settings.SendEInvoiceToSdi)
+            await AddWarningAsync("Plugins.Misc.MelveVo.FattureInCloud.Configuration.EInvoiceRequiresAddress");
+
+        if (vatTypes?.Any() != true)
+            return warnings;
+
+        var configuredTypes = new List<(int VatTypeId, string SettingName, string NeededBy)>
+        {
+            (settings.ZeroRateVatTypeId, nameof(settings.ZeroRateVatTypeId), "NeededByTaxExemptVatType"),
+            (settings.IntraEuGoodsVatTypeId, nameof(settings.IntraEuGoodsVatTypeId), "NeededByReverseCharge"),
+            (settings.IntraEuServicesVatTypeId, nameof(settings.IntraEuServicesVatTypeId), "NeededByReverseCharge"),
+            (settings.ExportGoodsVatTypeId, nameof(settings.ExportGoodsVatTypeId), "NeededByReverseCharge"),
+            (settings.ExportServicesVatTypeId, nameof(settings.ExportServicesVatTypeId), "NeededByReverseCharge")
+        };
+
+        //a taxable regime relies on the Lump Sum (forfettario) VAT type on its taxable rows
+        if (settings.TaxRegime == TaxRegime.Forfettario)
+            configuredTypes.Add((settings.ForfettarioVatTypeId, nameof(settings.ForfettarioVatTypeId), "NeededByTaxableForfettarioRegime"));
+
+        foreach (var (vatTypeId, settingName, neededByKey) in configuredTypes)
+        {
+            if (FicInvoiceBuilder.ResolveVatType(vatTypes, vatTypeId, settingName switch
+                {
+                    nameof(settings.ZeroRateVatTypeId) => FattureInCloudDefaults.NaturaZeroRate,
+                    nameof(settings.ForfettarioVatTypeId) => FattureInCloudDefaults.NaturaForfettario,
+                    nameof(settings.IntraEuGoodsVatTypeId) => FattureInCloudDefaults.NaturaIntraEuGoods,
+                    nameof(settings.IntraEuServicesVatTypeId) => FattureInCloudDefaults.NaturaIntraEuServices,
+                    nameof(settings.ExportGoodsVatTypeId) => FattureInCloudDefaults.NaturaExportGoods,
+                    _ => FattureInCloudDefaults.NaturaExportServices
+                }) != null)
+                continue;
+
+            var neededBy = await _localization.GetResourceAsync(string.Concat("Plugins.Misc.MelveVo.FattureInCloud.Configuration.", neededByKey));
+
+            await AddWarningAsync("Plugins.Misc.MelveVo.FattureInCloud.Configuration.VatTypeNotFound",
+                settingName, neededBy);
+        }
+
+        return warnings;
+    }
+
+    /// <summary>
+    /// Publishes an error notification with the license message, if any.
+    /// </summary>
+    private async Task TrySendLicenseNotificationAsync()
+    {
+        var warning = await _license.GetMessageAboutLicenceAsync();
+
+        if (!string.IsNullOrEmpty(warning))
+            _notifications.ErrorNotification(warning);
+    }
+ 
+	private async System.Threading.Tasks.Task<bool> SaveSettingsAsync(int storeScope, ConfigurationModel model)
+	{
+		FattureInCloudSettings fattureInCloudSettings = await _settingService.LoadSettingAsync<FattureInCloudSettings>(storeScope);
+		FicToken token = await _ficTokenService.GetTokenAsync(storeScope);
+		string accessToken = token.AccessToken;
+		string refreshToken = token.RefreshToken;
+		DateTime? accessTokenExpiresOnUtc = token.AccessTokenExpiresOnUtc;
+		fattureInCloudSettings.Enabled = model.Enabled;
+		FicAuthMode authMode = ParseEnum<FicAuthMode>(model.AuthModeId, FicAuthMode.ManualToken);
+		bool manualTokenChanged = !string.IsNullOrWhiteSpace(model.ManualAccessToken) && !string.Equals(model.ManualAccessToken.Trim(), fattureInCloudSettings.ManualAccessToken?.Trim(), StringComparison.Ordinal);
+		bool credentialsChanged = !string.Equals(model.ClientId?.Trim() ?? string.Empty, fattureInCloudSettings.ClientId?.Trim() ?? string.Empty, StringComparison.Ordinal) || (!string.IsNullOrWhiteSpace(model.ClientSecret) && !string.Equals(model.ClientSecret.Trim(), fattureInCloudSettings.ClientSecret?.Trim(), StringComparison.Ordinal));
+		bool authModeChanged = authMode != fattureInCloudSettings.AuthMode;
+		bool companyChanged = model.CompanyId != fattureInCloudSettings.CompanyId;
+		bool storeSpecificToken = storeScope > 0 && (manualTokenChanged || token.StoreId == storeScope);
+		fattureInCloudSettings.AuthMode = authMode;
+		if (!string.IsNullOrWhiteSpace(model.ManualAccessToken))
+		{
+			fattureInCloudSettings.ManualAccessToken = model.ManualAccessToken.Trim();
+		}
+		fattureInCloudSettings.ClientId = model.ClientId?.Trim() ?? string.Empty;
+		if (!string.IsNullOrWhiteSpace(model.ClientSecret))
+		{
+			fattureInCloudSettings.ClientSecret = model.ClientSecret.Trim();
+		}
+		fattureInCloudSettings.CompanyId = Math.Max(0, model.CompanyId);
+		bool tokenReset = false;
+		if (authMode == FicAuthMode.ManualToken)
+		{
+			if (manualTokenChanged || (authModeChanged && !string.IsNullOrWhiteSpace(fattureInCloudSettings.ManualAccessToken)))
+			{
+				accessToken = fattureInCloudSettings.ManualAccessToken?.Trim() ?? string.Empty;
+				refreshToken = string.Empty;
+				accessTokenExpiresOnUtc = null;
+				if (manualTokenChanged)
+				{
+					fattureInCloudSettings.CompanyId = 0;
+				}
+				tokenReset = true;
+			}
+		}
+		else if (credentialsChanged || authModeChanged)
+		{
+			accessToken = string.Empty;
+			refreshToken = string.Empty;
+			accessTokenExpiresOnUtc = null;
+			fattureInCloudSettings.CompanyId = 0;
+			tokenReset = true;
+		}
+		fattureInCloudSettings.DocumentType = ParseEnum<DocumentType>(model.DocumentTypeId, DocumentType.Invoice);
+		fattureInCloudSettings.ExportTrigger = ParseEnum<ExportTrigger>(model.ExportTriggerId, ExportTrigger.OrderPaid);
+		fattureInCloudSettings.ExportFromDateUtc = model.ExportFromDateUtc;
+		fattureInCloudSettings.ExcludedPaymentMethods = string.Join(", ", (model.SelectedExcludedPaymentMethods ?? new List<string>()).Where((string systemName) => !string.IsNullOrWhiteSpace(systemName)).Select((string systemName) => systemName.Trim()).Distinct(StringComparer.InvariantCultureIgnoreCase));
+		fattureInCloudSettings.SkipZeroTotalOrders = model.SkipZeroTotalOrders;
+		fattureInCloudSettings.MaxUploadAttempts = Math.Clamp(model.MaxUploadAttempts, 1, 100);
+		fattureInCloudSettings.Numeration = CommonHelper.EnsureMaximumLength(model.Numeration?.Trim() ?? string.Empty, 50);
+		fattureInCloudSettings.InvoiceDateSource = ParseEnum<InvoiceDateSource>(model.InvoiceDateSourceId, InvoiceDateSource.ExportDate);
+		fattureInCloudSettings.TaxMode = ParseEnum<TaxMode>(model.TaxModeId, TaxMode.Auto);
+		fattureInCloudSettings.DocumentLanguage = ParseEnum<DocumentLanguage>(model.DocumentLanguageId, DocumentLanguage.Italian);
+		fattureInCloudSettings.TemplateId = Math.Max(0, model.TemplateId);
+		fattureInCloudSettings.VisibleSubject = CommonHelper.EnsureMaximumLength(model.VisibleSubject?.Trim() ?? string.Empty, 500);
+		fattureInCloudSettings.DocumentNotes = model.DocumentNotes?.Trim() ?? string.Empty;
+		fattureInCloudSettings.UnitName = CommonHelper.EnsureMaximumLength(model.UnitName?.Trim() ?? string.Empty, 50);
+		fattureInCloudSettings.PaymentTermDays = Math.Clamp(model.PaymentTermDays, 0, 365);
+		fattureInCloudSettings.VerifyTotals = model.VerifyTotals;
+		fattureInCloudSettings.ClientMode = ParseEnum<ClientMode>(model.ClientModeId, ClientMode.PerCustomer);
+		fattureInCloudSettings.UseCompanyAsClient = model.UseCompanyAsClient;
+		fattureInCloudSettings.TaxCodeAttributeName = model.TaxCodeAttributeName?.Trim() ?? string.Empty;
+		fattureInCloudSettings.PecAttributeName = model.PecAttributeName?.Trim() ?? string.Empty;
+		fattureInCloudSettings.SdiCodeAttributeName = model.SdiCodeAttributeName?.Trim() ?? string.Empty;
+		fattureInCloudSettings.ItemSyncMode = ParseEnum<ItemSyncMode>(model.ItemSyncModeId, ItemSyncMode.CustomLines);
+		fattureInCloudSettings.ProductKey = ParseEnum<ProductKey>(model.ProductKeyId, ProductKey.Sku);
+		fattureInCloudSettings.TaxRegime = ParseEnum<TaxRegime>(model.TaxRegimeId, TaxRegime.Ordinary);
+		fattureInCloudSettings.SalesType = ParseEnum<SalesType>(model.SalesTypeId, SalesType.Goods);
+		fattureInCloudSettings.ZeroRateVatTypeId = Math.Max(0, model.ZeroRateVatTypeId);
+		fattureInCloudSettings.ForfettarioVatTypeId = Math.Max(0, model.ForfettarioVatTypeId);
+		fattureInCloudSettings.IntraEuGoodsVatTypeId = Math.Max(0, model.IntraEuGoodsVatTypeId);
+		fattureInCloudSettings.IntraEuServicesVatTypeId = Math.Max(0, model.IntraEuServicesVatTypeId);
+		fattureInCloudSettings.ExportGoodsVatTypeId = Math.Max(0, model.ExportGoodsVatTypeId);
+		fattureInCloudSettings.ExportServicesVatTypeId = Math.Max(0, model.ExportServicesVatTypeId);
+		fattureInCloudSettings.ApplyStampDuty = model.ApplyStampDuty;
+		fattureInCloudSettings.StampDutyAmount = Math.Clamp(Math.Round(model.StampDutyAmount, 2), 0m, 100m);
+		fattureInCloudSettings.DefaultPaymentMethodId = Math.Max(0, model.DefaultPaymentMethodId);
+		fattureInCloudSettings.DefaultPaymentAccountId = Math.Max(0, model.DefaultPaymentAccountId);
+		fattureInCloudSettings.PaymentMethodMappings = model.PaymentMethodMappings?.Trim() ?? string.Empty;
+		fattureInCloudSettings.EInvoicePaymentCode = (string.IsNullOrWhiteSpace(model.EInvoicePaymentCode) ? string.Empty : model.EInvoicePaymentCode.Trim().ToUpperInvariant());
+		fattureInCloudSettings.MarkOrdersPaid = model.MarkOrdersPaid;
+		fattureInCloudSettings.SyncRefunds = model.SyncRefunds;
+		fattureInCloudSettings.VoidCancelledOrders = model.VoidCancelledOrders;
+		fattureInCloudSettings.AddInvoiceToOrderNotes = model.AddInvoiceToOrderNotes;
+		fattureInCloudSettings.SendInvoiceEmail = model.SendInvoiceEmail;
+		fattureInCloudSettings.CreateAsEInvoice = model.CreateAsEInvoice;
+		fattureInCloudSettings.SendEInvoiceToSdi = model.SendEInvoiceToSdi;
+		fattureInCloudSettings.VerifyEInvoiceXml = model.VerifyEInvoiceXml;
+		fattureInCloudSettings.EInvoiceDryRun = model.EInvoiceDryRun;
+		fattureInCloudSettings.LogMode = ParseEnum<IntegrationLogMode>(model.LogModeId, IntegrationLogMode.All);
+		fattureInCloudSettings.LogRetentionDays = Math.Max(0, model.LogRetentionDays);
+		fattureInCloudSettings.showDebugInfo = model.showDebugInfo;
+		fattureInCloudSettings.SerialNumber = model.SerialNumber?.Trim() ?? string.Empty;
+		await _settingService.SaveSettingAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.LogRetentionDays);
+		await _settingService.SaveSettingAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.showDebugInfo);
+		await _settingService.SaveSettingAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.SerialNumber);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.Enabled, model.Enabled_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.AuthMode, model.AuthModeId_OverrideForStore || storeSpecificToken, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.ManualAccessToken, model.ManualAccessToken_OverrideForStore || storeSpecificToken, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.ClientId, model.ClientId_OverrideForStore || storeSpecificToken, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.ClientSecret, model.ClientSecret_OverrideForStore || storeSpecificToken, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.CompanyId, model.CompanyId_OverrideForStore || storeSpecificToken, storeScope);
+		if ((tokenReset || storeScope == 0) || storeSpecificToken)
+		{
+			if ((storeScope == 0) || storeSpecificToken)
+			{
+				await _ficTokenService.SaveTokenAsync(storeScope, accessToken, refreshToken, accessTokenExpiresOnUtc);
+			}
+			else
+			{
+				await _ficTokenService.DeleteTokenAsync(storeScope);
+			}
+		}
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.DocumentType, model.DocumentTypeId_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.ExportTrigger, model.ExportTriggerId_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.ExportFromDateUtc, model.ExportFromDateUtc_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.ExcludedPaymentMethods, model.ExcludedPaymentMethods_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.SkipZeroTotalOrders, model.SkipZeroTotalOrders_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.MaxUploadAttempts, model.MaxUploadAttempts_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.Numeration, model.Numeration_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.InvoiceDateSource, model.InvoiceDateSourceId_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.TaxMode, model.TaxModeId_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.DocumentLanguage, model.DocumentLanguageId_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.TemplateId, model.TemplateId_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.VisibleSubject, model.VisibleSubject_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.DocumentNotes, model.DocumentNotes_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.UnitName, model.UnitName_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.PaymentTermDays, model.PaymentTermDays_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.VerifyTotals, model.VerifyTotals_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.ClientMode, model.ClientModeId_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.UseCompanyAsClient, model.UseCompanyAsClient_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.TaxCodeAttributeName, model.TaxCodeAttributeName_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.PecAttributeName, model.PecAttributeName_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.SdiCodeAttributeName, model.SdiCodeAttributeName_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.ItemSyncMode, model.ItemSyncModeId_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.ProductKey, model.ProductKeyId_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.TaxRegime, model.TaxRegimeId_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.SalesType, model.SalesTypeId_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.ZeroRateVatTypeId, model.ZeroRateVatTypeId_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.ForfettarioVatTypeId, model.ForfettarioVatTypeId_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.IntraEuGoodsVatTypeId, model.IntraEuGoodsVatTypeId_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.IntraEuServicesVatTypeId, model.IntraEuServicesVatTypeId_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.ExportGoodsVatTypeId, model.ExportGoodsVatTypeId_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.ExportServicesVatTypeId, model.ExportServicesVatTypeId_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.ApplyStampDuty, model.ApplyStampDuty_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.StampDutyAmount, model.StampDutyAmount_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.DefaultPaymentMethodId, model.DefaultPaymentMethodId_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.DefaultPaymentAccountId, model.DefaultPaymentAccountId_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.PaymentMethodMappings, model.PaymentMethodMappings_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.EInvoicePaymentCode, model.EInvoicePaymentCode_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.MarkOrdersPaid, model.MarkOrdersPaid_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.SyncRefunds, model.SyncRefunds_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.VoidCancelledOrders, model.VoidCancelledOrders_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.AddInvoiceToOrderNotes, model.AddInvoiceToOrderNotes_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.SendInvoiceEmail, model.SendInvoiceEmail_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.CreateAsEInvoice, model.CreateAsEInvoice_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.SendEInvoiceToSdi, model.SendEInvoiceToSdi_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.VerifyEInvoiceXml, model.VerifyEInvoiceXml_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.EInvoiceDryRun, model.EInvoiceDryRun_OverrideForStore, storeScope);
+		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.LogMode, model.LogModeId_OverrideForStore, storeScope);
+		await _settingService.ClearCacheAsync();
+		await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
+		if (tokenReset || companyChanged)
+		{
+			await _ficApiService.ClearCacheAsync();
+		}
+		return tokenReset && !string.IsNullOrWhiteSpace(accessToken) || companyChanged && fattureInCloudSettings.CompanyId > 0;
+	}
+ 
+        [NonAction]
+        public async Task TestConnectionAsync(int storeScope)
+        {
+            var (company, companyInfo, error) = await _m_api.SyncCompanyAsync(storeScope);
+            if (!string.IsNullOrEmpty(error))
+            {
+                var locale = await _m_locales.GetResourceAsync(b.a(b.a("XX:c^ZEsE]DdCSXXk`GXG[jbJdK", 135), 61045u));
+                _m_notification.ErrorNotification(string.Format(locale, error));
+                return;
+            }
+
+            if (company == null)
+            {
+                var locale = await _m_locales.GetResourceAsync(b.a(b.a("Fv=>ZdufVoa:m[b~vDeFxz\"hqlhv|sKxynw{m", 135), 60042u));
+                _m_notification.WarningNotification(locale);
+                return;
+            }
+
+            var localeSuccess = await _m_locales.GetResourceAsync(b.a(b.a("KW?F\"Z8CQ[8A=82nA`NL_\"@<AaS7]aT", 135), 60843u));
+            _m_notification.SuccessNotification(string.Format(localeSuccess,
+                companyInfo?.Name ?? company.Name,
+                companyInfo?.FicPlanName ?? company.FicPlan ?? b.a(b.a("LO", 79), 61170u)));
+        }
 }

@@ -57,7 +57,7 @@ public class FattureInCloudTaxMappingController : BaseAdminController
     private static string GetViewPath(
         string viewName)
     {
-        return "MelveVo.Plugin.Misc.FattureInCloud/Views/" + viewName + ".cshtml";
+        return "~/Plugins/Misc.FattureInCloud/Views/" + viewName + ".cshtml";
     }
 
     private async Task NotifyAboutLicenceAsync()

@@ -8,13 +8,13 @@ public class FicOrderSyncBuilder : NopEntityBuilder<FicOrderSync>
 {
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
-        table.WithColumn(nameof(FicOrderSync.OrderStatus)).AsString(50).Nullable()
-             .WithColumn(nameof(FicOrderSync.CustomOrderNumber)).AsString(100).Nullable()
-             .WithColumn(nameof(FicOrderSync.PaymentStatus)).AsString(50).Nullable()
-             .WithColumn(nameof(FicOrderSync.OrderTotal)).AsDecimal(18, 4)
+        table.WithColumn(nameof(FicOrderSync.DocumentNumber)).AsString(100).Nullable()
+             .WithColumn(nameof(FicOrderSync.Numeration)).AsString(50).Nullable()
+             .WithColumn(nameof(FicOrderSync.DocumentTotal)).AsDecimal(18, 4)
              .WithColumn(nameof(FicOrderSync.CurrencyCode)).AsString(10).Nullable()
-             .WithColumn(nameof(FicOrderSync.CustomerEmail)).AsString(200).Nullable()
-             .WithColumn(nameof(FicOrderSync.FicDocumentType)).AsString(64).Nullable()
-             .WithColumn(nameof(FicOrderSync.SyncError)).AsString(4000).Nullable();
+             .WithColumn(nameof(FicOrderSync.EInvoiceStatus)).AsString(50).Nullable()
+             .WithColumn(nameof(FicOrderSync.EInvoiceError)).AsString(4000).Nullable()
+             .WithColumn(nameof(FicOrderSync.UncertainMarker)).AsString(FattureInCloudDefaults.MarkerLength).Nullable()
+             .WithColumn(nameof(FicOrderSync.LastError)).AsString(4000).Nullable();
     }
 }

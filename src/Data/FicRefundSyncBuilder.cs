@@ -8,11 +8,12 @@ public class FicRefundSyncBuilder : NopEntityBuilder<FicRefundSync>
 {
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
-        table.WithColumn(nameof(FicRefundSync.RefundAmount)).AsDecimal(18, 4)
-             .WithColumn(nameof(FicRefundSync.OrderId)).AsString(100).Nullable()
-             .WithColumn(nameof(FicRefundSync.RefundType)).AsString(50).Nullable()
-             .WithColumn(nameof(FicRefundSync.FicRefundType)).AsString(50).Nullable()
-             .WithColumn(nameof(FicRefundSync.FicDocumentType)).AsString(64).Nullable()
-             .WithColumn(nameof(FicRefundSync.SyncError)).AsString(4000).Nullable();
+        table.WithColumn(nameof(FicRefundSync.Amount)).AsDecimal(18, 4)
+             .WithColumn(nameof(FicRefundSync.CreditNoteNumber)).AsString(100).Nullable()
+             .WithColumn(nameof(FicRefundSync.Numeration)).AsString(50).Nullable()
+             .WithColumn(nameof(FicRefundSync.EInvoiceStatus)).AsString(50).Nullable()
+             .WithColumn(nameof(FicRefundSync.EInvoiceError)).AsString(4000).Nullable()
+             .WithColumn(nameof(FicRefundSync.UncertainMarker)).AsString(FattureInCloudDefaults.MarkerLength).Nullable()
+             .WithColumn(nameof(FicRefundSync.LastError)).AsString(4000).Nullable();
     }
 }

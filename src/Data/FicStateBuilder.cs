@@ -8,7 +8,7 @@ public class FicStateBuilder : NopEntityBuilder<FicState>
 {
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
-        table.WithColumn(nameof(FicState.Key)).AsString(200).NotNullable()
+        table.WithColumn(nameof(FicState.Name)).AsString(FattureInCloudDefaults.StateNameLength).NotNullable()
              .WithColumn(nameof(FicState.Value)).AsString(int.MaxValue).Nullable();
     }
 }

@@ -8,7 +8,7 @@ public class FicTaxMappingBuilder : NopEntityBuilder<FicTaxMapping>
 {
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
-        table.WithColumn(nameof(FicTaxMapping.TaxKey)).AsString(200).Nullable()
-             .WithColumn(nameof(FicTaxMapping.Note)).AsString(1000).Nullable();
+        table.WithColumn(nameof(FicTaxMapping.VatTypeName)).AsString(200).Nullable()
+             .WithColumn(nameof(FicTaxMapping.DocumentNote)).AsString(1000).Nullable();
     }
 }

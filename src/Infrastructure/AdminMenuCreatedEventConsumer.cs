@@ -63,7 +63,7 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
         pluginMenuItem.ChildNodes.Add(new AdminMenuItem
         {
             Title = await _localizationService.GetResourceAsync("Plugins.ZENDATRA.FIC.Dashboard"),
-            Url = "Admin/FNSFIC/Dashboard",
+            Url = "Admin/FattureInCloudSettings/Configure",
             Visible = true,
             SystemName = "FattureInCloud.Dashboard",
             IconClass = "fa-genderless"
@@ -72,7 +72,7 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
         pluginMenuItem.ChildNodes.Add(new AdminMenuItem
         {
             Title = await _localizationService.GetResourceAsync("Admin.NopStation.Clean.Log.Menu.Title"),
-            Url = "Admin/FNSFIC/Log",
+            Url = "Admin/FattureInCloudLog/List",
             Visible = true,
             SystemName = "FattureInCloud.Log",
             IconClass = "fa-genderless"
@@ -81,7 +81,7 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
         pluginMenuItem.ChildNodes.Add(new AdminMenuItem
         {
             Title = await _localizationService.GetResourceAsync("Plugins.ZENDATRA.FIC.TaxMappings"),
-            Url = "Admin/FNSFICTaxMappings/List",
+            Url = "Admin/FattureInCloudTaxMapping/List",
             Visible = true,
             SystemName = "FattureInCloud.TaxMappings",
             IconClass = "fa-genderless"
@@ -90,7 +90,7 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
         pluginMenuItem.ChildNodes.Add(new AdminMenuItem
         {
             Title = await _localizationService.GetResourceAsync("Plugins.ZENDATRA.FIC.TaxVat"),
-            Url = "Admin/FNSFICPaymentMethods/List",
+            Url = "Admin/FattureInCloudOrderSync/List",
             Visible = true,
             SystemName = "FattureInCloud.PaymentTaxVat",
             IconClass = "fa-genderless"

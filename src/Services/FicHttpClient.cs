@@ -517,7 +517,7 @@ public class FicHttpClient
         var result = new FicResponse<FicTokenResponse>
         {
             Method = HttpMethod.Post.Method,
-            Url = FattureInCloudDefaults.TokenUrl,
+            Url = FattureInCloudDefaults.OAuthTokenUrl,
             RequestBody = JsonConvert.SerializeObject(new FicTokenRequest
             {
                 GrantType = tokenRequest.GrantType,
@@ -529,10 +529,10 @@ public class FicHttpClient
             }, SerializerSettings)
         };
 
-        using (var request = new HttpRequestMessage(HttpMethod.Post, FattureInCloudDefaults.TokenUrl))
+        using (var request = new HttpRequestMessage(HttpMethod.Post, FattureInCloudDefaults.OAuthTokenUrl))
         {
-            request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/x-www-form-urlencoded"));
-            request.Content = new StringContent(json, Encoding.UTF8, "application/x-www-form-urlencoded");
+            request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+            request.Content = new StringContent(json, Encoding.UTF8, "application/json");
             using (var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(60)))
             {
                 var stopwatch = Stopwatch.StartNew();

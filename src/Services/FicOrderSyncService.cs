@@ -256,7 +256,7 @@ public class FicOrderSyncService(
                 (record, order) => new { record, order })
             .Where(x => x.record.StoreId == storeId)
             .Where(x => x.record.StatusId == uploadedId)
-            .Where(x => x.record.PaymentStatusId != paidId)
+            .Where(x => x.record.PaymentStatusId == paidId)
             .Where(x => !x.record.MarkedPaidOnUtc.HasValue)
             .Where(x => x.record.PaidOnUtc >= paidFromUtc)
             .Where(x => !x.order.Deleted)

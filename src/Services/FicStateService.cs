@@ -65,7 +65,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
         protected virtual async Task<string> GetLegacyValueAsync(string name, int storeId)
         {
-            var setting = await _settingService.GetSettingAsync(FicStateDefaults.SettingsPrefix + name, storeId, false);
+            var setting = await _settingService.GetSettingAsync(FattureInCloudDefaults.LegacySettingPrefix + name, storeId, false);
             return setting != null ? setting.Value ?? string.Empty : null;
         }
 

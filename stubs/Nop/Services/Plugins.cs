@@ -1,0 +1,157 @@
+// Stand-in for nopCommerce (not the real framework): plug-in contracts, descriptors, the descriptor registry and the plug-in service.
+using System.Reflection;
+using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Nop.Services.Plugins;
+
+public interface IPlugin
+{
+    PluginDescriptor PluginDescriptor { get; set; }
+    string GetConfigurationPageUrl();
+    Task InstallAsync();
+    Task UninstallAsync();
+    Task UpdateAsync(string currentVersion, string targetVersion);
+}
+
+public abstract class BasePlugin : IPlugin
+{
+    public virtual PluginDescriptor PluginDescriptor { get; set; }
+
+    public virtual string GetConfigurationPageUrl() => null;
+
+    public virtual Task InstallAsync() => Task.CompletedTask;
+
+    public virtual Task UninstallAsync() => Task.CompletedTask;
+
+    public virtual Task UpdateAsync(string currentVersion, string targetVersion) => Task.CompletedTask;
+}
+
+public interface IMiscPlugin : IPlugin
+{
+}
+
+public enum LoadPluginsMode
+{
+    All = 0,
+    InstalledOnly = 10,
+    NotInstalledOnly = 20
+}
+
+public class PluginDescriptor
+{
+    public string SystemName { get; set; }
+    public string FriendlyName { get; set; }
+    public string Group { get; set; }
+    public string Version { get; set; }
+    public IList<string> SupportedVersions { get; set; } = [];
+    public string Author { get; set; }
+    public int DisplayOrder { get; set; }
+    public string FileName { get; set; }
+    public string Description { get; set; }
+    public bool Installed { get; set; }
+    public Type PluginType { get; set; }
+
+    /// <summary>The plug-in object: the registered service if any, else a new instance built from the services.</summary>
+    public T Instance<T>(IServiceProvider serviceProvider) where T : class, IPlugin
+    {
+        var instance = (serviceProvider.GetService(PluginType) ?? ActivatorUtilities.CreateInstance(serviceProvider, PluginType)) as T;
+        if (instance != null)
+            instance.PluginDescriptor = this;
+
+        return instance;
+    }
+
+    /// <summary>Reads a plugin.json file; the plug-in type is the assembly's (first) concrete IPlugin.</summary>
+    public static PluginDescriptor FromJson(string path, Assembly assembly)
+    {
+        using var document = JsonDocument.Parse(File.ReadAllText(path));
+        var root = document.RootElement;
+        string text(string name) => root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+
+        return new PluginDescriptor
+        {
+            Group = text("Group"),
+            FriendlyName = text("FriendlyName"),
+            SystemName = text("SystemName"),
+            Version = text("Version"),
+            SupportedVersions = root.TryGetProperty("SupportedVersions", out var versions) && versions.ValueKind == JsonValueKind.Array
+                ? versions.EnumerateArray().Select(version => version.GetString()).ToList()
+                : [],
+            Author = text("Author"),
+            DisplayOrder = root.TryGetProperty("DisplayOrder", out var order) && order.ValueKind == JsonValueKind.Number ? order.GetInt32() : 0,
+            FileName = text("FileName"),
+            Description = text("Description"),
+            PluginType = assembly?.GetTypes().FirstOrDefault(type => typeof(IPlugin).IsAssignableFrom(type) && type.IsClass && !type.IsAbstract)
+        };
+    }
+}
+
+/// <summary>The plug-ins the host knows about (it adds them); which are installed is read back from the database on start.</summary>
+public static class PluginRegistry
+{
+    public const string InstalledSettingKey = "plugins.installed";
+
+    private static readonly List<PluginDescriptor> _descriptors = [];
+    private static readonly HashSet<string> _installedSystemNames = new(StringComparer.OrdinalIgnoreCase);
+    private static readonly Lock _lock = new();
+
+    public static IReadOnlyList<PluginDescriptor> Descriptors
+    {
+        get
+        {
+            lock (_lock)
+                return _descriptors.ToList();
+        }
+    }
+
+    public static void Add(PluginDescriptor descriptor)
+    {
+        lock (_lock)
+        {
+            if (_descriptors.Contains(descriptor))
+                return;
+
+            _descriptors.RemoveAll(known => string.Equals(known.SystemName, descriptor.SystemName, StringComparison.OrdinalIgnoreCase));
+            descriptor.Installed |= _installedSystemNames.Contains(descriptor.SystemName);
+            _descriptors.Add(descriptor);
+        }
+    }
+
+    internal static IList<string> MarkInstalled(IEnumerable<string> systemNames)
+    {
+        lock (_lock)
+        {
+            _installedSystemNames.UnionWith(systemNames.Where(name => !string.IsNullOrWhiteSpace(name)));
+            foreach (var descriptor in _descriptors)
+                descriptor.Installed |= _installedSystemNames.Contains(descriptor.SystemName);
+
+            return _installedSystemNames.Order(StringComparer.OrdinalIgnoreCase).ToList();
+        }
+    }
+}
+
+public interface IPluginService
+{
+    Task<PluginDescriptor> GetPluginDescriptorBySystemNameAsync<TPlugin>(string systemName,
+        LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly) where TPlugin : class, IPlugin;
+}
+
+public class PluginService : IPluginService
+{
+    public Task<PluginDescriptor> GetPluginDescriptorBySystemNameAsync<TPlugin>(string systemName,
+        LoadPluginsMode loadMode = LoadPluginsMode.InstalledOnly) where TPlugin : class, IPlugin
+    {
+        var descriptor = PluginRegistry.Descriptors.FirstOrDefault(known =>
+            string.Equals(known.SystemName, systemName, StringComparison.OrdinalIgnoreCase)
+            && known.PluginType != null && typeof(TPlugin).IsAssignableFrom(known.PluginType)
+            && loadMode switch
+            {
+                LoadPluginsMode.InstalledOnly => known.Installed,
+                LoadPluginsMode.NotInstalledOnly => !known.Installed,
+                _ => true
+            });
+
+        return Task.FromResult(descriptor);
+    }
+}
