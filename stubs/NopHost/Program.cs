@@ -1,0 +1,38 @@
+// Stand-in host for nopCommerce (not the real application): starts the stand-in, reads the shop's data from a JSON file,
+// installs the plug-in, serves its admin pages beside a minimal order list and order page, raises the order events and
+// runs the schedule tasks.
+using MelveVo.Plugin.Misc.FattureInCloud;
+using Nop.Services.Payments;
+using Nop.Services.Plugins;
+using Nop.Web.Framework.Infrastructure.Extensions;
+using NopHost;
+
+var builder = WebApplication.CreateBuilder(args);
+if (string.IsNullOrEmpty(builder.Configuration["urls"]) && string.IsNullOrEmpty(Environment.GetEnvironmentVariable("ASPNETCORE_URLS")))
+    builder.WebHost.UseUrls("http://localhost:5080");
+
+//the engine context resolves services outside the request scope, as nopCommerce does
+builder.Host.UseDefaultServiceProvider(options => options.ValidateScopes = false);
+
+var dataFolder = builder.Configuration["Nop:DataFolder"] ?? Path.Combine(builder.Environment.ContentRootPath, "App_Data");
+Directory.CreateDirectory(dataFolder);
+var shop = ShopData.Read(builder.Configuration["Nop:ShopData"] ?? Path.Combine(AppContext.BaseDirectory, "shop.json"));
+
+builder.Services.AddControllersWithViews().AddApplicationPart(typeof(FattureInCloudPlugin).Assembly);
+builder.Services.AddNopStandIn(builder.Configuration, $"Data Source={Path.Combine(dataFolder, "nop.db")}");
+foreach (var paymentMethod in shop.PaymentMethods)
+    builder.Services.AddSingleton<IPaymentMethod>(paymentMethod);
+builder.Services.AddHostedService<TaskRunner>();
+
+var app = builder.Build();
+await app.Services.StartNopStandInAsync();
+await shop.SeedAsync(app.Services);
+await app.Services.InstallPluginAsync(PluginDescriptor.FromJson(Path.Combine(AppContext.BaseDirectory, "plugin.json"), typeof(FattureInCloudPlugin).Assembly));
+
+app.UseRouting();
+app.UseNopStandIn();
+app.MapControllerRoute("admin", "{area:exists}/{controller=Order}/{action=List}/{id?}");
+app.MapGet("/", () => Results.Redirect("/Admin/Order/List"));
+app.Run();
+
+public partial class Program { }

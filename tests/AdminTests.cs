@@ -1,0 +1,101 @@
+using System.Text.Json.Nodes;
+using MelveVo.Plugin.Misc.FattureInCloud;
+using MelveVo.Plugin.Misc.FattureInCloud.Domain;
+using MelveVo.Plugin.Misc.FattureInCloud.Services;
+using Microsoft.Extensions.DependencyInjection;
+using Nop.Core;
+using Nop.Core.Domain.Cms;
+using Nop.Core.Domain.Messages;
+using Nop.Services.Configuration;
+using Nop.Services.Messages;
+using Nop.Services.Plugins;
+using Nop.Services.ScheduleTasks;
+
+namespace Tests;
+
+[Collection(nameof(Shop))]
+public class AdminTests(Shop shop)
+{
+    [Fact]
+    public async Task AdminPages_ShowThePluginInTheMenuOnTheOrderPageAndInItsGrids()
+    {
+        await shop.ConnectAsync();
+        var orderId = await shop.PlaceOrderAsync();
+        await shop.ExportAsync(orderId);
+
+        var orderPage = await shop.Admin.GetStringAsync($"/Admin/Order/Edit/{orderId}");
+        Assert.Contains("/Admin/FattureInCloudOrderSync/List", orderPage);
+        Assert.Contains((await shop.RecordAsync(orderId)).DocumentNumber, orderPage);
+        Assert.Contains("QueueSelected", await shop.Admin.GetStringAsync("/Admin/Order/List"));
+
+        var grid = await shop.PostAsync("/Admin/FattureInCloudOrderSync/SyncList", ("OrderId", orderId.ToString()), ("Length", "10"),
+            ("StatusId", "-1"), ("PaymentStatusId", "-1"), ("EInvoiceStatusId", "-1"));
+        var rows = JsonNode.Parse(await grid.Content.ReadAsStringAsync())!["data"]!.AsArray();
+        Assert.Equal(orderId, (int)rows.Single()!["orderId"]);
+        foreach (var page in new[] { "FattureInCloudOrderSync/List", "FattureInCloudTaxMapping/List", "FattureInCloudTaxMapping/Create", "FattureInCloudLog/List" })
+            Assert.True((await shop.Admin.GetAsync("/Admin/" + page)).IsSuccessStatusCode, page);
+    }
+
+    [Fact]
+    public async Task Log_KeepsWhatItsModeAllowsAndCanBeSearchedAndCleared()
+    {
+        var settings = await shop.ConnectAsync(settings => settings.LogMode = IntegrationLogMode.WarningsAndErrors);
+        using (var scope = shop.Host.Services.CreateScope())
+        {
+            var log = shop.Get<IFicLogService>(scope);
+            await log.ClearAsync();
+            await log.LogAsync(settings, 1, FicLogType.OrderUpload, FicLogLevel.Success, "uploaded fine");
+            await log.LogAsync(settings, 1, FicLogType.OrderUpload, FicLogLevel.Warning, "postponed", "details of the retry", 7);
+            await log.LogAsync(settings, 1, FicLogType.Connection, FicLogLevel.Error, "refused");
+            Assert.Equal(["refused", "postponed"], (await log.SearchAsync()).Select(entry => entry.Message));
+        }
+
+        var found = await shop.PostAsync("/Admin/FattureInCloudLog/LogList", ("SearchText", "retry"), ("Length", "10"));
+        var rows = JsonNode.Parse(await found.Content.ReadAsStringAsync())!["data"]!.AsArray();
+        Assert.Equal(7, (int)rows.Single()!["orderId"]);
+        await shop.PostAsync($"/Admin/FattureInCloudLog/Delete/{(int)rows.Single()!["id"]}");
+        Assert.Equal(1, (await shop.With<IFicLogService, IPagedList<FicLog>>(log => log.SearchAsync())).TotalCount);
+
+        await shop.PostAsync("/Admin/FattureInCloudLog/ClearAll");
+        Assert.Equal(0, (await shop.With<IFicLogService, IPagedList<FicLog>>(log => log.SearchAsync())).TotalCount);
+    }
+
+    [Fact]
+    public async Task ManualRun_ReportsWhatTheExportDid()
+    {
+        await shop.ConnectAsync();
+        var orderId = await shop.PlaceOrderAsync();
+        await shop.PostAsync($"/Admin/Order/MarkPaid/{orderId}");
+
+        var response = await shop.PostAsync("/Admin/FattureInCloudSettings/ManualRunTask");
+
+        var result = JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
+        Assert.True((bool)result["success"]);
+        Assert.Contains("exported", (string)result["message"]);
+        Assert.Equal(FicSyncStatus.Uploaded, (await shop.RecordAsync(orderId)).Status);
+    }
+
+    [Fact]
+    public async Task Uninstall_RemovesWhatInstallAdds()
+    {
+        using var scope = shop.Host.Services.CreateScope();
+        var plugin = PluginRegistry.Descriptors.Single(descriptor => descriptor.SystemName == PluginLog.SystemName).Instance<IPlugin>(scope.ServiceProvider);
+
+        async Task<(bool Task, bool Template, bool Widget, int Version, string Text)> InstalledAsync()
+        {
+            using var scope = shop.Host.Services.CreateScope();
+            var settingService = shop.Get<ISettingService>(scope);
+            return (await shop.Get<IScheduleTaskService>(scope).GetTaskByTypeAsync(FattureInCloudDefaults.TaskType) != null,
+                (await shop.Get<IMessageTemplateService>(scope).GetMessageTemplatesByNameAsync(FattureInCloudDefaults.InvoiceEmailTemplateName)).Any(),
+                (await settingService.LoadSettingAsync<WidgetSettings>()).ActiveWidgetSystemNames.Contains(PluginLog.SystemName),
+                (await settingService.LoadSettingAsync<FattureInCloudSettings>()).Version,
+                await shop.Get<Nop.Services.Localization.ILocalizationService>(scope).GetResourceAsync("Plugins.ZENDATRA.FIC"));
+        }
+
+        await plugin.UninstallAsync();
+        Assert.Equal((false, false, false, 0, "Plugins.ZENDATRA.FIC"), await InstalledAsync());
+
+        await plugin.InstallAsync();
+        Assert.Equal((true, true, true, 101, "Fatture in Cloud"), await InstalledAsync());
+    }
+}

@@ -1,0 +1,86 @@
+using MelveVo.Plugin.Misc.FattureInCloud;
+using MelveVo.Plugin.Misc.FattureInCloud.Domain;
+using MelveVo.Plugin.Misc.FattureInCloud.Services;
+using Nop.Services.Configuration;
+
+namespace Tests;
+
+[Collection(nameof(Shop))]
+public class ConnectionTests(Shop shop)
+{
+    private const string Configure = "/Admin/FattureInCloudSettings/Configure";
+
+    private Task<HttpResponseMessage> SaveAsync(params (string Name, string Value)[] changes) =>
+        Form.ReadAsync(shop.Admin, Configure).ContinueWith(read => Form.PostAsync(shop.Admin, Configure, read.Result, changes)).Unwrap();
+
+    [Fact]
+    public async Task SettingsPage_ConnectsWithTheManualTokenToTheChosenCompany()
+    {
+        await shop.ConnectAsync(settings => settings.ManualAccessToken = string.Empty);
+
+        await SaveAsync(("AuthModeId", "0"), ("ManualAccessToken", Shop.ManualToken), ("save", "save"));
+        await SaveAsync(("CompanyId", Shop.CompanyId.ToString()), ("save", "save"));
+
+        var page = await shop.Admin.GetStringAsync(Configure);
+        Assert.Contains("Bottega Demo S.r.l.", page);
+        var settings = await shop.With<ISettingService, FattureInCloudSettings>(service => service.LoadSettingAsync<FattureInCloudSettings>());
+        Assert.Equal(Shop.CompanyId, settings.CompanyId);
+        Assert.True(settings.EInvoiceFunction);
+        Assert.NotNull(settings.ConnectionCheckedOnUtc);
+    }
+
+    [Fact]
+    public async Task OAuth_ConnectsThroughTheAuthorizationAndRefreshesTheExpiredToken()
+    {
+        await shop.ConnectAsync(settings => (settings.ClientId, settings.ClientSecret) = ("nop-local-client", "nop-local-secret"));
+
+        var authorize = await SaveAsync(("ClientSecret", "nop-local-secret"), ("connect", "connect"));
+        var callback = await shop.FicApi.CreateClient(new() { AllowAutoRedirect = false }).GetAsync(authorize.Headers.Location);
+        await shop.Admin.GetAsync(callback.Headers.Location!.PathAndQuery);
+
+        var token = await shop.With<IFicStateService, FicToken>(state => state.GetTokenAsync(0));
+        Assert.NotEqual(Shop.ManualToken, token.AccessToken);
+        Assert.False(string.IsNullOrEmpty(token.RefreshToken));
+
+        await shop.With<IFicStateService, bool>(async state => { await state.SaveTokenAsync(0, token.AccessToken, token.RefreshToken, DateTime.UtcNow.AddMinutes(-1)); return true; });
+        var settings = await shop.With<ISettingService, FattureInCloudSettings>(service => service.LoadSettingAsync<FattureInCloudSettings>());
+        var connection = await shop.With<IFattureInCloudService, FicConnection>(service => service.GetConnectionAsync(settings, 0));
+        Assert.NotEqual(token.AccessToken, connection.AccessToken);
+        Assert.True(connection.AccessTokenExpiresOnUtc > DateTime.UtcNow);
+    }
+
+    [Fact]
+    public async Task Disconnect_ForgetsTheTokenAndTheCompany()
+    {
+        await shop.ConnectAsync();
+
+        await SaveAsync(("disconnect", "disconnect"));
+
+        Assert.False((await shop.With<IFicStateService, FicToken>(state => state.GetTokenAsync(0))).HasToken);
+        Assert.Contains("Disconnected from Fatture in Cloud", await shop.Admin.GetStringAsync(Configure));
+    }
+
+    [Fact]
+    public async Task Licence_TheTrialEndBlocksExportsAndOnlyTheLicenceServerCouldLiftIt()
+    {
+        await shop.ConnectAsync(settings => settings.SerialNumber = "SERIAL-1234");
+        var orderId = await shop.PlaceOrderAsync();
+        await shop.With<IFicStateService, bool>(async state => { await state.SetValueAsync("TrialStartedOnUtc", (DateTime?)DateTime.UtcNow.AddDays(-31), 0); return true; });
+        try
+        {
+            var run = await shop.With<IFattureInCloudService, FicRunResult>(service => service.ExportOrdersAsync());
+            Assert.Contains(run.Errors, error => error.Contains("trial period"));
+            Assert.False((bool)(await shop.ExportAsync(orderId))!["result"]);
+
+            await shop.Admin.GetAsync("/Admin/FattureInCloudSettings/ExtendTrial");
+            Assert.Contains("refuses", await shop.Admin.GetStringAsync(Configure));
+        }
+        finally
+        {
+            await shop.With<IFicStateService, bool>(async state => { await state.SetValueAsync("TrialStartedOnUtc", (DateTime?)DateTime.UtcNow, 0); return true; });
+        }
+
+        var status = await shop.With<TestDataPlugin, LicenseStatus>(licence => licence.GetLicenseStatusAsync());
+        Assert.Equal(LicenseStatus.BadSerialNumber, status);
+    }
+}
