@@ -56,8 +56,40 @@ public class AdminTests(Shop shop)
         await shop.PostAsync($"/Admin/FattureInCloudLog/Delete/{(int)rows.Single()!["id"]}");
         Assert.Equal(1, (await shop.With<IFicLogService, IPagedList<FicLog>>(log => log.SearchAsync())).TotalCount);
 
+        var remaining = (await shop.With<IFicLogService, IPagedList<FicLog>>(log => log.SearchAsync())).Single();
+        Assert.Contains("refused", await shop.Admin.GetStringAsync($"/Admin/FattureInCloudLog/View/{remaining.Id}"));
+        await shop.PostAsync("/Admin/FattureInCloudLog/DeleteSelected", ("selectedIds", remaining.Id.ToString()));
+        Assert.Equal(0, (await shop.With<IFicLogService, IPagedList<FicLog>>(log => log.SearchAsync())).TotalCount);
+
+        await shop.With<Nop.Data.IRepository<FicLog>, bool>(async log =>
+        {
+            await log.InsertAsync(new FicLog { Message = "old", CreatedOnUtc = DateTime.UtcNow.AddDays(-40) });
+            await log.InsertAsync(new FicLog { Message = "recent", CreatedOnUtc = DateTime.UtcNow.AddDays(-1) });
+            return true;
+        });
+        await shop.With<IFicLogService, bool>(async log => { await log.DeleteOldRecordsAsync(); return true; });
+        Assert.Equal(["recent"], (await shop.With<IFicLogService, IPagedList<FicLog>>(log => log.SearchAsync())).Select(entry => entry.Message));
+
         await shop.PostAsync("/Admin/FattureInCloudLog/ClearAll");
         Assert.Equal(0, (await shop.With<IFicLogService, IPagedList<FicLog>>(log => log.SearchAsync())).TotalCount);
+    }
+
+    [Fact]
+    public async Task TaxMappingPages_EditAndListTheMappings()
+    {
+        await shop.ConnectAsync();
+        await shop.PostAsync("/Admin/FattureInCloudTaxMapping/Create", ("StoreId", "0"), ("CountryId", "3"), ("CustomerTypeId", "0"), ("VatTypeId", "0"), ("DocumentNote", "first"));
+        var mapping = (await shop.With<IFicTaxMappingService, IPagedList<FicTaxMapping>>(service => service.GetAllAsync())).Single();
+
+        await shop.PostAsync("/Admin/FattureInCloudTaxMapping/Edit", ("Id", mapping.Id.ToString()), ("StoreId", "0"), ("CountryId", "3"),
+            ("CustomerTypeId", "20"), ("VatTypeId", "0"), ("DocumentNote", "second"));
+        var list = await shop.PostAsync("/Admin/FattureInCloudTaxMapping/List", ("Length", "10"));
+        var row = JsonNode.Parse(await list.Content.ReadAsStringAsync())!["data"]!.AsArray().Single()!;
+        Assert.Equal(("France", "second"), ((string)row["countryName"], (string)row["documentNote"]));
+
+        var refused = await shop.PostAsync("/Admin/FattureInCloudTaxMapping/Create", ("CountryId", "3"), ("VatTypeId", "0"), ("DocumentNote", ""));
+        Assert.Contains("Choose a VAT type or write a document note", await refused.Content.ReadAsStringAsync());
+        await shop.PostAsync($"/Admin/FattureInCloudTaxMapping/Delete/{mapping.Id}");
     }
 
     [Fact]

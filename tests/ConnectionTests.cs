@@ -1,6 +1,7 @@
 using MelveVo.Plugin.Misc.FattureInCloud;
 using MelveVo.Plugin.Misc.FattureInCloud.Domain;
 using MelveVo.Plugin.Misc.FattureInCloud.Services;
+using System.Net.Http.Json;
 using Nop.Services.Configuration;
 
 namespace Tests;
@@ -47,6 +48,59 @@ public class ConnectionTests(Shop shop)
         var connection = await shop.With<IFattureInCloudService, FicConnection>(service => service.GetConnectionAsync(settings, 0));
         Assert.NotEqual(token.AccessToken, connection.AccessToken);
         Assert.True(connection.AccessTokenExpiresOnUtc > DateTime.UtcNow);
+    }
+
+    [Fact]
+    public async Task SettingsPageButtons_TestTheConnectionReloadTheListsRestoreTheTextsAndKeepTheDebugLog()
+    {
+        await shop.ConnectAsync(settings => (settings.showDebugInfo, settings.ConnectionCheckedOnUtc) = (true, null));
+        await shop.Admin.GetAsync("/Admin/FattureInCloudSettings/ClearLogFile");
+
+        await SaveAsync(("testconnection", "testconnection"));
+        Assert.NotNull((await shop.With<ISettingService, FattureInCloudSettings>(service => service.LoadSettingAsync<FattureInCloudSettings>())).ConnectionCheckedOnUtc);
+        Assert.Contains("/user/companies", await shop.Admin.GetStringAsync("/Admin/FattureInCloudSettings/GetLogFile"));
+        await shop.Admin.GetAsync("/Admin/FattureInCloudSettings/ClearLogFile");
+        Assert.Equal(System.Net.HttpStatusCode.Redirect, (await shop.Admin.GetAsync("/Admin/FattureInCloudSettings/GetLogFile")).StatusCode);
+
+        await SaveAsync(("reloadlists", "reloadlists"));
+        Assert.Contains("The lists will be read again", await shop.Admin.GetStringAsync(Configure));
+
+        await shop.With<Nop.Services.Localization.ILocalizationService, bool>(async localization =>
+        {
+            await localization.AddOrUpdateLocaleResourceAsync(new Dictionary<string, string> { ["Plugins.ZENDATRA.FIC"] = "changed" });
+            return true;
+        });
+        await shop.PostAsync("/Admin/FattureInCloudSettings/RestoreDefaultResources");
+        Assert.Equal("Fatture in Cloud", await shop.With<Nop.Services.Localization.ILocalizationService, string>(localization => localization.GetResourceAsync("Plugins.ZENDATRA.FIC")));
+    }
+
+    [Fact]
+    public async Task StoreOverride_SendsTheOtherStoresOrdersToItsOwnCompany()
+    {
+        var settings = await shop.ConnectAsync();
+        var orderId = await shop.PlaceOrderAsync();
+        await shop.With<Nop.Services.Orders.IOrderService, bool>(async orders =>
+        {
+            var order = await orders.GetOrderByIdAsync(orderId);
+            order.StoreId = 2;
+            await orders.UpdateOrderAsync(order);
+            return true;
+        });
+        settings.CompanyId = 1002;
+        await shop.With<ISettingService, bool>(async service => { await service.SaveSettingAsync(settings, setting => setting.CompanyId, 2); return true; });
+        try
+        {
+            await shop.ExportAsync(orderId);
+
+            var record = await shop.RecordAsync(orderId);
+            Assert.Equal(1002, record.CompanyId);
+            var document = (await shop.Api.GetFromJsonAsync<System.Text.Json.Nodes.JsonNode>($"/c/1002/issued_documents/{record.DocumentId}"))!["data"];
+            Assert.Equal(21, (int)document!["items_list"]![0]!["vat"]!["id"]);
+        }
+        finally
+        {
+            await shop.With<ISettingService, bool>(async service => { await service.DeleteSettingAsync(settings, setting => setting.CompanyId, 2); return true; });
+        }
     }
 
     [Fact]

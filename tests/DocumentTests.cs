@@ -76,6 +76,30 @@ public class DocumentTests(Shop shop)
         await shop.Api.PostAsync($"/_stub/c/{Shop.CompanyId}/issued_documents/{record.DocumentId}/ei_status?status=accepted", null);
         await shop.PostAsync("/Admin/FattureInCloudOrderSync/RefreshStatus", ("orderId", orderId.ToString()));
         Assert.Equal(FicEInvoiceStatus.Accepted, (await shop.RecordAsync(orderId)).EInvoiceState);
+
+        await shop.PostAsync($"/Admin/Order/Refund/{orderId}", ("amount", "10.00"));
+        var refund = await RefundAsync(orderId);
+        await shop.PostAsync("/Admin/FattureInCloudOrderSync/SendRefund", ("refundId", refund.Id.ToString()));
+        await shop.PostAsync("/Admin/FattureInCloudOrderSync/SendRefundEInvoice", ("refundId", refund.Id.ToString()));
+        refund = await RefundAsync(orderId);
+        Assert.Equal(FicEInvoiceStatus.Pending, refund.EInvoiceState);
+        Assert.Equal("sent", (string)(await shop.ApiAsync($"issued_documents/{refund.CreditNoteId}"))!["ei_status"]);
+    }
+
+    [Fact]
+    public async Task EInvoice_ThatFailsVerificationIsRetriedThenAbandoned()
+    {
+        await shop.ConnectAsync();
+        var orderId = await ExportedOrderAsync();
+
+        await shop.PostAsync("/Admin/FattureInCloudOrderSync/SendEInvoice", ("orderId", orderId.ToString()));
+        var record = await shop.RecordAsync(orderId);
+        Assert.Equal(FicEInvoiceStatus.Failed, record.EInvoiceState);
+        Assert.True(record.NextAttemptOnUtc > DateTime.UtcNow);
+
+        await shop.ConnectAsync(settings => settings.MaxUploadAttempts = 1);
+        await shop.PostAsync("/Admin/FattureInCloudOrderSync/SendEInvoice", ("orderId", orderId.ToString()));
+        Assert.Equal(FicEInvoiceStatus.Abandoned, (await shop.RecordAsync(orderId)).EInvoiceState);
     }
 
     [Fact]

@@ -37,6 +37,23 @@ public class ExportTests(Shop shop)
         Assert.Equal(FicSyncStatus.Uploaded, (await shop.RecordAsync(orderId)).Status);
     }
 
+    [Theory]
+    [InlineData(ExportTrigger.OrderPlaced, null)]
+    [InlineData(ExportTrigger.OrderShipped, "Ship/{0}")]
+    [InlineData(ExportTrigger.OrderCompleted, "SetStatus/{0}?status=Complete")]
+    public async Task OrderEvents_QueueTheOrderWhenTheyAreTheTrigger(ExportTrigger trigger, string change)
+    {
+        await shop.ConnectAsync(settings => settings.ExportTrigger = trigger);
+        var orderId = await shop.PlaceOrderAsync();
+        if (change != null)
+        {
+            Assert.Null(await shop.RecordAsync(orderId));
+            await shop.PostAsync("/Admin/Order/" + string.Format(change, orderId));
+        }
+
+        Assert.Equal((FicSyncStatus.Pending, UploadSource.Event), ((await shop.RecordAsync(orderId)).Status, (await shop.RecordAsync(orderId)).LastSource));
+    }
+
     [Fact]
     public async Task BulkQueue_QueuesTheSelectedOrdersWhateverTheTrigger()
     {
@@ -49,6 +66,14 @@ public class ExportTests(Shop shop)
 
         var record = await shop.RecordAsync(orderId);
         Assert.Equal((FicSyncStatus.Pending, UploadSource.Bulk), (record.Status, record.LastSource));
+        var retried = await shop.PostAsync("/Admin/FattureInCloudOrderSync/RetrySelected", ("selectedIds", record.Id.ToString()));
+        Assert.Contains("1 entries queued", await retried.Content.ReadAsStringAsync());
+
+        var missing = await shop.PlaceOrderAsync(4);
+        var today = DateTime.Now.ToString("yyyy-MM-dd");
+        var queued = await shop.PostAsync("/Admin/FattureInCloudOrderSync/QueueMissing", ("storeId", "2"), ("from", today), ("to", today));
+        Assert.Contains("orders queued", await queued.Content.ReadAsStringAsync());
+        Assert.Equal(UploadSource.Bulk, (await shop.RecordAsync(missing)).LastSource);
     }
 
     [Fact]

@@ -2,6 +2,7 @@
 // installs the plug-in, serves its admin pages beside a minimal order list and order page, raises the order events and
 // runs the schedule tasks.
 using MelveVo.Plugin.Misc.FattureInCloud;
+using Nop.Core.Infrastructure;
 using Nop.Services.Payments;
 using Nop.Services.Plugins;
 using Nop.Web.Framework.Infrastructure.Extensions;
@@ -15,11 +16,13 @@ if (string.IsNullOrEmpty(builder.Configuration["urls"]) && string.IsNullOrEmpty(
 builder.Host.UseDefaultServiceProvider(options => options.ValidateScopes = false);
 
 var dataFolder = builder.Configuration["Nop:DataFolder"] ?? Path.Combine(builder.Environment.ContentRootPath, "App_Data");
-Directory.CreateDirectory(dataFolder);
+//the stand-in's files (database, downloaded documents, App_Data of the plug-ins) all stay in the data folder
+Directory.CreateDirectory(Path.Combine(dataFolder, "App_Data"));
 var shop = ShopData.Read(builder.Configuration["Nop:ShopData"] ?? Path.Combine(AppContext.BaseDirectory, "shop.json"));
 
 builder.Services.AddControllersWithViews().AddApplicationPart(typeof(FattureInCloudPlugin).Assembly);
 builder.Services.AddNopStandIn(builder.Configuration, $"Data Source={Path.Combine(dataFolder, "nop.db")}");
+builder.Services.AddScoped<INopFileProvider>(_ => new NopFileProvider(dataFolder));
 foreach (var paymentMethod in shop.PaymentMethods)
     builder.Services.AddSingleton<IPaymentMethod>(paymentMethod);
 builder.Services.AddHostedService<TaskRunner>();
