@@ -61,13 +61,12 @@ public class AdminTests(Shop shop)
         await shop.PostAsync("/Admin/FattureInCloudLog/DeleteSelected", ("selectedIds", remaining.Id.ToString()));
         Assert.Equal(0, (await shop.With<IFicLogService, IPagedList<FicLog>>(log => log.SearchAsync())).TotalCount);
 
-        await shop.With<Nop.Data.IRepository<FicLog>, bool>(async log =>
+        await shop.With<Nop.Data.IRepository<FicLog>>(async log =>
         {
             await log.InsertAsync(new FicLog { Message = "old", CreatedOnUtc = DateTime.UtcNow.AddDays(-40) });
             await log.InsertAsync(new FicLog { Message = "recent", CreatedOnUtc = DateTime.UtcNow.AddDays(-1) });
-            return true;
         });
-        await shop.With<IFicLogService, bool>(async log => { await log.DeleteOldRecordsAsync(); return true; });
+        await shop.With<IFicLogService>(log => log.DeleteOldRecordsAsync());
         Assert.Equal(["recent"], (await shop.With<IFicLogService, IPagedList<FicLog>>(log => log.SearchAsync())).Select(entry => entry.Message));
 
         await shop.PostAsync("/Admin/FattureInCloudLog/ClearAll");

@@ -43,7 +43,7 @@ public class ConnectionTests(Shop shop)
         Assert.NotEqual(Shop.ManualToken, token.AccessToken);
         Assert.False(string.IsNullOrEmpty(token.RefreshToken));
 
-        await shop.With<IFicStateService, bool>(async state => { await state.SaveTokenAsync(0, token.AccessToken, token.RefreshToken, DateTime.UtcNow.AddMinutes(-1)); return true; });
+        await shop.With<IFicStateService>(state => state.SaveTokenAsync(0, token.AccessToken, token.RefreshToken, DateTime.UtcNow.AddMinutes(-1)));
         var settings = await shop.With<ISettingService, FattureInCloudSettings>(service => service.LoadSettingAsync<FattureInCloudSettings>());
         var connection = await shop.With<IFattureInCloudService, FicConnection>(service => service.GetConnectionAsync(settings, 0));
         Assert.NotEqual(token.AccessToken, connection.AccessToken);
@@ -65,10 +65,9 @@ public class ConnectionTests(Shop shop)
         await SaveAsync(("reloadlists", "reloadlists"));
         Assert.Contains("The lists will be read again", await shop.Admin.GetStringAsync(Configure));
 
-        await shop.With<Nop.Services.Localization.ILocalizationService, bool>(async localization =>
+        await shop.With<Nop.Services.Localization.ILocalizationService>(async localization =>
         {
             await localization.AddOrUpdateLocaleResourceAsync(new Dictionary<string, string> { ["Plugins.ZENDATRA.FIC"] = "changed" });
-            return true;
         });
         await shop.PostAsync("/Admin/FattureInCloudSettings/RestoreDefaultResources");
         Assert.Equal("Fatture in Cloud", await shop.With<Nop.Services.Localization.ILocalizationService, string>(localization => localization.GetResourceAsync("Plugins.ZENDATRA.FIC")));
@@ -79,15 +78,14 @@ public class ConnectionTests(Shop shop)
     {
         var settings = await shop.ConnectAsync();
         var orderId = await shop.PlaceOrderAsync();
-        await shop.With<Nop.Services.Orders.IOrderService, bool>(async orders =>
+        await shop.With<Nop.Services.Orders.IOrderService>(async orders =>
         {
             var order = await orders.GetOrderByIdAsync(orderId);
             order.StoreId = 2;
             await orders.UpdateOrderAsync(order);
-            return true;
         });
         settings.CompanyId = 1002;
-        await shop.With<ISettingService, bool>(async service => { await service.SaveSettingAsync(settings, setting => setting.CompanyId, 2); return true; });
+        await shop.With<ISettingService>(service => service.SaveSettingAsync(settings, setting => setting.CompanyId, 2));
         try
         {
             await shop.ExportAsync(orderId);
@@ -99,7 +97,7 @@ public class ConnectionTests(Shop shop)
         }
         finally
         {
-            await shop.With<ISettingService, bool>(async service => { await service.DeleteSettingAsync(settings, setting => setting.CompanyId, 2); return true; });
+            await shop.With<ISettingService>(service => service.DeleteSettingAsync(settings, setting => setting.CompanyId, 2));
         }
     }
 
@@ -119,7 +117,7 @@ public class ConnectionTests(Shop shop)
     {
         await shop.ConnectAsync(settings => settings.SerialNumber = "SERIAL-1234");
         var orderId = await shop.PlaceOrderAsync();
-        await shop.With<IFicStateService, bool>(async state => { await state.SetValueAsync("TrialStartedOnUtc", (DateTime?)DateTime.UtcNow.AddDays(-31), 0); return true; });
+        await shop.With<IFicStateService>(state => state.SetValueAsync("TrialStartedOnUtc", (DateTime?)DateTime.UtcNow.AddDays(-31), 0));
         try
         {
             var run = await shop.With<IFattureInCloudService, FicRunResult>(service => service.ExportOrdersAsync());
@@ -131,7 +129,7 @@ public class ConnectionTests(Shop shop)
         }
         finally
         {
-            await shop.With<IFicStateService, bool>(async state => { await state.SetValueAsync("TrialStartedOnUtc", (DateTime?)DateTime.UtcNow, 0); return true; });
+            await shop.With<IFicStateService>(state => state.SetValueAsync("TrialStartedOnUtc", (DateTime?)DateTime.UtcNow, 0));
         }
 
         var status = await shop.With<TestDataPlugin, LicenseStatus>(licence => licence.GetLicenseStatusAsync());

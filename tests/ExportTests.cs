@@ -124,7 +124,7 @@ public class ExportTests(Shop shop)
     public async Task FailedExport_IsRetriedLaterThenAbandoned()
     {
         await shop.ConnectAsync(settings => settings.MaxUploadAttempts = 2);
-        await shop.With<IFicTaxMappingService, bool>(async service => { await service.InsertAsync(new FicTaxMapping { StoreId = 2, VatTypeId = 999 }); return true; });
+        await shop.With<IFicTaxMappingService>(service => service.InsertAsync(new FicTaxMapping { StoreId = 2, VatTypeId = 999 }));
         try
         {
             var orderId = await shop.PlaceOrderAsync(4);
@@ -141,7 +141,7 @@ public class ExportTests(Shop shop)
         }
         finally
         {
-            await shop.With<IFicTaxMappingService, bool>(async service => { await service.DeleteAsync((await service.GetAllAsync()).Single()); return true; });
+            await shop.With<IFicTaxMappingService>(async service => await service.DeleteAsync((await service.GetAllAsync()).Single()));
         }
     }
 
@@ -157,7 +157,7 @@ public class ExportTests(Shop shop)
         var invoices = (await shop.ApiAsync("issued_documents?type=invoice&per_page=100"))!.AsArray().Count;
 
         (record.Status, record.DocumentId, record.UncertainSinceUtc, record.UncertainMarker) = (FicSyncStatus.Pending, 0, DateTime.UtcNow.AddMinutes(-1), marker);
-        await shop.With<IFicOrderSyncService, bool>(async service => { await service.UpdateAsync(record); return true; });
+        await shop.With<IFicOrderSyncService>(service => service.UpdateAsync(record));
         await shop.ExportAsync(orderId);
 
         Assert.Equal(documentId, (await shop.RecordAsync(orderId)).DocumentId);

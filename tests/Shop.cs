@@ -66,6 +66,8 @@ public sealed class Shop : IDisposable
         return await use(Get<TService>(scope));
     }
 
+    public Task With<TService>(Func<TService, Task> use) => With<TService, bool>(async service => { await use(service); return true; });
+
     /// <summary>The settings every test starts from: connected with the manual token to the company, the install defaults otherwise.</summary>
     public async Task<FattureInCloudSettings> ConnectAsync(Action<FattureInCloudSettings> change = null)
     {

@@ -71,7 +71,6 @@ public interface IWebHelper
 
 public interface IStoreContext
 {
-    Task<Store> GetCurrentStoreAsync();
     Task<int> GetActiveStoreScopeConfigurationAsync();
 }
 
@@ -96,11 +95,6 @@ public class WebHelper(IHttpContextAccessor httpContextAccessor, IRepository<Sto
 public class StoreContext(IRepository<Store> storeRepository, IWorkContext workContext, IGenericAttributeService genericAttributeService) : IStoreContext
 {
     public const string StoreScopeAttribute = "AdminAreaStoreScopeConfiguration";
-
-    public async Task<Store> GetCurrentStoreAsync()
-    {
-        return await storeRepository.Table.OrderBy(store => store.Id).FirstOrDefaultAsync();
-    }
 
     public async Task<int> GetActiveStoreScopeConfigurationAsync()
     {

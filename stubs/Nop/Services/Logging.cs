@@ -6,7 +6,6 @@ namespace Nop.Services.Logging;
 
 public interface ILogger
 {
-    Task InformationAsync(string message, Exception exception = null);
     Task WarningAsync(string message, Exception exception = null);
     Task ErrorAsync(string message, Exception exception = null);
 }
@@ -20,8 +19,6 @@ public class DefaultLogger(IRepository<Log> logRepository) : ILogger
         FullMessage = exception?.ToString() ?? string.Empty,
         CreatedOnUtc = DateTime.UtcNow
     }, false);
-
-    public Task InformationAsync(string message, Exception exception = null) => InsertLogAsync(LogLevel.Information, message, exception);
 
     public Task WarningAsync(string message, Exception exception = null) => InsertLogAsync(LogLevel.Warning, message, exception);
 

@@ -35,7 +35,6 @@ public interface IEmailAccountService
 public interface IMessageTemplateService
 {
     Task<IList<MessageTemplate>> GetMessageTemplatesByNameAsync(string messageTemplateName, int? storeId = null);
-    Task<MessageTemplate> GetMessageTemplateByIdAsync(int messageTemplateId);
     Task InsertMessageTemplateAsync(MessageTemplate messageTemplate);
     Task DeleteMessageTemplateAsync(MessageTemplate messageTemplate);
 }
@@ -83,7 +82,6 @@ public class MessageTemplateService(IRepository<MessageTemplate> messageTemplate
             .ToListAsync();
     }
 
-    public Task<MessageTemplate> GetMessageTemplateByIdAsync(int messageTemplateId) => messageTemplateRepository.GetByIdAsync(messageTemplateId);
 
     public Task InsertMessageTemplateAsync(MessageTemplate messageTemplate) => messageTemplateRepository.InsertAsync(messageTemplate);
 
