@@ -1,35 +1,27 @@
 using System.Net.Http.Json;
-using MelveVo.Plugin.Misc.FattureInCloud.Services;
 using Nop.Core;
 using Nop.Services.Configuration;
 
 namespace MelveVo.Plugin.Misc.FattureInCloud;
 
 /// <summary>
-/// Licence service of the plugin: a trial period from the first check on, then a serial number
-/// that only the licence server can accept.
+/// Licence service of the plugin: the licence server alone grants a licence for the saved serial number, or a trial
+/// period, to this store's URL. Whatever it does not grant counts as not granted.
 /// </summary>
 public class TestDataPlugin
 {
     /// <summary>environment variable that points the plugin at the licence server</summary>
     public const string LicenseServerVariable = "FIC_LICENSE_SERVER_URL";
 
-    /// <summary>length of the trial period</summary>
-    public const int TrialDays = 30;
-
-    private const string TrialStartStateName = "TrialStartedOnUtc";
-
-    private readonly IFicStateService _stateService;
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly ISettingService _settingService;
     private readonly IWebHelper _webHelper;
     private readonly List<string> _errors = new();
     private DateTime? _trialEndUtc;
-    private LicenseStatus? _serverStatus;
+    private LicenseStatus? _status;
 
-    public TestDataPlugin(IFicStateService stateService, IHttpClientFactory httpClientFactory, ISettingService settingService, IWebHelper webHelper)
+    public TestDataPlugin(IHttpClientFactory httpClientFactory, ISettingService settingService, IWebHelper webHelper)
     {
-        _stateService = stateService;
         _httpClientFactory = httpClientFactory;
         _settingService = settingService;
         _webHelper = webHelper;
@@ -37,76 +29,59 @@ public class TestDataPlugin
 
     private static string ServerUrl => (Environment.GetEnvironmentVariable(LicenseServerVariable) is { Length: > 0 } url ? url : "https://plugins.example").TrimEnd('/');
 
-    private async Task<DateTime> GetTrialEndAsync()
-    {
-        var startedOnUtc = await _stateService.GetValueAsync<DateTime?>(TrialStartStateName, 0);
-        if (!startedOnUtc.HasValue)
-        {
-            startedOnUtc = DateTime.UtcNow;
-            await _stateService.SetValueAsync(TrialStartStateName, startedOnUtc, 0);
-        }
-
-        _trialEndUtc = startedOnUtc.Value.AddDays(TrialDays);
-        return _trialEndUtc.Value;
-    }
-
     /// <summary>
-    /// Sends a request to the licence server; the answer is the status it grants, or the error it gives.
+    /// Sends a request to the licence server: the answer when it grants it, otherwise null, with the error kept.
     /// </summary>
-    private async Task<(LicenseStatus? Status, string Error)> AskServerAsync(string path, object request)
+    private async Task<LicenseAnswer> AskServerAsync(string path, object request)
     {
         try
         {
             using var response = await _httpClientFactory.CreateClient().PostAsJsonAsync(ServerUrl + path, request);
             var answer = await response.Content.ReadFromJsonAsync<LicenseAnswer>();
-            if (response.IsSuccessStatusCode && Enum.TryParse<LicenseStatus>(answer?.Status, true, out var status))
-                return (status, null);
+            if (response.IsSuccessStatusCode && answer != null)
+                return answer;
 
-            return (null, answer?.Error ?? $"The licence server answered {(int)response.StatusCode}.");
+            _errors.Add(answer?.Error ?? $"The licence server answered {(int)response.StatusCode}.");
         }
         catch (Exception exception)
         {
-            return (null, "The licence server could not be reached: " + exception.Message);
+            _errors.Add("The licence server gave no answer: " + exception.Message);
         }
-    }
 
-    private async Task<LicenseStatus> VerifyAsync(string serialNumber)
-    {
-        var (status, error) = await AskServerAsync("/api/licence/verify",
-            new { serialNumber, storeUrl = await GetStoreUrlAsync(), plugin = PluginLog.SystemName });
-        if (error != null)
-            _errors.Add(error);
-
-        return status ?? (error.StartsWith("The licence server could not", StringComparison.Ordinal) ? LicenseStatus.ContactToSupport : LicenseStatus.BadSerialNumber);
+        return null;
     }
 
     public async Task<LicenseStatus> GetLicenseStatusAsync()
     {
-        var trialEndUtc = await GetTrialEndAsync();
-        var settings = await _settingService.LoadSettingAsync<FattureInCloudSettings>();
-        if (!string.IsNullOrWhiteSpace(settings.SerialNumber))
-        {
-            _serverStatus ??= await VerifyAsync(settings.SerialNumber.Trim());
-            if (_serverStatus is LicenseStatus.Registered or LicenseStatus.Expired)
-                return _serverStatus.Value;
-        }
+        if (_status.HasValue)
+            return _status.Value;
 
-        return DateTime.UtcNow > trialEndUtc ? LicenseStatus.TrialExpired : _serverStatus ?? LicenseStatus.Unregistered;
+        var serialNumber = (await _settingService.LoadSettingAsync<FattureInCloudSettings>()).SerialNumber?.Trim();
+        var answer = await AskServerAsync("/api/licence/verify", new { serialNumber, storeUrl = await GetStoreUrlAsync(), plugin = PluginLog.SystemName });
+        _trialEndUtc = answer?.TrialEndUtc;
+        if (Enum.TryParse<LicenseStatus>(answer?.Status, true, out var status) && status is LicenseStatus.Registered or LicenseStatus.Expired)
+            _status = status;
+        else if (_trialEndUtc > DateTime.UtcNow)
+            _status = string.IsNullOrEmpty(serialNumber) ? LicenseStatus.Unregistered : LicenseStatus.BadSerialNumber;
+        else
+            _status = LicenseStatus.TrialExpired;
+
+        return _status.Value;
     }
 
     public async Task<string> GetMessageAboutLicenceAsync()
     {
         var status = await GetLicenseStatusAsync();
-        var trialEnd = GetTrialPeriodEnd();
+        var answer = string.Join(" ", _errors);
 
         return status switch
         {
             LicenseStatus.Registered => null,
-            LicenseStatus.Expired => "The licence of the Fatture in Cloud plugin has expired.",
-            LicenseStatus.TrialExpired => $"The trial period of the Fatture in Cloud plugin ended on {trialEnd}: enter a valid serial number.",
-            LicenseStatus.BadSerialNumber => $"The licence server refused the serial number. Trial version until {trialEnd}.",
-            LicenseStatus.ContactToSupport => $"The serial number could not be verified: {string.Join(" ", _errors)} Trial version until {trialEnd}.",
-            _ => $"Trial version of the Fatture in Cloud plugin until {trialEnd}."
+            LicenseStatus.Expired => "The licence of the Fatture in Cloud plugin has expired. " + answer,
+            LicenseStatus.TrialExpired => (_trialEndUtc.HasValue ? $"The trial period ended on {GetTrialPeriodEnd()}" : "The licence server granted no licence and no trial period to this store")
+                + ": exports stop until it accepts a serial number. " + answer,
+            LicenseStatus.BadSerialNumber => $"The licence server refused the serial number. Trial version until {GetTrialPeriodEnd()}. " + answer,
+            _ => $"Trial version of the Fatture in Cloud plugin until {GetTrialPeriodEnd()}."
         };
     }
 
@@ -125,15 +100,16 @@ public class TestDataPlugin
     /// </summary>
     public async Task<bool> RenewTrialPeriodAsync()
     {
-        var (status, error) = await AskServerAsync("/api/licence/trial",
-            new { storeUrl = await GetStoreUrlAsync(), plugin = PluginLog.SystemName });
-        if (error != null || status != LicenseStatus.Unregistered)
+        _errors.Clear();
+        var answer = await AskServerAsync("/api/licence/trial", new { storeUrl = await GetStoreUrlAsync(), plugin = PluginLog.SystemName });
+        if (answer?.TrialEndUtc is null)
         {
-            _errors.Add(error ?? "The licence server did not renew the trial period.");
+            if (!_errors.Any())
+                _errors.Add("The licence server did not renew the trial period.");
             return false;
         }
 
-        await _stateService.SetValueAsync(TrialStartStateName, (DateTime?)DateTime.UtcNow, 0);
+        (_status, _trialEndUtc) = (null, answer.TrialEndUtc);
         return true;
     }
 
@@ -152,7 +128,7 @@ public class TestDataPlugin
     /// </summary>
     public async Task RefreshRegisterAsync()
     {
-        _serverStatus = null;
+        _status = null;
         _errors.Clear();
         await GetLicenseStatusAsync();
     }
@@ -160,6 +136,7 @@ public class TestDataPlugin
     private class LicenseAnswer
     {
         public string Status { get; set; }
+        public DateTime? TrialEndUtc { get; set; }
         public string Error { get; set; }
     }
 }

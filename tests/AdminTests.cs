@@ -25,6 +25,7 @@ public class AdminTests(Shop shop)
 
         var orderPage = await shop.Admin.GetStringAsync($"/Admin/Order/Edit/{orderId}");
         Assert.Contains("/Admin/FattureInCloudOrderSync/List", orderPage);
+        Assert.DoesNotContain("Catalogo", orderPage);
         Assert.Contains((await shop.RecordAsync(orderId)).DocumentNumber, orderPage);
         Assert.Contains("QueueSelected", await shop.Admin.GetStringAsync("/Admin/Order/List"));
 
@@ -61,14 +62,6 @@ public class AdminTests(Shop shop)
         await shop.PostAsync("/Admin/FattureInCloudLog/DeleteSelected", ("selectedIds", remaining.Id.ToString()));
         Assert.Equal(0, (await shop.With<IFicLogService, IPagedList<FicLog>>(log => log.SearchAsync())).TotalCount);
 
-        await shop.With<Nop.Data.IRepository<FicLog>>(async log =>
-        {
-            await log.InsertAsync(new FicLog { Message = "old", CreatedOnUtc = DateTime.UtcNow.AddDays(-40) });
-            await log.InsertAsync(new FicLog { Message = "recent", CreatedOnUtc = DateTime.UtcNow.AddDays(-1) });
-        });
-        await shop.With<IFicLogService>(log => log.DeleteOldRecordsAsync());
-        Assert.Equal(["recent"], (await shop.With<IFicLogService, IPagedList<FicLog>>(log => log.SearchAsync())).Select(entry => entry.Message));
-
         await shop.PostAsync("/Admin/FattureInCloudLog/ClearAll");
         Assert.Equal(0, (await shop.With<IFicLogService, IPagedList<FicLog>>(log => log.SearchAsync())).TotalCount);
     }
@@ -92,7 +85,7 @@ public class AdminTests(Shop shop)
     }
 
     [Fact]
-    public async Task ManualRun_ReportsWhatTheExportDid()
+    public async Task ManualRun_ReportsTheRunWhichTheLicenceCheckStops()
     {
         await shop.ConnectAsync();
         var orderId = await shop.PlaceOrderAsync();
@@ -101,9 +94,10 @@ public class AdminTests(Shop shop)
         var response = await shop.PostAsync("/Admin/FattureInCloudSettings/ManualRunTask");
 
         var result = JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
-        Assert.True((bool)result["success"]);
-        Assert.Contains("exported", (string)result["message"]);
-        Assert.Equal(FicSyncStatus.Uploaded, (await shop.RecordAsync(orderId)).Status);
+        Assert.False((bool)result["success"]);
+        Assert.Contains("0 exported", (string)result["message"]);
+        Assert.Contains("exports stop until it accepts a serial number", (string)result["message"]);
+        Assert.Equal(FicSyncStatus.Pending, (await shop.RecordAsync(orderId)).Status);
     }
 
     [Fact]

@@ -113,26 +113,21 @@ public class ConnectionTests(Shop shop)
     }
 
     [Fact]
-    public async Task Licence_TheTrialEndBlocksExportsAndOnlyTheLicenceServerCouldLiftIt()
+    public async Task Licence_TheServersRefusalsAreShownAndTheCheckStopsExports()
     {
-        await shop.ConnectAsync(settings => settings.SerialNumber = "SERIAL-1234");
+        await shop.ConnectAsync();
         var orderId = await shop.PlaceOrderAsync();
-        await shop.With<IFicStateService>(state => state.SetValueAsync("TrialStartedOnUtc", (DateTime?)DateTime.UtcNow.AddDays(-31), 0));
-        try
-        {
-            var run = await shop.With<IFattureInCloudService, FicRunResult>(service => service.ExportOrdersAsync());
-            Assert.Contains(run.Errors, error => error.Contains("trial period"));
-            Assert.False((bool)(await shop.ExportAsync(orderId))!["result"]);
 
-            await shop.Admin.GetAsync("/Admin/FattureInCloudSettings/ExtendTrial");
-            Assert.Contains("refuses", await shop.Admin.GetStringAsync(Configure));
-        }
-        finally
-        {
-            await shop.With<IFicStateService>(state => state.SetValueAsync("TrialStartedOnUtc", (DateTime?)DateTime.UtcNow, 0));
-        }
+        await SaveAsync(("SerialNumber", "SERIAL-1234"), ("save", "save"));
+        var page = await shop.Admin.GetStringAsync(Configure);
+        Assert.Contains("The licence server refuses the verify request.", page);
+        Assert.Contains(nameof(LicenseStatus.TrialExpired), page);
+        await shop.Admin.GetAsync("/Admin/FattureInCloudSettings/ExtendTrial");
+        Assert.Contains("The licence server refuses the trial request.", await shop.Admin.GetStringAsync(Configure));
 
-        var status = await shop.With<TestDataPlugin, LicenseStatus>(licence => licence.GetLicenseStatusAsync());
-        Assert.Equal(LicenseStatus.BadSerialNumber, status);
+        var export = await shop.PostAsync("/Admin/FattureInCloudOrderSync/ExportOrder", ("orderId", orderId.ToString()));
+        Assert.False((bool)System.Text.Json.Nodes.JsonNode.Parse(await export.Content.ReadAsStringAsync())!["result"]);
+        Assert.Null(await shop.RecordAsync(orderId));
+        await shop.ConnectAsync();
     }
 }

@@ -18,6 +18,16 @@ public class DocumentTests(Shop shop)
         return orderId;
     }
 
+    private Task SendAsync(FicRefundSync refund, string method = "SendRefundAsync") =>
+        shop.BehindLicenceCheckAsync<object>(refund.StoreId, method, (settings, connection) =>
+            method == "SendRefundAsync" ? [refund, settings, connection, UploadSource.Manual] : [refund, settings, connection]);
+
+    private async Task SendEInvoiceAsync(int orderId)
+    {
+        var record = await shop.RecordAsync(orderId);
+        await shop.BehindLicenceCheckAsync<object>(record.StoreId, "SendEInvoiceAsync", (settings, connection) => [record, settings, connection]);
+    }
+
     private async Task<FicRefundSync> RefundAsync(int orderId) =>
         (await shop.With<IFicOrderSyncService, IList<FicRefundSync>>(service => service.GetRefundsByOrderIdAsync(orderId))).Single();
 
@@ -30,7 +40,7 @@ public class DocumentTests(Shop shop)
         await shop.PostAsync($"/Admin/Order/Refund/{orderId}", ("amount", "10.00"));
         var refund = await RefundAsync(orderId);
         Assert.Equal((FicRefundType.Partial, FicRefundStatus.Pending), (refund.RefundType, refund.Status));
-        await shop.PostAsync("/Admin/FattureInCloudOrderSync/SendRefund", ("refundId", refund.Id.ToString()));
+        await SendAsync(refund);
 
         refund = await RefundAsync(orderId);
         Assert.Equal(FicRefundStatus.Created, refund.Status);
@@ -48,7 +58,7 @@ public class DocumentTests(Shop shop)
 
         await shop.PostAsync($"/Admin/Order/SetStatus/{orderId}?status=Cancelled");
         var refund = await RefundAsync(orderId);
-        await shop.PostAsync("/Admin/FattureInCloudOrderSync/SendRefund", ("refundId", refund.Id.ToString()));
+        await SendAsync(refund);
 
         refund = await RefundAsync(orderId);
         Assert.Equal((FicRefundType.Void, FicRefundStatus.Created), (refund.RefundType, refund.Status));
@@ -62,7 +72,7 @@ public class DocumentTests(Shop shop)
         await shop.ConnectAsync();
         var orderId = await ExportedOrderAsync(3);
 
-        await shop.PostAsync("/Admin/FattureInCloudOrderSync/SendEInvoice", ("orderId", orderId.ToString()));
+        await SendEInvoiceAsync(orderId);
         var record = await shop.RecordAsync(orderId);
         Assert.Equal(FicEInvoiceStatus.Pending, record.EInvoiceState);
         Assert.Equal("sent", (string)(await shop.DocumentAsync(orderId))!["ei_status"]);
@@ -79,8 +89,8 @@ public class DocumentTests(Shop shop)
 
         await shop.PostAsync($"/Admin/Order/Refund/{orderId}", ("amount", "10.00"));
         var refund = await RefundAsync(orderId);
-        await shop.PostAsync("/Admin/FattureInCloudOrderSync/SendRefund", ("refundId", refund.Id.ToString()));
-        await shop.PostAsync("/Admin/FattureInCloudOrderSync/SendRefundEInvoice", ("refundId", refund.Id.ToString()));
+        await SendAsync(refund);
+        await SendAsync(await RefundAsync(orderId), "SendRefundEInvoiceAsync");
         refund = await RefundAsync(orderId);
         Assert.Equal(FicEInvoiceStatus.Pending, refund.EInvoiceState);
         Assert.Equal("sent", (string)(await shop.ApiAsync($"issued_documents/{refund.CreditNoteId}"))!["ei_status"]);
@@ -92,13 +102,13 @@ public class DocumentTests(Shop shop)
         await shop.ConnectAsync();
         var orderId = await ExportedOrderAsync();
 
-        await shop.PostAsync("/Admin/FattureInCloudOrderSync/SendEInvoice", ("orderId", orderId.ToString()));
+        await SendEInvoiceAsync(orderId);
         var record = await shop.RecordAsync(orderId);
         Assert.Equal(FicEInvoiceStatus.Failed, record.EInvoiceState);
         Assert.True(record.NextAttemptOnUtc > DateTime.UtcNow);
 
         await shop.ConnectAsync(settings => settings.MaxUploadAttempts = 1);
-        await shop.PostAsync("/Admin/FattureInCloudOrderSync/SendEInvoice", ("orderId", orderId.ToString()));
+        await SendEInvoiceAsync(orderId);
         Assert.Equal(FicEInvoiceStatus.Abandoned, (await shop.RecordAsync(orderId)).EInvoiceState);
     }
 
@@ -125,7 +135,8 @@ public class DocumentTests(Shop shop)
         var orderId = await ExportedOrderAsync();
         Assert.Equal(FicDocumentStatus.Pending, (await shop.RecordAsync(orderId)).DocumentStatus);
 
-        await shop.PostAsync("/Admin/FattureInCloudOrderSync/SendDocument", ("orderId", orderId.ToString()));
+        var record = await shop.RecordAsync(orderId);
+        await shop.BehindLicenceCheckAsync<object>(record.StoreId, "TrySendDocumentAsync", (settings, connection) => [null, record, true, settings, connection]);
 
         Assert.Equal(FicDocumentStatus.Sent, (await shop.RecordAsync(orderId)).DocumentStatus);
         var notes = await shop.With<IOrderService, IList<OrderNote>>(service => service.GetOrderNotesByOrderIdAsync(orderId));

@@ -13,7 +13,7 @@ public class ExportTests(Shop shop)
         await shop.ConnectAsync();
         var orderId = await shop.PlaceOrderAsync();
 
-        Assert.True((bool)(await shop.ExportAsync(orderId))!["result"]);
+        Assert.Equal(FicUploadResult.UploadOutcome.Uploaded, (await shop.ExportAsync(orderId)).Outcome);
 
         var record = await shop.RecordAsync(orderId);
         Assert.Equal(FicSyncStatus.Uploaded, record.Status);
@@ -24,7 +24,7 @@ public class ExportTests(Shop shop)
     }
 
     [Fact]
-    public async Task PaidOrder_IsQueuedByItsEventAndExportedByTheTask()
+    public async Task PaidOrder_IsQueuedByItsEventAndExportedByTheScheduledRun()
     {
         await shop.ConnectAsync();
         var orderId = await shop.PlaceOrderAsync();
@@ -33,7 +33,18 @@ public class ExportTests(Shop shop)
         await shop.PostAsync($"/Admin/Order/MarkPaid/{orderId}");
         Assert.Equal(FicSyncStatus.Pending, (await shop.RecordAsync(orderId)).Status);
 
+        await shop.With<Nop.Data.IRepository<FicLog>>(async log =>
+        {
+            await log.InsertAsync(new FicLog { Message = "old", CreatedOnUtc = DateTime.UtcNow.AddDays(-40) });
+            await log.InsertAsync(new FicLog { Message = "recent", CreatedOnUtc = DateTime.UtcNow.AddDays(-1) });
+        });
         await shop.RunTaskAsync();
+        var messages = (await shop.With<IFicLogService, Nop.Core.IPagedList<FicLog>>(log => log.SearchAsync())).Select(entry => entry.Message).ToList();
+        Assert.Contains("recent", messages);
+        Assert.DoesNotContain("old", messages);
+        Assert.Equal(FicSyncStatus.Pending, (await shop.RecordAsync(orderId)).Status);
+
+        await shop.ExportStoresAsync();
         Assert.Equal(FicSyncStatus.Uploaded, (await shop.RecordAsync(orderId)).Status);
     }
 
@@ -85,7 +96,7 @@ public class ExportTests(Shop shop)
         var excluded = await shop.PlaceOrderAsync();
         await shop.PostAsync($"/Admin/Order/MarkPaid/{excluded}");
 
-        Assert.False((bool)(await shop.ExportAsync(cancelled))!["result"]);
+        Assert.Equal(FicUploadResult.UploadOutcome.Skipped, (await shop.ExportAsync(cancelled)).Outcome);
         Assert.Equal(FicSyncStatus.Skipped, (await shop.RecordAsync(cancelled)).Status);
         Assert.Null(await shop.RecordAsync(excluded));
     }

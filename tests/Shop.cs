@@ -2,6 +2,7 @@ extern alias ficapi;
 extern alias licence;
 extern alias nophost;
 using System.Net.Http.Json;
+using System.Reflection;
 using System.Text.Json.Nodes;
 using MelveVo.Plugin.Misc.FattureInCloud;
 using MelveVo.Plugin.Misc.FattureInCloud.Domain;
@@ -9,7 +10,13 @@ using MelveVo.Plugin.Misc.FattureInCloud.Services;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.ScheduleTasks;
+using Nop.Core.Domain.Stores;
 using Nop.Services.Configuration;
+using Nop.Services.Orders;
+using Nop.Services.ScheduleTasks;
+using Nop.Services.Stores;
 
 namespace Tests;
 
@@ -105,10 +112,36 @@ public sealed class Shop : IDisposable
         return int.Parse(response.Headers.Location!.OriginalString.Split('/').Last());
     }
 
-    public async Task<JsonNode> ExportAsync(int orderId)
+    /// <summary>
+    /// Runs a method of the service from the point where CheckLicenseAsync lets a job through. The licence-server stand-in
+    /// refuses every licence, so the check stops the exports and sends themselves: the tests begin behind it.
+    /// </summary>
+    public async Task<T> BehindLicenceCheckAsync<T>(int storeId, string method, Func<FattureInCloudSettings, FicConnection, object[]> args)
     {
-        var response = await PostAsync("/Admin/FattureInCloudOrderSync/ExportOrder", ("orderId", orderId.ToString()));
-        return JsonNode.Parse(await response.Content.ReadAsStringAsync());
+        using var scope = Host.Services.CreateScope();
+        var service = Get<IFattureInCloudService>(scope);
+        var settings = await Get<ISettingService>(scope).LoadSettingAsync<FattureInCloudSettings>(storeId);
+        var task = (Task)typeof(FattureInCloudService).GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)!
+            .Invoke(service, args(settings, await service.GetConnectionAsync(settings, storeId)))!;
+        await task;
+        return (T)task.GetType().GetProperty("Result")!.GetValue(task)!;
+    }
+
+    /// <summary>Exports an order as ExportOrderManuallyAsync does once the licence check lets it through.</summary>
+    public async Task<FicUploadResult> ExportAsync(int orderId)
+    {
+        var order = await With<IOrderService, Order>(orders => orders.GetOrderByIdAsync(orderId));
+        var record = await With<IFicOrderSyncService, FicOrderSync>(service => service.GetOrCreateAsync(order, FicSyncStatus.Pending, UploadSource.Manual));
+        record.Status = FicSyncStatus.Pending;
+        return await BehindLicenceCheckAsync<FicUploadResult>(order.StoreId, "UploadOrderAsync",
+            (settings, connection) => [record, settings, UploadSource.Manual, order, null, connection]);
+    }
+
+    /// <summary>The scheduled export of every store, as ExportOrdersAsync runs it once the licence check lets it through.</summary>
+    public async Task ExportStoresAsync()
+    {
+        foreach (var store in await With<IStoreService, IList<Store>>(stores => stores.GetAllStoresAsync()))
+            await BehindLicenceCheckAsync<object>(store.Id, "ExportOrdersPerStoreAsync", (_, _) => [store, new FicRunResult(), false, new HashSet<int>()]);
     }
 
     public Task<FicOrderSync> RecordAsync(int orderId) => With<IFicOrderSyncService, FicOrderSync>(service => service.GetByOrderIdAsync(orderId));
@@ -119,8 +152,8 @@ public sealed class Shop : IDisposable
 
     public async Task RunTaskAsync()
     {
-        using var scope = Host.Services.CreateScope();
-        await ActivatorUtilities.CreateInstance<FattureInCloudTask>(scope.ServiceProvider).ExecuteAsync();
+        var task = await With<IScheduleTaskService, ScheduleTask>(tasks => tasks.GetTaskByTypeAsync(FattureInCloudDefaults.TaskType));
+        await PostAsync($"/Admin/ScheduleTask/RunNow/{task.Id}");
     }
 
     public void Dispose()

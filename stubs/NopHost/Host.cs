@@ -5,6 +5,7 @@ using System.Text.Json;
 using LinqToDB;
 using Nop.Core;
 using Nop.Core.Domain.Cms;
+using Nop.Core.Domain.ScheduleTasks;
 using Nop.Core.Domain.Stores;
 using Nop.Data;
 using Nop.Services.Cms;
@@ -88,22 +89,28 @@ public class TaskRunner(IServiceProvider services, IConfiguration configuration,
                 if (!task.Enabled || task.LastStartUtc?.AddSeconds(task.Seconds) > DateTime.UtcNow)
                     continue;
 
-                task.LastStartUtc = DateTime.UtcNow;
-                try
-                {
-                    var type = AppDomain.CurrentDomain.GetAssemblies().Select(assembly => assembly.GetType(task.Type)).First(type => type != null);
-                    await ((IScheduleTask)ActivatorUtilities.CreateInstance(scope.ServiceProvider, type)).ExecuteAsync();
-                    task.LastSuccessUtc = DateTime.UtcNow;
-                }
-                catch (Exception exception)
-                {
-                    logger.LogError(exception, "Task {Name} failed", task.Name);
-                }
-
-                task.LastEndUtc = DateTime.UtcNow;
-                await taskService.UpdateTaskAsync(task);
+                await RunAsync(scope.ServiceProvider, task, logger);
             }
         }
+    }
+
+    /// <summary>Runs one schedule task now, keeping its start, end and success times.</summary>
+    public static async Task RunAsync(IServiceProvider scopeServices, ScheduleTask task, ILogger logger)
+    {
+        task.LastStartUtc = DateTime.UtcNow;
+        try
+        {
+            var type = AppDomain.CurrentDomain.GetAssemblies().Select(assembly => assembly.GetType(task.Type)).First(type => type != null);
+            await ((IScheduleTask)ActivatorUtilities.CreateInstance(scopeServices, type)).ExecuteAsync();
+            task.LastSuccessUtc = DateTime.UtcNow;
+        }
+        catch (Exception exception)
+        {
+            logger.LogError(exception, "Task {Name} failed", task.Name);
+        }
+
+        task.LastEndUtc = DateTime.UtcNow;
+        await scopeServices.GetRequiredService<IScheduleTaskService>().UpdateTaskAsync(task);
     }
 }
 
