@@ -3,5 +3,7 @@
 /// </summary>
 internal static class b
 {
-    public static string a(string text, long key) => text;
+    public static string a(string text, int key) => text;
+
+    public static string a(string text, uint key) => text;
 }

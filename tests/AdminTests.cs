@@ -10,6 +10,7 @@ using Nop.Services.Configuration;
 using Nop.Services.Messages;
 using Nop.Services.Plugins;
 using Nop.Services.ScheduleTasks;
+using Nop.Web.Framework.Infrastructure.Extensions;
 
 namespace Tests;
 
@@ -103,24 +104,24 @@ public class AdminTests(Shop shop)
     [Fact]
     public async Task Uninstall_RemovesWhatInstallAdds()
     {
-        using var scope = shop.Host.Services.CreateScope();
-        var plugin = PluginRegistry.Descriptors.Single(descriptor => descriptor.SystemName == PluginLog.SystemName).Instance<IPlugin>(scope.ServiceProvider);
+        var plugin = PluginRegistry.Descriptors.Single(descriptor => descriptor.SystemName == PluginLog.SystemName);
 
-        async Task<(bool Task, bool Template, bool Widget, int Version, string Text)> InstalledAsync()
+        async Task<(bool Table, bool Task, bool Template, bool Widget, int Version, string Text)> InstalledAsync()
         {
             using var scope = shop.Host.Services.CreateScope();
             var settingService = shop.Get<ISettingService>(scope);
-            return (await shop.Get<IScheduleTaskService>(scope).GetTaskByTypeAsync(FattureInCloudDefaults.TaskType) != null,
+            return (Record.Exception(() => shop.Get<Nop.Data.IRepository<FicLog>>(scope).Table.Count()) == null,
+                await shop.Get<IScheduleTaskService>(scope).GetTaskByTypeAsync(FattureInCloudDefaults.TaskType) != null,
                 (await shop.Get<IMessageTemplateService>(scope).GetMessageTemplatesByNameAsync(FattureInCloudDefaults.InvoiceEmailTemplateName)).Any(),
                 (await settingService.LoadSettingAsync<WidgetSettings>()).ActiveWidgetSystemNames.Contains(PluginLog.SystemName),
                 (await settingService.LoadSettingAsync<FattureInCloudSettings>()).Version,
                 await shop.Get<Nop.Services.Localization.ILocalizationService>(scope).GetResourceAsync("Plugins.ZENDATRA.FIC"));
         }
 
-        await plugin.UninstallAsync();
-        Assert.Equal((false, false, false, 0, "Plugins.ZENDATRA.FIC"), await InstalledAsync());
+        await shop.Host.Services.UninstallPluginAsync(plugin);
+        Assert.Equal((false, false, false, false, 0, "Plugins.ZENDATRA.FIC"), await InstalledAsync());
 
-        await plugin.InstallAsync();
-        Assert.Equal((true, true, true, 101, "Fatture in Cloud"), await InstalledAsync());
+        await shop.Host.Services.InstallPluginAsync(plugin);
+        Assert.Equal((true, true, true, true, 101, "Fatture in Cloud"), await InstalledAsync());
     }
 }

@@ -105,6 +105,7 @@ public class DocumentTests(Shop shop)
         await SendEInvoiceAsync(orderId);
         var record = await shop.RecordAsync(orderId);
         Assert.Equal(FicEInvoiceStatus.Failed, record.EInvoiceState);
+        Assert.Contains("entity.vat_number", record.EInvoiceError);
         Assert.True(record.NextAttemptOnUtc > DateTime.UtcNow);
 
         await shop.ConnectAsync(settings => settings.MaxUploadAttempts = 1);

@@ -538,7 +538,7 @@ public partial class FattureInCloudSettingsController(
             return RedirectToConfigure();
         }
  
-        var (success, completeError, missingConfiguration) = await fattureInCloudService.ProcessOAuthCallbackAsync(state, code);
+        var (success, completeError, missingConfiguration) = await fattureInCloudService.CompleteOAuthAsync(code, state);
         if (missingConfiguration)
         {
             notificationService.ErrorNotification(
@@ -590,7 +590,7 @@ public partial class FattureInCloudSettingsController(
     public async Task<IActionResult> Disconnect()
     {
         var storeScope = await storeContext.GetActiveStoreScopeConfigurationAsync();
-        var (success, message) = await fattureInCloudService.ConnectAsync(storeScope);
+        var (success, message) = await fattureInCloudService.DisconnectAsync(storeScope);
         if (!success)
         {
             notificationService.ErrorNotification(message);
@@ -1026,7 +1026,7 @@ public partial class FattureInCloudSettingsController(
         [NonAction]
         public async Task TestConnectionAsync(int storeScope)
         {
-            var (company, companyInfo, error) = await _m_api.SyncCompanyAsync(storeScope);
+            var (company, companyInfo, error) = await _m_api.TestConnectionAsync(storeScope);
             if (!string.IsNullOrEmpty(error))
             {
                 var locale = await _m_locales.GetResourceAsync(b.a(b.a("XX:c^ZEsE]DdCSXXk`GXG[jbJdK", 135), 61045u));

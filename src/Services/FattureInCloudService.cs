@@ -625,6 +625,14 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
         /// <returns>Result tuple (success, error message, whether to redirect to the settings page)</returns>
         public virtual async Task<(bool Success, string Error, bool RedirectToConfiguration)> CompleteOAuthAsync(string code, string state)
         {
+            return await ProcessOAuthCallbackAsync(state, code);
+        }
+
+        /// <summary>
+        /// Exchanges the authorization code for tokens without consuming the state (CompleteOAuthAsync runs through ProcessOAuthCallbackAsync)
+        /// </summary>
+        protected virtual async Task<(bool Success, string Error, bool RedirectToConfiguration)> ExchangeOAuthCodeAsync(string code, string state)
+        {
             if (string.IsNullOrEmpty(state))
             {
                 return (false, null, false);
@@ -726,6 +734,14 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
         /// </summary>
         public virtual async Task<(bool Success, string Error)> DisconnectAsync(int storeScope)
         {
+            return await ConnectAsync(storeScope);
+        }
+
+        /// <summary>
+        /// Deletes the stored token and the company of a store scope only (DisconnectAsync runs through ConnectAsync)
+        /// </summary>
+        protected virtual async Task<(bool Success, string Error)> DeleteConnectionAsync(int storeScope)
+        {
             await _stateService.DeleteTokenAsync(storeScope);
 
             var settings = await _settingService.LoadSettingAsync<FattureInCloudSettings>(storeScope);
@@ -806,7 +822,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
         protected virtual string GetPdfPath(int documentId, string fileName)
         {
-            var directory = _nopFileProvider.MapPath("~/Plugins/FattureInCloud/DocumentPdf");
+            var directory = _nopFileProvider.MapPath("~/Plugins/Misc.FattureInCloud/DocumentPdf");
             if (!_nopFileProvider.DirectoryExists(directory))
                 _nopFileProvider.CreateDirectory(directory);
 

@@ -67,31 +67,6 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
         Task<(bool Success, string Error)> DisconnectAsync(int storeScope);
 
         /// <summary>
-        /// Completes the OAuth code flow received by the public callback: checks and consumes the state, saves the tokens
-        /// and associates the company.
-        /// </summary>
-        /// <param name="state">Opaque state returned by FIC.</param>
-        /// <param name="code">OAuth code.</param>
-        /// <returns>Whether the callback succeeded, a message for the operator (an error, or a warning after success) and whether the state was invalid.</returns>
-        Task<(bool Success, string Message, bool InvalidState)> ProcessOAuthCallbackAsync(string state, string code);
-
-        /// <summary>
-        /// Tests the connection of a store scope: reads the companies of the token, selects the company and saves its name,
-        /// plan, licence date and e-invoice function.
-        /// </summary>
-        /// <param name="storeScope">Current store scope.</param>
-        /// <returns>The company, its info and an error message (all null when a company must be chosen first).</returns>
-        Task<(FicCompany Company, FicCompanyInfo Info, string Error)> SyncCompanyAsync(int storeScope);
-
-        /// <summary>
-        /// Removes the connection of a store scope (token, manual token and company data); a store scope without its own
-        /// connection falls back to the default one.
-        /// </summary>
-        /// <param name="storeScope">Current store scope. Administration uses 0.</param>
-        /// <returns>Whether it succeeded and an error (a resource key when the store has no connection of its own).</returns>
-        Task<(bool, string)> ConnectAsync(int storeScope = 0);
-
-        /// <summary>
         /// Retrieves companies with the supplied credentials without requiring a saved connection.
         /// </summary>
         Task<(IList<FicCompany> Companies, string Error)> GetCompaniesAsync(FattureInCloudSettings settings, int storeId);

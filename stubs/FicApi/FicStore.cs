@@ -372,6 +372,14 @@ public sealed class FicStore
                 errors["entity." + field] = $"The client's {field} is required.";
         if (Missing("country") && Missing("country_iso"))
             errors["entity.country"] = "The client's country is required.";
+        if (Missing("ei_code") && Missing("certified_email"))
+            errors["entity.ei_code"] = "The SDI code or the PEC of the client is required.";
+        var vatTypes = Arr(_companies[cid]["vat_types"]).ToDictionary(v => Int(v["id"]) ?? -1);
+        var items = Arr(doc["items_list"]).ToList();
+        for (var i = 0; i < items.Count; i++)
+            if (vatTypes.GetValueOrDefault(Int(items[i]?["vat"]?["id"]) ?? -1) is { } vat && (Num(vat["value"]) ?? 0) == 0
+                && string.IsNullOrWhiteSpace(Str(vat["ei_type"])) && string.IsNullOrWhiteSpace(Str(items[i]["vat"]["ei_type"])))
+                errors[$"items_list.{i}.vat.ei_type"] = "A line without VAT needs the nature (N1-N7) of its VAT type.";
         if (string.IsNullOrWhiteSpace(Str(doc["ei_data"]?["payment_method"])))
             errors["ei_data.payment_method"] = "The electronic invoice payment method (MPxx) is required.";
         return errors.Count > 0 ? Error(422, "The electronic invoice XML is not valid.", errors) : new(200, Data(new JsonObject { ["success"] = true }));

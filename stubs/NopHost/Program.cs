@@ -2,6 +2,7 @@
 // installs the plug-in, serves its admin pages beside a minimal order list and order page, raises the order events and
 // runs the schedule tasks.
 using MelveVo.Plugin.Misc.FattureInCloud;
+using Microsoft.Extensions.FileProviders;
 using Nop.Core.Infrastructure;
 using Nop.Services.Payments;
 using Nop.Services.Plugins;
@@ -20,7 +21,10 @@ var dataFolder = builder.Configuration["Nop:DataFolder"] ?? Path.Combine(builder
 Directory.CreateDirectory(Path.Combine(dataFolder, "App_Data"));
 var shop = ShopData.Read(builder.Configuration["Nop:ShopData"] ?? Path.Combine(AppContext.BaseDirectory, "shop.json"));
 
-builder.Services.AddControllersWithViews().AddApplicationPart(typeof(FattureInCloudPlugin).Assembly);
+//the plug-in's views are compiled at run time from its folder, Plugins/Misc.FattureInCloud
+var pluginFolder = Path.Combine(AppContext.BaseDirectory, "Plugins", "Misc.FattureInCloud");
+builder.Services.AddControllersWithViews().AddApplicationPart(typeof(FattureInCloudPlugin).Assembly)
+    .AddRazorRuntimeCompilation(options => options.FileProviders.Add(new PhysicalFileProvider(AppContext.BaseDirectory)));
 builder.Services.AddNopStandIn(builder.Configuration, $"Data Source={Path.Combine(dataFolder, "nop.db")}");
 builder.Services.AddScoped<INopFileProvider>(_ => new NopFileProvider(dataFolder));
 foreach (var paymentMethod in shop.PaymentMethods)
@@ -30,7 +34,15 @@ builder.Services.AddHostedService<TaskRunner>();
 var app = builder.Build();
 await app.Services.StartNopStandInAsync();
 await shop.SeedAsync(app.Services);
-await app.Services.InstallPluginAsync(PluginDescriptor.FromJson(Path.Combine(AppContext.BaseDirectory, "plugin.json"), typeof(FattureInCloudPlugin).Assembly));
+var plugin = PluginDescriptor.FromJson(Path.Combine(pluginFolder, "plugin.json"), typeof(FattureInCloudPlugin).Assembly);
+//"--Nop:UninstallPlugin=true" uninstalls the plug-in and stops
+if (app.Configuration.GetValue<bool>("Nop:UninstallPlugin"))
+{
+    await app.Services.UninstallPluginAsync(plugin);
+    return;
+}
+
+await app.Services.InstallPluginAsync(plugin);
 
 app.UseRouting();
 app.UseNopStandIn();

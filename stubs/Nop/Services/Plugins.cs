@@ -129,6 +129,18 @@ public static class PluginRegistry
             return _installedSystemNames.Order(StringComparer.OrdinalIgnoreCase).ToList();
         }
     }
+
+    internal static IList<string> MarkUninstalled(string systemName)
+    {
+        lock (_lock)
+        {
+            _installedSystemNames.Remove(systemName);
+            foreach (var descriptor in _descriptors.Where(descriptor => string.Equals(descriptor.SystemName, systemName, StringComparison.OrdinalIgnoreCase)))
+                descriptor.Installed = false;
+
+            return _installedSystemNames.Order(StringComparer.OrdinalIgnoreCase).ToList();
+        }
+    }
 }
 
 public interface IPluginService

@@ -172,9 +172,29 @@ public static class NopStandInExtensions
         await plugin.InstallAsync();
 
         descriptor.Installed = true;
-        var installed = string.Join(",", PluginRegistry.MarkInstalled([descriptor.SystemName]));
+        await SaveInstalledAsync(scope.ServiceProvider, PluginRegistry.MarkInstalled([descriptor.SystemName]));
+    }
 
-        var settingRepository = scope.ServiceProvider.GetRequiredService<IRepository<Setting>>();
+    /// <summary>
+    /// Uninstalls a plug-in: calls its UninstallAsync, runs its migrations down and removes its system name from the
+    /// setting "plugins.installed".
+    /// </summary>
+    public static async Task UninstallPluginAsync(this IServiceProvider services, PluginDescriptor descriptor)
+    {
+        PluginRegistry.Add(descriptor);
+        if (!descriptor.Installed)
+            return;
+
+        using var scope = services.CreateScope();
+        await descriptor.Instance<IPlugin>(scope.ServiceProvider).UninstallAsync();
+        RunMigrations(scope.ServiceProvider.GetRequiredService<NopDataConnection>().ConnectionString, descriptor.PluginType.Assembly, false);
+        await SaveInstalledAsync(scope.ServiceProvider, PluginRegistry.MarkUninstalled(descriptor.SystemName));
+    }
+
+    private static async Task SaveInstalledAsync(IServiceProvider scopeServices, IList<string> systemNames)
+    {
+        var installed = string.Join(",", systemNames);
+        var settingRepository = scopeServices.GetRequiredService<IRepository<Setting>>();
         var setting = await settingRepository.Table.FirstOrDefaultAsync(row => row.Name == PluginRegistry.InstalledSettingKey && row.StoreId == 0);
         if (setting == null)
             await settingRepository.InsertAsync(new Setting { Name = PluginRegistry.InstalledSettingKey, Value = installed }, false);
@@ -185,7 +205,7 @@ public static class NopStandInExtensions
         }
     }
 
-    private static void RunMigrations(string connectionString, Assembly assembly)
+    private static void RunMigrations(string connectionString, Assembly assembly, bool up = true)
     {
         var conventions = new MigrationRunnerConventions
         {
@@ -201,6 +221,10 @@ public static class NopStandInExtensions
                 .ScanIn(assembly).For.Migrations())
             .BuildServiceProvider(false);
 
-        migrationServices.GetRequiredService<IMigrationRunner>().MigrateUp();
+        var runner = migrationServices.GetRequiredService<IMigrationRunner>();
+        if (up)
+            runner.MigrateUp();
+        else
+            runner.MigrateDown(0);
     }
 }
