@@ -102,7 +102,7 @@ public class AdminTests(Shop shop)
     }
 
     [Fact]
-    public async Task Uninstall_RemovesWhatInstallAdds()
+    public async Task InstallUninstallUpdate_AddRemoveAndRefreshWhatThePluginNeeds()
     {
         var plugin = PluginRegistry.Descriptors.Single(descriptor => descriptor.SystemName == PluginLog.SystemName);
 
@@ -122,6 +122,18 @@ public class AdminTests(Shop shop)
         Assert.Equal((false, false, false, false, 0, "Plugins.ZENDATRA.FIC"), await InstalledAsync());
 
         await shop.Host.Services.InstallPluginAsync(plugin);
+        Assert.Equal((true, true, true, true, 101, "Fatture in Cloud"), await InstalledAsync());
+
+        await shop.With<ISettingService>(async settingService =>
+        {
+            var settings = await settingService.LoadSettingAsync<FattureInCloudSettings>();
+            settings.Version = 100;
+            await settingService.SaveSettingAsync(settings);
+        });
+        await shop.With<Nop.Services.Localization.ILocalizationService>(localization =>
+            localization.AddOrUpdateLocaleResourceAsync(new Dictionary<string, string> { ["Plugins.ZENDATRA.FIC"] = "changed" }));
+        using (var scope = shop.Host.Services.CreateScope())
+            await plugin.Instance<IPlugin>(scope.ServiceProvider).UpdateAsync("1.00", "1.01");
         Assert.Equal((true, true, true, true, 101, "Fatture in Cloud"), await InstalledAsync());
     }
 }

@@ -1,4 +1,5 @@
 using MelveVo.Plugin.Misc.FattureInCloud;
+using MelveVo.Plugin.Misc.FattureInCloud.Api;
 using MelveVo.Plugin.Misc.FattureInCloud.Domain;
 using MelveVo.Plugin.Misc.FattureInCloud.Services;
 using System.Net.Http.Json;
@@ -31,7 +32,7 @@ public class ConnectionTests(Shop shop)
     }
 
     [Fact]
-    public async Task OAuth_ConnectsThroughTheAuthorizationAndRefreshesTheExpiredToken()
+    public async Task OAuth_ConnectsThroughTheAuthorizationAndRefreshesTheExpiredOrRefusedToken()
     {
         await shop.ConnectAsync(settings => (settings.ClientId, settings.ClientSecret) = ("nop-local-client", "nop-local-secret"));
 
@@ -48,6 +49,11 @@ public class ConnectionTests(Shop shop)
         var connection = await shop.With<IFattureInCloudService, FicConnection>(service => service.GetConnectionAsync(settings, 0));
         Assert.NotEqual(token.AccessToken, connection.AccessToken);
         Assert.True(connection.AccessTokenExpiresOnUtc > DateTime.UtcNow);
+
+        await shop.With<IFicStateService>(state => state.SaveTokenAsync(0, "revoked-token", connection.RefreshToken, DateTime.UtcNow.AddHours(1)));
+        var (_, _, error) = await shop.With<IFattureInCloudService, (FicCompany, FicCompanyInfo, string)>(service => service.TestConnectionAsync(0));
+        Assert.Null(error);
+        Assert.NotEqual("revoked-token", (await shop.With<IFicStateService, FicToken>(state => state.GetTokenAsync(0))).AccessToken);
     }
 
     [Fact]

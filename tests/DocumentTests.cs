@@ -51,6 +51,23 @@ public class DocumentTests(Shop shop)
     }
 
     [Fact]
+    public async Task TwoRateOrder_KeepsItsDiscountAndGiftCardAndIsRefundedByRate()
+    {
+        await shop.ConnectAsync();
+        var orderId = await ExportedOrderAsync(5);
+
+        var document = await shop.DocumentAsync(orderId);
+        Assert.Equal(26.50m, (decimal)document!["amount_gross"]);
+        Assert.Equal([(1, -3.45m), (2, -1.55m), (5, -10.00m)], document["items_list"]!.AsArray()
+            .Where(item => (decimal)item!["gross_price"] < 0).Select(item => ((int)item!["vat"]!["id"], (decimal)item["gross_price"])));
+
+        await shop.PostAsync($"/Admin/Order/Refund/{orderId}", ("amount", "10.00"));
+        await SendAsync(await RefundAsync(orderId));
+        var creditNote = await shop.ApiAsync($"issued_documents/{(await RefundAsync(orderId)).CreditNoteId}");
+        Assert.Equal([(1, 7.41m), (2, 2.59m)], creditNote!["items_list"]!.AsArray().Select(item => ((int)item!["vat"]!["id"], (decimal)item["gross_price"])));
+    }
+
+    [Fact]
     public async Task CancelledOrder_IsVoidedWithACreditNoteForTheWholeInvoice()
     {
         await shop.ConnectAsync();

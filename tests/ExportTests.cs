@@ -112,6 +112,12 @@ public class ExportTests(Shop shop)
         Assert.Equal(9, (int)(await shop.DocumentAsync(intraEu))!["items_list"]![0]!["vat"]!["id"]);
         Assert.Equal(8, (int)(await shop.DocumentAsync(export))!["items_list"]![0]!["vat"]!["id"]);
 
+        await shop.ConnectAsync(settings => (settings.TaxRegime, settings.ForfettarioVatTypeId) = (TaxRegime.Forfettario, 7));
+        var forfettario = await shop.PlaceOrderAsync(4);
+        await shop.ExportAsync(forfettario);
+        Assert.Equal(7, (int)(await shop.DocumentAsync(forfettario))!["items_list"]![0]!["vat"]!["id"]);
+        await shop.ConnectAsync();
+
         await shop.PostAsync("/Admin/FattureInCloudTaxMapping/Create", ("StoreId", "0"), ("CountryId", "2"), ("CustomerTypeId", "10"),
             ("VatTypeId", "6"), ("DocumentNote", "Reverse charge"), ("DisplayOrder", "0"));
         var mapping = (await shop.With<IFicTaxMappingService, Nop.Core.IPagedList<FicTaxMapping>>(service => service.GetAllAsync())).Single();

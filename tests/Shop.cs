@@ -87,6 +87,7 @@ public sealed class Shop : IDisposable
         settings.ExportTrigger = ExportTrigger.OrderPaid;
         settings.DocumentType = DocumentType.Invoice;
         settings.ItemSyncMode = ItemSyncMode.CustomLines;
+        settings.TaxRegime = TaxRegime.Ordinary;
         settings.MaxUploadAttempts = 5;
         settings.SendInvoiceEmail = false;
         settings.AddInvoiceToOrderNotes = false;

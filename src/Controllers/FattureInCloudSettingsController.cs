@@ -593,7 +593,7 @@ public partial class FattureInCloudSettingsController(
         var (success, message) = await fattureInCloudService.DisconnectAsync(storeScope);
         if (!success)
         {
-            notificationService.ErrorNotification(message);
+            notificationService.ErrorNotification(await localizationService.GetResourceAsync(message));
             return RedirectToConfigure();
         }
  

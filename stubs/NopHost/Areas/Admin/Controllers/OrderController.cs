@@ -15,6 +15,7 @@ namespace NopHost.Areas.Admin.Controllers;
 
 public class OrderController(IOrderService orderService, IOrderProcessingService orderProcessingService, IEventPublisher eventPublisher,
     IRepository<Order> orderRepository, IRepository<OrderItem> orderItemRepository, IRepository<Shipment> shipmentRepository, IGenericAttributeService genericAttributeService,
+    IRepository<GiftCardUsageHistory> giftCardUsageRepository,
     IWorkContext workContext) : BaseAdminController
 {
     public async Task<IActionResult> List()
@@ -28,7 +29,7 @@ public class OrderController(IOrderService orderService, IOrderProcessingService
         return order == null ? RedirectToAction(nameof(List)) : View(order);
     }
 
-    /// <summary>Places a new order with the items of another one: the checkout of the stand-in.</summary>
+    /// <summary>Places a new order with the items and gift cards of another one: the checkout of the stand-in.</summary>
     [HttpPost]
     public async Task<IActionResult> Reorder(int id)
     {
@@ -49,6 +50,13 @@ public class OrderController(IOrderService orderService, IOrderProcessingService
             item.Id = 0;
             item.OrderId = order.Id;
             await orderItemRepository.InsertAsync(item, false);
+        }
+
+        foreach (var usage in giftCardUsageRepository.Table.Where(usage => usage.UsedWithOrderId == id).ToList())
+        {
+            usage.Id = 0;
+            usage.UsedWithOrderId = order.Id;
+            await giftCardUsageRepository.InsertAsync(usage, false);
         }
 
         await eventPublisher.PublishAsync(new OrderPlacedEvent(order));
