@@ -5,10 +5,12 @@ using System.Text.Json;
 using LinqToDB;
 using Nop.Core;
 using Nop.Core.Domain.Cms;
+using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.ScheduleTasks;
 using Nop.Core.Domain.Stores;
 using Nop.Data;
 using Nop.Services.Cms;
+using Nop.Services.Events;
 using Nop.Services.Payments;
 using Nop.Services.Plugins;
 using Nop.Services.ScheduleTasks;
@@ -48,11 +50,12 @@ public class ShopData
         };
     }
 
-    public async Task SeedAsync(IServiceProvider services)
+    /// <summary>Adds the shop's data to a new database; false when the database already holds a shop.</summary>
+    public async Task<bool> SeedAsync(IServiceProvider services)
     {
         using var scope = services.CreateScope();
         if (await scope.ServiceProvider.GetRequiredService<IRepository<Store>>().Table.AnyAsync())
-            return;
+            return false;
 
         var insert = typeof(ShopData).GetMethod(nameof(InsertAsync), BindingFlags.NonPublic | BindingFlags.Static);
         foreach (var (name, rows) in Entities)
@@ -60,6 +63,17 @@ public class ShopData
             var type = typeof(BaseEntity).Assembly.GetTypes().Single(type => type.Name == name && typeof(BaseEntity).IsAssignableFrom(type));
             await (Task)insert!.MakeGenericMethod(type).Invoke(null, [scope.ServiceProvider, rows])!;
         }
+
+        return true;
+    }
+
+    /// <summary>Raises the order-placed event for each order the shop's data added.</summary>
+    public static async Task RaiseOrdersPlacedAsync(IServiceProvider services)
+    {
+        using var scope = services.CreateScope();
+        var eventPublisher = scope.ServiceProvider.GetRequiredService<IEventPublisher>();
+        foreach (var order in scope.ServiceProvider.GetRequiredService<IRepository<Order>>().Table.OrderBy(order => order.Id).ToList())
+            await eventPublisher.PublishAsync(new OrderPlacedEvent(order));
     }
 
     private static async Task InsertAsync<TEntity>(IServiceProvider services, JsonElement rows) where TEntity : BaseEntity

@@ -33,7 +33,7 @@ builder.Services.AddHostedService<TaskRunner>();
 
 var app = builder.Build();
 await app.Services.StartNopStandInAsync();
-await shop.SeedAsync(app.Services);
+var seeded = await shop.SeedAsync(app.Services);
 var plugin = PluginDescriptor.FromJson(Path.Combine(pluginFolder, "plugin.json"), typeof(FattureInCloudPlugin).Assembly);
 //"--Nop:UninstallPlugin=true" uninstalls the plug-in and stops
 if (app.Configuration.GetValue<bool>("Nop:UninstallPlugin"))
@@ -46,6 +46,8 @@ await app.Services.InstallPluginAsync(plugin);
 
 app.UseRouting();
 app.UseNopStandIn();
+if (seeded)
+    await ShopData.RaiseOrdersPlacedAsync(app.Services);
 app.MapControllerRoute("admin", "{area:exists}/{controller=Order}/{action=List}/{id?}");
 app.MapGet("/", () => Results.Redirect("/Admin/Order/List"));
 app.Run();
