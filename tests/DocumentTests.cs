@@ -18,9 +18,11 @@ public class DocumentTests(Shop shop)
         return orderId;
     }
 
-    private Task SendAsync(FicRefundSync refund, string method = "SendRefundAsync") =>
-        shop.BehindLicenceCheckAsync<object>(refund.StoreId, method, (settings, connection) =>
-            method == "SendRefundAsync" ? [refund, settings, connection, UploadSource.Manual] : [refund, settings, connection]);
+    private Task SendRefundAsync(FicRefundSync refund) =>
+        shop.BehindLicenceCheckAsync<object>(refund.StoreId, "SendRefundAsync", (settings, connection) => [refund, settings, connection, UploadSource.Manual]);
+
+    private Task SendRefundEInvoiceAsync(FicRefundSync refund) =>
+        shop.BehindLicenceCheckAsync<object>(refund.StoreId, "SendRefundEInvoiceAsync", (settings, connection) => [refund, settings, connection]);
 
     private async Task SendEInvoiceAsync(int orderId)
     {
@@ -40,7 +42,7 @@ public class DocumentTests(Shop shop)
         await shop.PostAsync($"/Admin/Order/Refund/{orderId}", ("amount", "10.00"));
         var refund = await RefundAsync(orderId);
         Assert.Equal((FicRefundType.Partial, FicRefundStatus.Pending), (refund.RefundType, refund.Status));
-        await SendAsync(refund);
+        await SendRefundAsync(refund);
 
         refund = await RefundAsync(orderId);
         Assert.Equal(FicRefundStatus.Created, refund.Status);
@@ -62,7 +64,7 @@ public class DocumentTests(Shop shop)
             .Where(item => (decimal)item!["gross_price"] < 0).Select(item => ((int)item!["vat"]!["id"], (decimal)item["gross_price"])));
 
         await shop.PostAsync($"/Admin/Order/Refund/{orderId}", ("amount", "10.00"));
-        await SendAsync(await RefundAsync(orderId));
+        await SendRefundAsync(await RefundAsync(orderId));
         var creditNote = await shop.ApiAsync($"issued_documents/{(await RefundAsync(orderId)).CreditNoteId}");
         Assert.Equal([(1, 7.41m), (2, 2.59m)], creditNote!["items_list"]!.AsArray().Select(item => ((int)item!["vat"]!["id"], (decimal)item["gross_price"])));
     }
@@ -75,7 +77,7 @@ public class DocumentTests(Shop shop)
 
         await shop.PostAsync($"/Admin/Order/SetStatus/{orderId}?status=Cancelled");
         var refund = await RefundAsync(orderId);
-        await SendAsync(refund);
+        await SendRefundAsync(refund);
 
         refund = await RefundAsync(orderId);
         Assert.Equal((FicRefundType.Void, FicRefundStatus.Created), (refund.RefundType, refund.Status));
@@ -106,8 +108,8 @@ public class DocumentTests(Shop shop)
 
         await shop.PostAsync($"/Admin/Order/Refund/{orderId}", ("amount", "10.00"));
         var refund = await RefundAsync(orderId);
-        await SendAsync(refund);
-        await SendAsync(await RefundAsync(orderId), "SendRefundEInvoiceAsync");
+        await SendRefundAsync(refund);
+        await SendRefundEInvoiceAsync(await RefundAsync(orderId));
         refund = await RefundAsync(orderId);
         Assert.Equal(FicEInvoiceStatus.Pending, refund.EInvoiceState);
         Assert.Equal("sent", (string)(await shop.ApiAsync($"issued_documents/{refund.CreditNoteId}"))!["ei_status"]);
