@@ -124,16 +124,25 @@ public class AdminTests(Shop shop)
         await shop.Host.Services.InstallPluginAsync(plugin);
         Assert.Equal((true, true, true, true, 101, "Fatture in Cloud"), await InstalledAsync());
 
-        await shop.With<ISettingService>(async settingService =>
+        //a newer plugin.json at the next start updates the plug-in once
+        async Task StartWithAsync(string version)
         {
-            var settings = await settingService.LoadSettingAsync<FattureInCloudSettings>();
-            settings.Version = 100;
-            await settingService.SaveSettingAsync(settings);
-        });
-        await shop.With<Nop.Services.Localization.ILocalizationService>(localization =>
-            localization.AddOrUpdateLocaleResourceAsync(new Dictionary<string, string> { ["Plugins.ZENDATRA.FIC"] = "changed" }));
-        using (var scope = shop.Host.Services.CreateScope())
-            await plugin.Instance<IPlugin>(scope.ServiceProvider).UpdateAsync("1.00", "1.01");
+            await shop.With<ISettingService>(async settingService =>
+            {
+                var settings = await settingService.LoadSettingAsync<FattureInCloudSettings>();
+                settings.Version = 100;
+                await settingService.SaveSettingAsync(settings);
+            });
+            await shop.With<Nop.Services.Localization.ILocalizationService>(localization =>
+                localization.AddOrUpdateLocaleResourceAsync(new Dictionary<string, string> { ["Plugins.ZENDATRA.FIC"] = "changed" }));
+            plugin.Version = version;
+            await shop.Host.Services.InstallPluginAsync(plugin);
+        }
+
+        await StartWithAsync("1.02");
         Assert.Equal((true, true, true, true, 101, "Fatture in Cloud"), await InstalledAsync());
+        await StartWithAsync("1.02");
+        Assert.Equal((true, true, true, true, 100, "changed"), await InstalledAsync());
+        await StartWithAsync("1.01");
     }
 }

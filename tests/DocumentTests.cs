@@ -162,7 +162,7 @@ public class DocumentTests(Shop shop)
         var notes = await shop.With<IOrderService, IList<OrderNote>>(service => service.GetOrderNotesByOrderIdAsync(orderId));
         Assert.Single(notes, note => note.DisplayToCustomer && note.DownloadId > 0);
         var email = await shop.With<IRepository<QueuedEmail>, QueuedEmail>(emails => Task.FromResult(emails.Table.OrderByDescending(row => row.Id).First()));
-        Assert.Equal("mario.rossi@example.com", email.To);
+        Assert.Equal(("mario.rossi@example.com", "<p>Hello Mario Rossi,"), (email.To, email.Body[..21]));
         Assert.True(File.Exists(email.AttachmentFilePath));
         var pdf = await shop.Admin.GetAsync($"/Admin/FattureInCloudOrderSync/DownloadInvoice?orderId={orderId}");
         Assert.Equal("application/pdf", pdf.Content.Headers.ContentType!.MediaType);

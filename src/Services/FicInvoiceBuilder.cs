@@ -1455,7 +1455,7 @@ public partial class FicInvoiceBuilder
             {
                 if (giftCardVat == null)
                 {
-                    draft.Error = $"{FicDocumentTexts.Get(language, "RewardPointsPlaceholderName")}: no reward points VAT type was found configured.";
+                    draft.Error = $"{FicDocumentTexts.Get(language, "RewardPointsPlaceholderName")}: no gift card VAT type was found configured.";
                     draft.FailedStep = FicLogType.Tax;
                     return lines;
                 }

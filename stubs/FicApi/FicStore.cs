@@ -168,7 +168,7 @@ public sealed class FicStore
             return new(200, Data(new JsonObject
             {
                 ["numerations"] = numerations,
-                ["templates_list"] = CompanyList(cid, "templates"),
+                ["templates_list"] = new JsonArray(CompanyList(cid, "templates").Where(t => Str(t?["type"]) == type).Select(t => t?.DeepClone()).ToArray()),
                 ["payment_methods_list"] = CompanyList(cid, "payment_methods"),
                 ["payment_accounts_list"] = CompanyList(cid, "payment_accounts"),
                 ["vat_types_list"] = CompanyList(cid, "vat_types"),

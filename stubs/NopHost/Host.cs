@@ -21,7 +21,6 @@ namespace NopHost;
 public class ShopPaymentMethod : IPaymentMethod
 {
     public PluginDescriptor PluginDescriptor { get; set; }
-    public bool IsPaymentMethodActive(int storeId) => true;
     public Task InstallAsync() => Task.CompletedTask;
     public Task UninstallAsync() => Task.CompletedTask;
     public Task UpdateAsync(string currentVersion, string targetVersion) => Task.CompletedTask;

@@ -35,7 +35,6 @@ public interface IStaticCacheManager
     Task SetAsync<T>(CacheKey key, T data);
     Task RemoveAsync(CacheKey cacheKey, params object[] cacheKeyParameters);
     Task RemoveByPrefixAsync(string prefix);
-    Task ClearAsync();
 }
 
 public class MemoryCacheManager(IMemoryCache memoryCache) : IStaticCacheManager
@@ -111,17 +110,6 @@ public class MemoryCacheManager(IMemoryCache memoryCache) : IStaticCacheManager
                 !prefixes.Any(keyPrefix => keyPrefix.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
                 continue;
 
-            memoryCache.Remove(key);
-            _keys.TryRemove(key, out _);
-        }
-
-        return Task.CompletedTask;
-    }
-
-    public Task ClearAsync()
-    {
-        foreach (var key in _keys.Keys.ToArray())
-        {
             memoryCache.Remove(key);
             _keys.TryRemove(key, out _);
         }

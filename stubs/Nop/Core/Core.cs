@@ -36,11 +36,7 @@ public static class CommonHelper
 
 public interface IPagedList<T> : IList<T>
 {
-    int PageIndex { get; }
-    int PageSize { get; }
     int TotalCount { get; }
-    int TotalPages { get; }
-    bool HasPreviousPage { get; }
     bool HasNextPage { get; }
 }
 
@@ -48,20 +44,13 @@ public class PagedList<T> : List<T>, IPagedList<T>
 {
     public PagedList(IEnumerable<T> pageItems, int pageIndex, int pageSize, int totalCount)
     {
-        pageSize = Math.Max(pageSize, 1);
         AddRange(pageItems);
-        PageIndex = pageIndex;
-        PageSize = pageSize;
         TotalCount = totalCount;
-        TotalPages = (int)((totalCount + (long)pageSize - 1) / pageSize);
+        HasNextPage = (pageIndex + 1L) * Math.Max(pageSize, 1) < totalCount;
     }
 
-    public int PageIndex { get; }
-    public int PageSize { get; }
     public int TotalCount { get; }
-    public int TotalPages { get; }
-    public bool HasPreviousPage => PageIndex > 0;
-    public bool HasNextPage => PageIndex + 1 < TotalPages;
+    public bool HasNextPage { get; }
 }
 
 public interface IWebHelper

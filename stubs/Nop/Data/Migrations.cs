@@ -6,16 +6,19 @@ namespace Nop.Data.Migrations;
 
 public enum MigrationProcessType
 {
-    NoMatter,
-    Installation,
-    Update
+    NoMatter
 }
 
-/// <summary>A FluentMigrator migration whose version is the given date ("yyyy/MM/dd HH:mm:ss:fffffff") in ticks.</summary>
-public class NopMigrationAttribute(string dateTime, string description, MigrationProcessType targetMigrationProcess)
-    : MigrationAttribute(ToVersion(dateTime), description)
+/// <summary>
+/// A FluentMigrator migration whose version is the given date ("yyyy/MM/dd HH:mm:ss:fffffff") in ticks; the stand-in runs
+/// every migration whatever its process type.
+/// </summary>
+public class NopMigrationAttribute : MigrationAttribute
 {
-    public MigrationProcessType TargetMigrationProcess { get; } = targetMigrationProcess;
+    public NopMigrationAttribute(string dateTime, string description, MigrationProcessType targetMigrationProcess)
+        : base(ToVersion(dateTime), description)
+    {
+    }
 
     private static long ToVersion(string dateTime) =>
         DateTime.ParseExact(dateTime, "yyyy/MM/dd HH:mm:ss:fffffff", CultureInfo.InvariantCulture).Ticks;

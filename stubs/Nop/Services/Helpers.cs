@@ -6,7 +6,6 @@ namespace Nop.Services.Helpers;
 public interface IDateTimeHelper
 {
     Task<TimeZoneInfo> GetCurrentTimeZoneAsync();
-    Task<DateTime> ConvertToUserTimeAsync(DateTime dt);
     Task<DateTime> ConvertToUserTimeAsync(DateTime dt, DateTimeKind sourceDateTimeKind);
     DateTime ConvertToUtcTime(DateTime dt, TimeZoneInfo sourceTimeZone);
 }
@@ -19,8 +18,6 @@ public class DateTimeHelper(IConfiguration configuration) : IDateTimeHelper
         : TimeZoneInfo.FindSystemTimeZoneById(configuration["Nop:TimeZoneId"]);
 
     public Task<TimeZoneInfo> GetCurrentTimeZoneAsync() => Task.FromResult(DefaultStoreTimeZone);
-
-    public Task<DateTime> ConvertToUserTimeAsync(DateTime dt) => ConvertToUserTimeAsync(dt, dt.Kind);
 
     public async Task<DateTime> ConvertToUserTimeAsync(DateTime dt, DateTimeKind sourceDateTimeKind)
     {

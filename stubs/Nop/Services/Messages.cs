@@ -89,7 +89,7 @@ public class MessageTemplateService(IRepository<MessageTemplate> messageTemplate
 }
 
 public class MessageTokenProvider(IAddressService addressService, ICustomerService customerService,
-    IGenericAttributeService genericAttributeService, ILanguageService languageService, IDateTimeHelper dateTimeHelper) : IMessageTokenProvider
+    ILanguageService languageService, IDateTimeHelper dateTimeHelper) : IMessageTokenProvider
 {
     private async Task<CultureInfo> CultureAsync(int languageId)
     {
@@ -110,12 +110,10 @@ public class MessageTokenProvider(IAddressService addressService, ICustomerServi
         tokens.Add(new Token("Order.CreatedOn", createdOn.ToString("D", culture)));
     }
 
-    /// <summary>The full name comes from the customer's "FirstName"/"LastName" generic attributes.</summary>
     public async Task AddCustomerTokensAsync(IList<Token> tokens, int customerId)
     {
         var customer = await customerService.GetCustomerByIdAsync(customerId);
-        var fullName = customer == null ? string.Empty :
-            $"{await genericAttributeService.GetAttributeAsync<string>(customer, "FirstName")} {await genericAttributeService.GetAttributeAsync<string>(customer, "LastName")}".Trim();
+        var fullName = $"{customer?.FirstName} {customer?.LastName}".Trim();
 
         tokens.Add(new Token("Customer.Email", customer?.Email));
         tokens.Add(new Token("Customer.FullName", fullName));

@@ -6,7 +6,6 @@ namespace Nop.Services.Payments;
 
 public interface IPaymentMethod : IPlugin
 {
-    bool IsPaymentMethodActive(int storeId);
 }
 
 public interface IPaymentPluginManager

@@ -33,22 +33,15 @@ public interface IMiscPlugin : IPlugin
 
 public enum LoadPluginsMode
 {
-    All = 0,
-    InstalledOnly = 10,
-    NotInstalledOnly = 20
+    InstalledOnly = 10
 }
 
 public class PluginDescriptor
 {
     public string SystemName { get; set; }
     public string FriendlyName { get; set; }
-    public string Group { get; set; }
     public string Version { get; set; }
-    public IList<string> SupportedVersions { get; set; } = [];
-    public string Author { get; set; }
     public int DisplayOrder { get; set; }
-    public string FileName { get; set; }
-    public string Description { get; set; }
     public bool Installed { get; set; }
     public Type PluginType { get; set; }
 
@@ -71,29 +64,25 @@ public class PluginDescriptor
 
         return new PluginDescriptor
         {
-            Group = text("Group"),
             FriendlyName = text("FriendlyName"),
             SystemName = text("SystemName"),
             Version = text("Version"),
-            SupportedVersions = root.TryGetProperty("SupportedVersions", out var versions) && versions.ValueKind == JsonValueKind.Array
-                ? versions.EnumerateArray().Select(version => version.GetString()).ToList()
-                : [],
-            Author = text("Author"),
             DisplayOrder = root.TryGetProperty("DisplayOrder", out var order) && order.ValueKind == JsonValueKind.Number ? order.GetInt32() : 0,
-            FileName = text("FileName"),
-            Description = text("Description"),
             PluginType = assembly?.GetTypes().FirstOrDefault(type => typeof(IPlugin).IsAssignableFrom(type) && type.IsClass && !type.IsAbstract)
         };
     }
 }
 
-/// <summary>The plug-ins the host knows about (it adds them); which are installed is read back from the database on start.</summary>
+/// <summary>
+/// The plug-ins the host knows about (it adds them); which are installed, and with which version, is read back from the
+/// database on start.
+/// </summary>
 public static class PluginRegistry
 {
     public const string InstalledSettingKey = "plugins.installed";
 
     private static readonly List<PluginDescriptor> _descriptors = [];
-    private static readonly HashSet<string> _installedSystemNames = new(StringComparer.OrdinalIgnoreCase);
+    private static readonly Dictionary<string, string> _installedVersions = new(StringComparer.OrdinalIgnoreCase);
     private static readonly Lock _lock = new();
 
     public static IReadOnlyList<PluginDescriptor> Descriptors
@@ -113,20 +102,29 @@ public static class PluginRegistry
                 return;
 
             _descriptors.RemoveAll(known => string.Equals(known.SystemName, descriptor.SystemName, StringComparison.OrdinalIgnoreCase));
-            descriptor.Installed |= _installedSystemNames.Contains(descriptor.SystemName);
+            descriptor.Installed |= _installedVersions.ContainsKey(descriptor.SystemName);
             _descriptors.Add(descriptor);
         }
     }
 
-    internal static IList<string> MarkInstalled(IEnumerable<string> systemNames)
+    /// <summary>The version a plug-in was installed, or last updated, with.</summary>
+    internal static string InstalledVersion(string systemName)
+    {
+        lock (_lock)
+            return _installedVersions.GetValueOrDefault(systemName);
+    }
+
+    /// <summary>Marks plug-ins installed from entries "SystemName:Version"; returns all the entries to store.</summary>
+    internal static IList<string> MarkInstalled(IEnumerable<string> entries)
     {
         lock (_lock)
         {
-            _installedSystemNames.UnionWith(systemNames.Where(name => !string.IsNullOrWhiteSpace(name)));
+            foreach (var entry in entries.Select(entry => entry.Split(':', 2)).Where(entry => !string.IsNullOrWhiteSpace(entry[0])))
+                _installedVersions[entry[0]] = entry.ElementAtOrDefault(1);
             foreach (var descriptor in _descriptors)
-                descriptor.Installed |= _installedSystemNames.Contains(descriptor.SystemName);
+                descriptor.Installed |= _installedVersions.ContainsKey(descriptor.SystemName);
 
-            return _installedSystemNames.Order(StringComparer.OrdinalIgnoreCase).ToList();
+            return Entries();
         }
     }
 
@@ -134,13 +132,16 @@ public static class PluginRegistry
     {
         lock (_lock)
         {
-            _installedSystemNames.Remove(systemName);
+            _installedVersions.Remove(systemName);
             foreach (var descriptor in _descriptors.Where(descriptor => string.Equals(descriptor.SystemName, systemName, StringComparison.OrdinalIgnoreCase)))
                 descriptor.Installed = false;
 
-            return _installedSystemNames.Order(StringComparer.OrdinalIgnoreCase).ToList();
+            return Entries();
         }
     }
+
+    private static IList<string> Entries() =>
+        _installedVersions.OrderBy(installed => installed.Key, StringComparer.OrdinalIgnoreCase).Select(installed => $"{installed.Key}:{installed.Value}").ToList();
 }
 
 public interface IPluginService
@@ -157,12 +158,7 @@ public class PluginService : IPluginService
         var descriptor = PluginRegistry.Descriptors.FirstOrDefault(known =>
             string.Equals(known.SystemName, systemName, StringComparison.OrdinalIgnoreCase)
             && known.PluginType != null && typeof(TPlugin).IsAssignableFrom(known.PluginType)
-            && loadMode switch
-            {
-                LoadPluginsMode.InstalledOnly => known.Installed,
-                LoadPluginsMode.NotInstalledOnly => !known.Installed,
-                _ => true
-            });
+            && (loadMode != LoadPluginsMode.InstalledOnly || known.Installed));
 
         return Task.FromResult(descriptor);
     }

@@ -11,11 +11,8 @@ public class CheckPermissionAttribute : TypeFilterAttribute
 {
     public CheckPermissionAttribute(string permissionSystemName) : base(typeof(CheckPermissionFilter))
     {
-        PermissionSystemName = permissionSystemName;
         Arguments = [permissionSystemName];
     }
-
-    public string PermissionSystemName { get; }
 
     private sealed class CheckPermissionFilter(string permissionSystemName, IPermissionService permissionService) : IAsyncActionFilter
     {

@@ -1,10 +1,7 @@
 // Stand-in for nopCommerce (not the real framework): base view models for pages, entities, grid searches and grid results.
 namespace Nop.Web.Framework.Models;
 
-public record BaseNopModel
-{
-    public Dictionary<string, object> CustomProperties { get; set; } = [];
-}
+public record BaseNopModel;
 
 public record BaseNopEntityModel : BaseNopModel
 {

@@ -154,25 +154,30 @@ public static class NopStandInExtensions
 
     /// <summary>
     /// Installs a plug-in once: runs the [NopMigration] migrations of its assembly, calls its InstallAsync and records its
-    /// system name in the setting "plugins.installed".
+    /// system name and version in the setting "plugins.installed". An installed plug-in whose version differs from the
+    /// recorded one is updated: its UpdateAsync is called and the new version recorded.
     /// </summary>
     public static async Task InstallPluginAsync(this IServiceProvider services, PluginDescriptor descriptor)
     {
         ArgumentNullException.ThrowIfNull(descriptor?.PluginType);
 
         PluginRegistry.Add(descriptor);
-        if (descriptor.Installed)
+        var installedVersion = PluginRegistry.InstalledVersion(descriptor.SystemName);
+        if (descriptor.Installed && installedVersion == descriptor.Version)
             return;
 
         using var scope = services.CreateScope();
-        var connectionString = scope.ServiceProvider.GetRequiredService<NopDataConnection>().ConnectionString;
-        RunMigrations(connectionString, descriptor.PluginType.Assembly);
-
         var plugin = descriptor.Instance<IPlugin>(scope.ServiceProvider);
-        await plugin.InstallAsync();
+        if (descriptor.Installed)
+            await plugin.UpdateAsync(installedVersion, descriptor.Version);
+        else
+        {
+            RunMigrations(scope.ServiceProvider.GetRequiredService<NopDataConnection>().ConnectionString, descriptor.PluginType.Assembly);
+            await plugin.InstallAsync();
+            descriptor.Installed = true;
+        }
 
-        descriptor.Installed = true;
-        await SaveInstalledAsync(scope.ServiceProvider, PluginRegistry.MarkInstalled([descriptor.SystemName]));
+        await SaveInstalledAsync(scope.ServiceProvider, PluginRegistry.MarkInstalled([$"{descriptor.SystemName}:{descriptor.Version}"]));
     }
 
     /// <summary>

@@ -7,8 +7,6 @@ public enum AttributeControlType
     RadioList = 2,
     Checkboxes = 3,
     TextBox = 4,
-    MultilineTextbox = 10,
-    Datepicker = 20,
     ReadonlyCheckboxes = 50
 }
 
@@ -31,7 +29,5 @@ public abstract class BaseAttribute : BaseEntity
 
 public abstract class BaseAttributeValue : BaseEntity
 {
-    public int AttributeId { get; set; }
-
     public string Name { get; set; }
 }

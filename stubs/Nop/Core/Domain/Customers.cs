@@ -6,6 +6,8 @@ namespace Nop.Core.Domain.Customers;
 public class Customer : BaseEntity
 {
     public string Email { get; set; }
+    public string FirstName { get; set; }
+    public string LastName { get; set; }
     public string VatNumber { get; set; }
 
     /// <summary>Attributes XML: &lt;Attributes&gt;&lt;CustomerAttribute ID="1"&gt;&lt;CustomerAttributeValue&gt;&lt;Value&gt;...</summary>
@@ -22,7 +24,6 @@ public class CustomerAttributeValue : BaseAttributeValue
 
 public class RewardPointsHistory : BaseEntity
 {
-    public int CustomerId { get; set; }
     public int Points { get; set; }
     public decimal UsedAmount { get; set; }
 }

@@ -12,7 +12,6 @@ public class Country : BaseEntity
 
 public class StateProvince : BaseEntity
 {
-    public int CountryId { get; set; }
     public string Name { get; set; }
     public string Abbreviation { get; set; }
 }

@@ -3,8 +3,6 @@ namespace Nop.Core.Domain.Logging;
 
 public enum LogLevel
 {
-    Debug = 10,
-    Information = 20,
     Warning = 30,
     Error = 40
 }

@@ -124,10 +124,9 @@ public class OrderPaidEvent(Order order)
     public Order Order { get; } = order;
 }
 
-public class OrderStatusChangedEvent(Order order, OrderStatus previousOrderStatus)
+public class OrderStatusChangedEvent(Order order)
 {
     public Order Order { get; } = order;
-    public OrderStatus PreviousOrderStatus { get; } = previousOrderStatus;
 }
 
 public class OrderRefundedEvent(Order order, decimal amount)

@@ -3,9 +3,7 @@ namespace Nop.Core.Domain.Shipping;
 
 public enum ShippingStatus
 {
-    ShippingNotRequired = 10,
     NotYetShipped = 20,
-    PartiallyShipped = 25,
     Shipped = 30,
     Delivered = 40
 }
@@ -13,7 +11,6 @@ public enum ShippingStatus
 public class Shipment : BaseEntity
 {
     public int OrderId { get; set; }
-    public DateTime? ShippedDateUtc { get; set; }
 }
 
 public class ShipmentSentEvent(Shipment shipment)

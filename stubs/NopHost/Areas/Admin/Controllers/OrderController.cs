@@ -76,7 +76,7 @@ public class OrderController(IOrderService orderService, IOrderProcessingService
         var order = await orderService.GetOrderByIdAsync(id);
         order.ShippingStatus = ShippingStatus.Shipped;
         await orderService.UpdateOrderAsync(order);
-        var shipment = new Shipment { OrderId = id, ShippedDateUtc = DateTime.UtcNow };
+        var shipment = new Shipment { OrderId = id };
         await shipmentRepository.InsertAsync(shipment, false);
         await eventPublisher.PublishAsync(new ShipmentSentEvent(shipment));
         return RedirectToAction(nameof(Edit), new { id });
@@ -86,10 +86,9 @@ public class OrderController(IOrderService orderService, IOrderProcessingService
     public async Task<IActionResult> SetStatus(int id, OrderStatus status)
     {
         var order = await orderService.GetOrderByIdAsync(id);
-        var previous = order.OrderStatus;
         order.OrderStatus = status;
         await orderService.UpdateOrderAsync(order);
-        await eventPublisher.PublishAsync(new OrderStatusChangedEvent(order, previous));
+        await eventPublisher.PublishAsync(new OrderStatusChangedEvent(order));
         return RedirectToAction(nameof(Edit), new { id });
     }
 
