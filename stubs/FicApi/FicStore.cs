@@ -165,10 +165,12 @@ public sealed class FicStore
             foreach (var year in _numbers.Keys.Where(k => k.Cid == cid && k.Type == type).Select(k => k.Year).Distinct().Order())
                 numerations[year.ToString(Inv)] = new JsonObject(_numbers.Where(n => n.Key.Cid == cid && n.Key.Type == type && n.Key.Year == year)
                     .OrderBy(n => n.Key.Numeration, StringComparer.Ordinal).Select(n => KeyValuePair.Create(n.Key.Numeration, (JsonNode)n.Value)));
+            var templates = CompanyList(cid, "templates");
+            templates.RemoveAll(t => Str(t?["type"]) != type);
             return new(200, Data(new JsonObject
             {
                 ["numerations"] = numerations,
-                ["templates_list"] = new JsonArray(CompanyList(cid, "templates").Where(t => Str(t?["type"]) == type).Select(t => t?.DeepClone()).ToArray()),
+                ["templates_list"] = templates,
                 ["payment_methods_list"] = CompanyList(cid, "payment_methods"),
                 ["payment_accounts_list"] = CompanyList(cid, "payment_accounts"),
                 ["vat_types_list"] = CompanyList(cid, "vat_types"),
