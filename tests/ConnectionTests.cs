@@ -21,10 +21,13 @@ public class ConnectionTests(Shop shop)
         await shop.ConnectAsync(settings => settings.ManualAccessToken = string.Empty);
 
         await SaveAsync(("AuthModeId", "0"), ("ManualAccessToken", Shop.ManualToken), ("save", "save"));
+        await SaveAsync(("CompanyId", "1002"), ("save", "save"));
+        Assert.Contains("does not fit the plugin", await shop.Admin.GetStringAsync(Configure));
         await SaveAsync(("CompanyId", Shop.CompanyId.ToString()), ("save", "save"));
 
         var page = await shop.Admin.GetStringAsync(Configure);
         Assert.Contains("Bottega Demo S.r.l.", page);
+        Assert.DoesNotContain("does not fit the plugin", page);
         var settings = await shop.With<ISettingService, FattureInCloudSettings>(service => service.LoadSettingAsync<FattureInCloudSettings>());
         Assert.Equal(Shop.CompanyId, settings.CompanyId);
         Assert.True(settings.EInvoiceFunction);

@@ -67,6 +67,19 @@ public class DocumentTests(Shop shop)
         await SendRefundAsync(await RefundAsync(orderId));
         var creditNote = await shop.ApiAsync($"issued_documents/{(await RefundAsync(orderId)).CreditNoteId}");
         Assert.Equal([(1, 7.41m), (2, 2.59m)], creditNote!["items_list"]!.AsArray().Select(item => ((int)item!["vat"]!["id"], (decimal)item["gross_price"])));
+
+        await shop.ConnectAsync(settings => settings.TaxMode = TaxMode.Net);
+        var withFreeItem = await shop.PlaceOrderAsync();
+        await shop.With<IRepository<OrderItem>>(items => items.InsertAsync(new OrderItem { OrderId = withFreeItem, ProductId = 2, Quantity = 1 }));
+        await shop.With<IOrderService>(async orders =>
+        {
+            var order = await orders.GetOrderByIdAsync(withFreeItem);
+            (order.OrderDiscount, order.OrderTotal) = (6.10m, 24.40m);
+            await orders.UpdateOrderAsync(order);
+        });
+        await shop.ExportAsync(withFreeItem);
+        document = await shop.DocumentAsync(withFreeItem);
+        Assert.Equal(-5.00m, (decimal)document!["items_list"]!.AsArray().Single(item => (decimal)item!["net_price"] < 0)!["net_price"]);
     }
 
     [Fact]

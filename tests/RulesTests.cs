@@ -48,6 +48,13 @@ public class RulesTests(Shop shop)
     }
 
     [Fact]
+    public void Timestamps_AreReadInTheirOwnOffsetOrElseInItalianTime()
+    {
+        Assert.Equal(new DateTime(2026, 7, 1, 8, 0, 0), FicHttpClient.ParseDateTime("2026-07-01T10:00:00+02:00"));
+        Assert.Equal(new DateTime(2026, 7, 1, 8, 0, 0), FicHttpClient.ParseDateTime("2026-07-01 10:00:00"));
+    }
+
+    [Fact]
     public void PaymentMappings_KeepTheWellFormedLinesAndReportTheOthers()
     {
         var (mappings, invalidLines) = FicPaymentMapping.Parse(

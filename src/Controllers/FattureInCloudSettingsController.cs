@@ -356,7 +356,7 @@ public partial class FattureInCloudSettingsController(
             EnsureSelectedOption(model.AvailableZeroVatTypes, configuredZeroVatTypeId.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
 
-        model.AvailableZeroVatTypes.Insert(0, new SelectListItem(deleteConfirmMessage, InvariantNone));
+        model.AvailableZeroVatTypes.Insert(0, new SelectListItem(deleteButtonText, InvariantNone));
 
         // Keep a configured template/payment option rendered even if the account no longer lists it,
         // and offer one blank option so the field can be cleared.
@@ -783,7 +783,7 @@ public partial class FattureInCloudSettingsController(
 
         var isEInvoiceEligible = settings.CreateAsEInvoice && settings.DocumentType == DocumentType.Invoice;
 
-        if (string.Equals(settings.CompanyPlan, FattureInCloudDefaults.ProfessionalCompanyPlan, StringComparison.InvariantCultureIgnoreCase))
+        if (!string.Equals(settings.CompanyPlan, FattureInCloudDefaults.ProfessionalCompanyPlan, StringComparison.InvariantCultureIgnoreCase))
             await AddWarningAsync("Plugins.Misc.MelveVo.FattureInCloud.Configuration.ProfessionalRequired");
 
         if (settings.LicenseExpireOnUtc.HasValue && settings.LicenseExpireOnUtc.Value < DateTime.UtcNow.AddDays(30))

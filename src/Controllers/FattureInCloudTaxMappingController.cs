@@ -219,7 +219,7 @@ public class FattureInCloudTaxMappingController : BaseAdminController
         model.AvailableStores.Add(new SelectListItem(allText, "0"));
         foreach (Nop.Core.Domain.Stores.Store store in (IEnumerable<Nop.Core.Domain.Stores.Store>) await this._storeService.GetAllStoresAsync())
             model.AvailableStores.Add(new SelectListItem(store.Name, store.Id.ToString()));
-        model.AvailableCountries.Add(new SelectListItem(allText, "0"));
+        model.AvailableCountries.Add(new SelectListItem(anyText, "0"));
         IList<Country> countries = await this._countryService.GetAllCountriesAsync(showHidden: true);
         foreach (Country country in (IEnumerable<Country>) countries)
             model.AvailableCountries.Add(new SelectListItem(country.Name, country.Id.ToString()));

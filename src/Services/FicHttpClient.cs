@@ -315,7 +315,9 @@ public class FicHttpClient
         {
             try
             {
-                return TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(italian, DateTimeKind.Unspecified), GetItalianTimeZone());
+                return italian.Kind == DateTimeKind.Local
+                    ? italian.ToUniversalTime()
+                    : TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(italian, DateTimeKind.Unspecified), GetItalianTimeZone());
             }
             catch
             {

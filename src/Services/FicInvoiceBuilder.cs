@@ -1409,7 +1409,7 @@ public partial class FicInvoiceBuilder
             {
                 var totalBase = goodsRates.Sum(group => group.Sum(line => line.AmountInclTax));
                 displayDiscount = totalBase > 0
-                    ? Round2(goodsRates.Sum(group => order.OrderDiscount * group.Sum(line => line.AmountInclTax) / totalBase))
+                    ? Round2(goodsRates.Sum(group => order.OrderDiscount * group.Sum(line => line.AmountInclTax) / totalBase * 100 / (100 + group.Key)))
                     : order.OrderDiscount;
             }
 
