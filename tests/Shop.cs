@@ -88,6 +88,7 @@ public sealed class Shop : IDisposable
         settings.DocumentType = DocumentType.Invoice;
         settings.ItemSyncMode = ItemSyncMode.CustomLines;
         settings.TaxRegime = TaxRegime.Ordinary;
+        settings.TaxMode = TaxMode.Auto;
         settings.MaxUploadAttempts = 5;
         settings.SendInvoiceEmail = false;
         settings.AddInvoiceToOrderNotes = false;
