@@ -58,29 +58,22 @@ public partial class FattureInCloudSettingsController(
     IStoreContext storeContext,
     TestDataPlugin testDataPlugin) : BaseAdminController
 {
-    private ZENDATRALogger cuy => zendatraLogger;
-    private INopFileProvider cve => fileProvider;
+    private readonly FicInvoiceBuilder _invoiceBuilder = invoiceBuilder;
+    private readonly ZENDATRALogger _zendatraLogger = zendatraLogger;
+    private readonly IDateTimeHelper _dateTimeHelper = dateTimeHelper;
+    private readonly IFattureInCloudService _fattureInCloudService = fattureInCloudService;
+    private readonly IFicStateService _stateService = stateService;
+    private readonly ILocalizationService _localizationService = localizationService;
+    private readonly IMessageTemplateService _messageTemplateService = messageTemplateService;
+    private readonly INopFileProvider _fileProvider = fileProvider;
+    private readonly INotificationService _notificationService = notificationService;
+    private readonly IPaymentPluginManager _paymentPluginManager = paymentPluginManager;
+    private readonly ISettingService _settingService = settingService;
+    private readonly IStaticCacheManager _staticCacheManager = staticCacheManager;
+    private readonly IStoreContext _storeContext = storeContext;
     private TestDataPlugin n => testDataPlugin;
     private TestDataPlugin _license => testDataPlugin;
     private TestDataPlugin _licenseService => testDataPlugin;
-    private INotificationService cvf => notificationService;
-    private INotificationService _m_notification => notificationService;
-    private INotificationService _notifications => notificationService;
-    private IDateTimeHelper cuz => dateTimeHelper;
-    private IFattureInCloudService _m_api => fattureInCloudService;
-    private IFattureInCloudService _ficConnectionService => fattureInCloudService;
-    private IFattureInCloudService _ficApiService => fattureInCloudService;
-    private ILocalizationService _m_locales => localizationService;
-    private ILocalizationService _localization => localizationService;
-    private ILocalizationService _localizationService => localizationService;
-    private FicInvoiceBuilder _client => invoiceBuilder;
-    private FicInvoiceBuilder _attributeNameProvider => invoiceBuilder;
-    private ISettingService _settingService => settingService;
-    private IFicStateService _ficTokenProvider => stateService;
-    private IFicStateService _ficTokenService => stateService;
-    private IMessageTemplateService _messageTemplateService => messageTemplateService;
-    private IPaymentPluginManager _paymentPluginManager => paymentPluginManager;
-    private IStaticCacheManager _staticCacheManager => staticCacheManager;
  
     /// <summary>value of the "none" option of the dropdowns bound to an int *Id</summary>
     private const string InvariantNone = "0";
@@ -178,8 +171,8 @@ public partial class FattureInCloudSettingsController(
         var deleteButtonText = await _localizationService.GetResourceAsync("MelveVo.Plugin.Misc.FattureInCloud.RemoveSelected");
         var deleteConfirmMessage = await _localizationService.GetResourceAsync("MelveVo.Plugin.Misc.FattureInCloud.RemoveSelected.Confirm");
 
-        var token = await _ficTokenProvider.GetTokenAsync(storeScope);
-        var isConnected = await _ficConnectionService.IsConnectedAsync(settings, storeScope);
+        var token = await _stateService.GetTokenAsync(storeScope);
+        var isConnected = await _fattureInCloudService.IsConnectedAsync(settings, storeScope);
         var hasToken = token.HasToken;
 
         var model = new ConfigurationModel
@@ -190,7 +183,7 @@ public partial class FattureInCloudSettingsController(
             HasManualToken = !string.IsNullOrWhiteSpace(settings.ManualAccessToken),
             ClientId = settings.ClientId,
             HasClientSecret = !string.IsNullOrWhiteSpace(settings.ClientSecret),
-            RedirectUrl = _ficConnectionService.GetRedirectUrl(),
+            RedirectUrl = _fattureInCloudService.GetRedirectUrl(),
             CompanyId = settings.CompanyId,
             HasToken = hasToken,
             IsConnected = isConnected,
@@ -275,7 +268,7 @@ public partial class FattureInCloudSettingsController(
 
         if (hasToken)
         {
-            var (companies, companiesError) = await _ficConnectionService.GetCompaniesAsync(settings, storeScope);
+            var (companies, companiesError) = await _fattureInCloudService.GetCompaniesAsync(settings, storeScope);
             if (!string.IsNullOrEmpty(companiesError))
             {
                 listErrors.Add(companiesError);
@@ -296,7 +289,7 @@ public partial class FattureInCloudSettingsController(
         {
             // VAT types, payment methods, payment accounts and templates are read-only lookups
             // from the connected account; each failure is collected and shown once.
-            var (vatTypes, vatTypesError) = await _ficConnectionService.GetVatTypesAsync(settings, storeScope);
+            var (vatTypes, vatTypesError) = await _fattureInCloudService.GetVatTypesAsync(settings, storeScope);
             if (!string.IsNullOrEmpty(vatTypesError))
             {
                 listErrors.Add(vatTypesError);
@@ -304,7 +297,7 @@ public partial class FattureInCloudSettingsController(
 
             availableVatTypes = vatTypes.ToList();
 
-            var (ficPaymentMethods, ficPaymentMethodsError) = await _ficConnectionService.GetPaymentMethodsAsync(settings, storeScope);
+            var (ficPaymentMethods, ficPaymentMethodsError) = await _fattureInCloudService.GetPaymentMethodsAsync(settings, storeScope);
             if (!string.IsNullOrEmpty(ficPaymentMethodsError))
             {
                 listErrors.Add(ficPaymentMethodsError);
@@ -316,7 +309,7 @@ public partial class FattureInCloudSettingsController(
             model.PaymentMethodList = ficPaymentMethods.Where(method => method.Id.HasValue)
                 .Select(method => $"{method.Id}||{method.Name}{(string.IsNullOrWhiteSpace(method.EiPaymentMethod) ? string.Empty : $" — eI: {method.EiPaymentMethod}")}").ToList();
 
-            var (paymentAccounts, paymentAccountsError) = await _ficConnectionService.GetPaymentAccountsAsync(settings, storeScope);
+            var (paymentAccounts, paymentAccountsError) = await _fattureInCloudService.GetPaymentAccountsAsync(settings, storeScope);
             if (!string.IsNullOrEmpty(paymentAccountsError))
             {
                 listErrors.Add(paymentAccountsError);
@@ -331,7 +324,7 @@ public partial class FattureInCloudSettingsController(
             var templateResourceName = settings.DocumentType != DocumentType.Receipt
                 ? "invoice"
                 : "receipt";
-            var (ficTemplates, ficTemplatesError) = await _ficConnectionService.GetPreCreateInfoAsync(settings, storeScope, templateResourceName);
+            var (ficTemplates, ficTemplatesError) = await _fattureInCloudService.GetPreCreateInfoAsync(settings, storeScope, templateResourceName);
             if (!string.IsNullOrEmpty(ficTemplatesError))
             {
                 listErrors.Add(ficTemplatesError);
@@ -397,7 +390,7 @@ public partial class FattureInCloudSettingsController(
             EnsureSelectedOption(model.AvailablePaymentMethods, excludedPaymentMethod);
         }
 
-        var attributeNames = await _attributeNameProvider.GetAttributeNamesAsync();
+        var attributeNames = await _invoiceBuilder.GetAttributeNamesAsync();
         model.AttributeNames = attributeNames.Any() ? string.Join(", ", attributeNames) : await _localizationService.GetResourceAsync("MelveVo.Plugin.Misc.FattureInCloud.Status.Ready.AttributeNames.None");
 
         model.SetupWarnings = await GetConfigurationWarningsAsync(settings, attributeNames, isConnected, availableVatTypes);
@@ -470,7 +463,7 @@ public partial class FattureInCloudSettingsController(
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> Configure()
     {
-        var storeScope = await storeContext.GetActiveStoreScopeConfigurationAsync();
+        var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
         var model = await PrepareConfigurationModelAsync(storeScope);
  
         await TrySendLicenseNotificationAsync();
@@ -487,13 +480,13 @@ public partial class FattureInCloudSettingsController(
             return await Configure();
         }
  
-        var storeScope = await storeContext.GetActiveStoreScopeConfigurationAsync();
+        var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
         var connectionChanged = await SaveSettingsAsync(storeScope, model);
  
         await testDataPlugin.RefreshRegisterAsync();
  
-        notificationService.SuccessNotification(
-            await localizationService.GetResourceAsync(MessageResource.Updated));
+        _notificationService.SuccessNotification(
+            await _localizationService.GetResourceAsync(MessageResource.Updated));
  
         if (connectionChanged)
         {
@@ -509,15 +502,15 @@ public partial class FattureInCloudSettingsController(
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> Connect(ConfigurationModel model)
     {
-        var storeScope = await storeContext.GetActiveStoreScopeConfigurationAsync();
+        var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
         model.AuthModeId = (int)FicAuthMode.OAuth;
         await SaveSettingsAsync(storeScope, model);
  
-        var (url, error) = await fattureInCloudService.GetAuthorizationUrlAsync(storeScope);
+        var (url, error) = await _fattureInCloudService.GetAuthorizationUrlAsync(storeScope);
         if (!string.IsNullOrEmpty(error))
         {
-            notificationService.ErrorNotification(string.Format(
-                await localizationService.GetResourceAsync("Plugins.Misc.FattureInCloud.Configure.OAuthConnectionError"),
+            _notificationService.ErrorNotification(string.Format(
+                await _localizationService.GetResourceAsync("Plugins.Misc.FattureInCloud.Configure.OAuthConnectionError"),
                 error));
  
             return RedirectToConfigure();
@@ -531,38 +524,38 @@ public partial class FattureInCloudSettingsController(
     {
         if (!string.IsNullOrWhiteSpace(error))
         {
-            notificationService.ErrorNotification(string.Format(
-                await localizationService.GetResourceAsync("Plugins.Misc.FattureInCloud.Configure.OAuthError"),
+            _notificationService.ErrorNotification(string.Format(
+                await _localizationService.GetResourceAsync("Plugins.Misc.FattureInCloud.Configure.OAuthError"),
                 string.IsNullOrWhiteSpace(error_description) ? error : error + ": " + error_description));
  
             return RedirectToConfigure();
         }
  
-        var (success, completeError, missingConfiguration) = await fattureInCloudService.CompleteOAuthAsync(code, state);
+        var (success, completeError, missingConfiguration) = await _fattureInCloudService.CompleteOAuthAsync(code, state);
         if (missingConfiguration)
         {
-            notificationService.ErrorNotification(
-                await localizationService.GetResourceAsync("Plugins.Misc.FattureInCloud.Configure.OAuthMissingConfiguration"));
+            _notificationService.ErrorNotification(
+                await _localizationService.GetResourceAsync("Plugins.Misc.FattureInCloud.Configure.OAuthMissingConfiguration"));
  
             return RedirectToConfigure();
         }
  
         if (!success)
         {
-            notificationService.ErrorNotification(string.Format(
-                await localizationService.GetResourceAsync("Plugins.Misc.FattureInCloud.Configure.OAuthError"),
+            _notificationService.ErrorNotification(string.Format(
+                await _localizationService.GetResourceAsync("Plugins.Misc.FattureInCloud.Configure.OAuthError"),
                 completeError));
  
             return RedirectToConfigure();
         }
  
-        notificationService.SuccessNotification(
-            await localizationService.GetResourceAsync("Plugins.Misc.FattureInCloud.Configure.OAuthConnected"));
+        _notificationService.SuccessNotification(
+            await _localizationService.GetResourceAsync("Plugins.Misc.FattureInCloud.Configure.OAuthConnected"));
  
         if (!string.IsNullOrEmpty(completeError))
         {
-            notificationService.WarningNotification(string.Format(
-                await localizationService.GetResourceAsync("Plugins.Misc.FattureInCloud.Configure.OAuthCompletedWithWarning"),
+            _notificationService.WarningNotification(string.Format(
+                await _localizationService.GetResourceAsync("Plugins.Misc.FattureInCloud.Configure.OAuthCompletedWithWarning"),
                 completeError));
         }
  
@@ -575,7 +568,7 @@ public partial class FattureInCloudSettingsController(
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> TestConnection(ConfigurationModel model)
     {
-        var storeScope = await storeContext.GetActiveStoreScopeConfigurationAsync();
+        var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
  
         await SaveSettingsAsync(storeScope, model);
         await TestConnectionAsync(storeScope);
@@ -589,16 +582,16 @@ public partial class FattureInCloudSettingsController(
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> Disconnect()
     {
-        var storeScope = await storeContext.GetActiveStoreScopeConfigurationAsync();
-        var (success, message) = await fattureInCloudService.DisconnectAsync(storeScope);
+        var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
+        var (success, message) = await _fattureInCloudService.DisconnectAsync(storeScope);
         if (!success)
         {
-            notificationService.ErrorNotification(await localizationService.GetResourceAsync(message));
+            _notificationService.ErrorNotification(await _localizationService.GetResourceAsync(message));
             return RedirectToConfigure();
         }
  
-        notificationService.SuccessNotification(
-            await localizationService.GetResourceAsync("Plugins.Misc.FattureInCloud.Configure.Disconnected"));
+        _notificationService.SuccessNotification(
+            await _localizationService.GetResourceAsync("Plugins.Misc.FattureInCloud.Configure.Disconnected"));
  
         return RedirectToConfigure();
     }
@@ -609,10 +602,10 @@ public partial class FattureInCloudSettingsController(
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> ReloadLists()
     {
-        await fattureInCloudService.ClearCacheAsync();
+        await _fattureInCloudService.ClearCacheAsync();
  
-        notificationService.SuccessNotification(
-            await localizationService.GetResourceAsync("Plugins.Misc.FattureInCloud.Configure.ReloadListsDone"));
+        _notificationService.SuccessNotification(
+            await _localizationService.GetResourceAsync("Plugins.Misc.FattureInCloud.Configure.ReloadListsDone"));
  
         return RedirectToConfigure();
     }
@@ -623,11 +616,11 @@ public partial class FattureInCloudSettingsController(
     {
         try
         {
-            var runResult = await fattureInCloudService.ExportOrdersAsync(waitForRun: true);
+            var runResult = await _fattureInCloudService.ExportOrdersAsync(waitForRun: true);
  
             var message = runResult.IsBusy && runResult.Processed == 0
-                ? await localizationService.GetResourceAsync("Plugins.Misc.FattureInCloud.Configure.Busy")
-                : string.Format(await localizationService.GetResourceAsync("Plugins.Misc.FattureInCloud.Configure.ManualRunDone"),
+                ? await _localizationService.GetResourceAsync("Plugins.Misc.FattureInCloud.Configure.Busy")
+                : string.Format(await _localizationService.GetResourceAsync("Plugins.Misc.FattureInCloud.Configure.ManualRunDone"),
                     runResult.Processed,
                     runResult.Succeeded,
                     runResult.Failed,
@@ -639,7 +632,7 @@ public partial class FattureInCloudSettingsController(
  
             if (runResult.IsBusy && runResult.Processed != 0)
             {
-                message += " " + await localizationService.GetResourceAsync("Plugins.Misc.FattureInCloud.Configure.Busy");
+                message += " " + await _localizationService.GetResourceAsync("Plugins.Misc.FattureInCloud.Configure.Busy");
             }
  
             if (runResult.Errors.Any())
@@ -671,12 +664,12 @@ public partial class FattureInCloudSettingsController(
         {
             await InstallLocaleResources.InstallAsync();
  
-            notificationService.SuccessNotification(
-                await localizationService.GetResourceAsync("Plugins.Misc.FattureInCloud.Configure.RestoreDefaultResourcesDone"));
+            _notificationService.SuccessNotification(
+                await _localizationService.GetResourceAsync("Plugins.Misc.FattureInCloud.Configure.RestoreDefaultResourcesDone"));
         }
         catch (Exception exception)
         {
-            await notificationService.ErrorNotificationAsync(exception);
+            await _notificationService.ErrorNotificationAsync(exception);
         }
  
         return RedirectToConfigure();
@@ -685,20 +678,20 @@ public partial class FattureInCloudSettingsController(
   [CheckPermission("Configuration.ManageSettings")]
   public IActionResult ClearLogFile()
   {
-    cuy.ClearLogFile();
+    _zendatraLogger.ClearLogFile();
     return RedirectToConfigure();
   }
 
   [CheckPermission("Configuration.ManageSettings")]
   public async Task<IActionResult> GetLogFile()
   {
-    var bytes = await cuy.ReadAllBytesAsync();
+    var bytes = await _zendatraLogger.ReadAllBytesAsync();
     if (bytes is null)
     {
       return RedirectToConfigure();
     }
 
-    return File(bytes, "application/octet-stream", cve.GetFileName(cuy.GetLogFilePath()));
+    return File(bytes, "application/octet-stream", _fileProvider.GetFileName(_zendatraLogger.GetLogFilePath()));
   }
 
   [CheckPermission("Configuration.ManageSettings")]
@@ -710,13 +703,13 @@ public partial class FattureInCloudSettingsController(
       {
         foreach (var error in n.GetErrors())
         {
-          cvf.ErrorNotification(error, true);
+          _notificationService.ErrorNotification(error, true);
         }
       }
     }
     else
     {
-      cvf.SuccessNotification(await _localizationService.GetResourceAsync("MelveVo.Plugin.Misc.FattureInCloud.TestMode.ResetSuccess"), true);
+      _notificationService.SuccessNotification(await _localizationService.GetResourceAsync("MelveVo.Plugin.Misc.FattureInCloud.TestMode.ResetSuccess"), true);
     }
 
     return RedirectToConfigure();
@@ -729,7 +722,7 @@ public partial class FattureInCloudSettingsController(
       return null;
     }
 
-    return await cuz.ConvertToUserTimeAsync(utcDate.Value, DateTimeKind.Utc);
+    return await _dateTimeHelper.ConvertToUserTimeAsync(utcDate.Value, DateTimeKind.Utc);
   }
 
   private async Task<IList<SelectListItem>> GetVatTypeSelectListAsync<TEnum>(TEnum value) where TEnum : struct, Enum
@@ -751,11 +744,11 @@ public partial class FattureInCloudSettingsController(
 
         async Task AddWarningAsync(string resourceKey, params object[] args)
         {
-            warnings.Add(string.Format(await _localization.GetResourceAsync(resourceKey), args));
+            warnings.Add(string.Format(await _localizationService.GetResourceAsync(resourceKey), args));
         }
 
         //a custom currency code maps all the documents to it
-        var primaryCurrencyCode = await _client.GetPrimaryCurrencyCodeAsync();
+        var primaryCurrencyCode = await _invoiceBuilder.GetPrimaryCurrencyCodeAsync();
 
         if (!string.Equals(primaryCurrencyCode, FattureInCloudDefaults.Currency, StringComparison.InvariantCultureIgnoreCase))
             await AddWarningAsync("Plugins.Misc.MelveVo.FattureInCloud.Configuration.CurrencyCodeMapsAllDocuments",
@@ -829,7 +822,7 @@ public partial class FattureInCloudSettingsController(
                 }) != null)
                 continue;
 
-            var neededBy = await _localization.GetResourceAsync(string.Concat("Plugins.Misc.MelveVo.FattureInCloud.Configuration.", neededByKey));
+            var neededBy = await _localizationService.GetResourceAsync(string.Concat("Plugins.Misc.MelveVo.FattureInCloud.Configuration.", neededByKey));
 
             await AddWarningAsync("Plugins.Misc.MelveVo.FattureInCloud.Configuration.VatTypeNotFound",
                 settingName, neededBy);
@@ -846,13 +839,13 @@ public partial class FattureInCloudSettingsController(
         var warning = await _license.GetMessageAboutLicenceAsync();
 
         if (!string.IsNullOrEmpty(warning))
-            _notifications.ErrorNotification(warning);
+            _notificationService.ErrorNotification(warning);
     }
  
 	private async System.Threading.Tasks.Task<bool> SaveSettingsAsync(int storeScope, ConfigurationModel model)
 	{
 		FattureInCloudSettings fattureInCloudSettings = await _settingService.LoadSettingAsync<FattureInCloudSettings>(storeScope);
-		FicToken token = await _ficTokenService.GetTokenAsync(storeScope);
+		FicToken token = await _stateService.GetTokenAsync(storeScope);
 		string accessToken = token.AccessToken;
 		string refreshToken = token.RefreshToken;
 		DateTime? accessTokenExpiresOnUtc = token.AccessTokenExpiresOnUtc;
@@ -960,11 +953,11 @@ public partial class FattureInCloudSettingsController(
 		{
 			if ((storeScope == 0) || storeSpecificToken)
 			{
-				await _ficTokenService.SaveTokenAsync(storeScope, accessToken, refreshToken, accessTokenExpiresOnUtc);
+				await _stateService.SaveTokenAsync(storeScope, accessToken, refreshToken, accessTokenExpiresOnUtc);
 			}
 			else
 			{
-				await _ficTokenService.DeleteTokenAsync(storeScope);
+				await _stateService.DeleteTokenAsync(storeScope);
 			}
 		}
 		await _settingService.SaveSettingOverridablePerStoreAsync(fattureInCloudSettings, (FattureInCloudSettings settings) => settings.DocumentType, model.DocumentTypeId_OverrideForStore, storeScope);
@@ -1018,7 +1011,7 @@ public partial class FattureInCloudSettingsController(
 		await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
 		if (tokenReset || companyChanged)
 		{
-			await _ficApiService.ClearCacheAsync();
+			await _fattureInCloudService.ClearCacheAsync();
 		}
 		return tokenReset && !string.IsNullOrWhiteSpace(accessToken) || companyChanged && fattureInCloudSettings.CompanyId > 0;
 	}
@@ -1026,23 +1019,23 @@ public partial class FattureInCloudSettingsController(
         [NonAction]
         public async Task TestConnectionAsync(int storeScope)
         {
-            var (company, companyInfo, error) = await _m_api.TestConnectionAsync(storeScope);
+            var (company, companyInfo, error) = await _fattureInCloudService.TestConnectionAsync(storeScope);
             if (!string.IsNullOrEmpty(error))
             {
-                var locale = await _m_locales.GetResourceAsync(b.a(b.a("XX:c^ZEsE]DdCSXXk`GXG[jbJdK", 135), 61045u));
-                _m_notification.ErrorNotification(string.Format(locale, error));
+                var locale = await _localizationService.GetResourceAsync(b.a(b.a("XX:c^ZEsE]DdCSXXk`GXG[jbJdK", 135), 61045u));
+                _notificationService.ErrorNotification(string.Format(locale, error));
                 return;
             }
 
             if (company == null)
             {
-                var locale = await _m_locales.GetResourceAsync(b.a(b.a("Fv=>ZdufVoa:m[b~vDeFxz\"hqlhv|sKxynw{m", 135), 60042u));
-                _m_notification.WarningNotification(locale);
+                var locale = await _localizationService.GetResourceAsync(b.a(b.a("Fv=>ZdufVoa:m[b~vDeFxz\"hqlhv|sKxynw{m", 135), 60042u));
+                _notificationService.WarningNotification(locale);
                 return;
             }
 
-            var localeSuccess = await _m_locales.GetResourceAsync(b.a(b.a("KW?F\"Z8CQ[8A=82nA`NL_\"@<AaS7]aT", 135), 60843u));
-            _m_notification.SuccessNotification(string.Format(localeSuccess,
+            var localeSuccess = await _localizationService.GetResourceAsync(b.a(b.a("KW?F\"Z8CQ[8A=82nA`NL_\"@<AaS7]aT", 135), 60843u));
+            _notificationService.SuccessNotification(string.Format(localeSuccess,
                 companyInfo?.Name ?? company.Name,
                 companyInfo?.FicPlanName ?? company.FicPlan ?? b.a(b.a("LO", 79), 61170u)));
         }

@@ -108,40 +108,6 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
         private static readonly ConcurrentDictionary<int, SemaphoreSlim> OrderSyncLocks = new();
 
         //other names under which parts of this service use the fields above
-        private IFicOrderSyncService _ficOrderSyncService => _orderSyncService;
-        private IFicOrderSyncService _repository => _orderSyncService;
-        private IFicOrderSyncService _syncRepository => _orderSyncService;
-        private IFicOrderSyncService _refundService => _orderSyncService;
-        private IFicOrderSyncService _refundSyncService => _orderSyncService;
-        private IFicOrderSyncService _db => _orderSyncService;
-        private IFicOrderSyncService FicOrderSyncService => _orderSyncService;
-        private IFicOrderSyncService l => _orderSyncService;
-        private IFicLogService _log => _logService;
-        private IFicLogService FicLogService => _logService;
-        private IFicLogService k => _logService;
-        private IFicLogService logService => _logService;
-        private FicHttpClient _httpClient => _ficHttpClient;
-        private FicHttpClient _client => _ficHttpClient;
-        private FicHttpClient _api => _ficHttpClient;
-        private FicHttpClient _apiClient => _ficHttpClient;
-        private FicHttpClient _helper => _ficHttpClient;
-        private FicHttpClient HttpClient => _ficHttpClient;
-        private FicHttpClient e => _ficHttpClient;
-        private FicHttpClient apiService => _ficHttpClient;
-        private IFicStateService _ficStateService => _stateService;
-        private IFicStateService _ficTokenService => _stateService;
-        private IFicStateService _tokenService => _stateService;
-        private IFicStateService m => _stateService;
-        private IFicStateService repository => _stateService;
-        private IStaticCacheManager _cache => _staticCacheManager;
-        private IStaticCacheManager _cacheManager => _staticCacheManager;
-        private IStaticCacheManager w => _staticCacheManager;
-        private IStaticCacheManager cacheService => _staticCacheManager;
-        private ISettingService v => _settingService;
-        private ISettingService settingService => _settingService;
-        private ILogger p => _logger;
-        private INopFileProvider _nopFileProvider => _fileProvider;
-        private IOrderService OrderService => _orderService;
 
         #endregion
 
@@ -822,18 +788,18 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
         protected virtual string GetPdfPath(int documentId, string fileName)
         {
-            var directory = _nopFileProvider.MapPath("~/Plugins/Misc.FattureInCloud/DocumentPdf");
-            if (!_nopFileProvider.DirectoryExists(directory))
-                _nopFileProvider.CreateDirectory(directory);
+            var directory = _fileProvider.MapPath("~/Plugins/Misc.FattureInCloud/DocumentPdf");
+            if (!_fileProvider.DirectoryExists(directory))
+                _fileProvider.CreateDirectory(directory);
 
-            return _nopFileProvider.Combine(directory, $"{documentId}-{fileName}");
+            return _fileProvider.Combine(directory, $"{documentId}-{fileName}");
         }
 
         protected virtual async Task<(byte[] Content, string Path, string Error, bool IsConnectionProblem, DateTime? RetryAtUtc)> GetDocumentPdfAsync(int documentId, string fileName, FicConnection connection)
         {
             var path = GetPdfPath(documentId, fileName);
-            if (_nopFileProvider.FileExists(path))
-                return (await _nopFileProvider.ReadAllBytesAsync(path), path, null, false, null);
+            if (_fileProvider.FileExists(path))
+                return (await _fileProvider.ReadAllBytesAsync(path), path, null, false, null);
 
             var document = await _ficHttpClient.GetDocumentAsync(connection, documentId);
             if (!document.IsSuccess || document.Data?.Data == null)
@@ -843,7 +809,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             if (!pdf.IsSuccess || content == null || content.Length == 0)
                 return (null, null, pdf.Error ?? "FIC ha restituito un PDF vuoto.", false, null);
 
-            await _nopFileProvider.WriteAllBytesAsync(path, content);
+            await _fileProvider.WriteAllBytesAsync(path, content);
 
             return (content, path, null, false, null);
         }
@@ -856,19 +822,19 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             var maxAttempts = Math.Max(1, settings.MaxUploadAttempts);
             var exhausted = RegisterFailedAttempt(record, settings, error, retryable);
             record.DocumentStatus = exhausted ? FicDocumentStatus.Abandoned : FicDocumentStatus.Failed;
-            await _ficOrderSyncService.UpdateAsync(record);
-            await _ficLogService.LogAsync(settings, record.StoreId, FicLogType.Document, FicLogLevel.Warning, $"Errore documento {GetDocumentNumber(record)} per ordine {GetOrderNumber(order, record)} (tentativo {record.Attempts}/{maxAttempts}): {error}", details, record.OrderId);
+            await _orderSyncService.UpdateAsync(record);
+            await _logService.LogAsync(settings, record.StoreId, FicLogType.Document, FicLogLevel.Warning, $"Errore documento {GetDocumentNumber(record)} per ordine {GetOrderNumber(order, record)} (tentativo {record.Attempts}/{maxAttempts}): {error}", details, record.OrderId);
         }
 
         public virtual async Task<(byte[] Content, string FileName, string Error)> GetInvoicePdfAsync(int orderId)
         {
-            var record = await _ficOrderSyncService.GetByOrderIdAsync(orderId);
+            var record = await _orderSyncService.GetByOrderIdAsync(orderId);
             if (record == null || record.DocumentId <= 0)
                 return (null, null, "Documento non trovato.");
 
             var settings = await _settingService.LoadSettingAsync<FattureInCloudSettings>(record.StoreId);
 
-            var token = await _ficStateService.GetTokenAsync(record.StoreId);
+            var token = await _stateService.GetTokenAsync(record.StoreId);
             if (!token.HasToken)
                 return (null, null, "Token di autenticazione non disponibile.");
 
@@ -881,13 +847,13 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
         public virtual async Task<(byte[] Content, string FileName, string Error)> GetCreditNotePdfAsync(int refundId)
         {
-            var refund = await _ficOrderSyncService.GetRefundByIdAsync(refundId);
+            var refund = await _orderSyncService.GetRefundByIdAsync(refundId);
             if (refund == null || refund.CreditNoteId <= 0)
                 return (null, null, "Nota di credito non trovata.");
 
             var settings = await _settingService.LoadSettingAsync<FattureInCloudSettings>(refund.StoreId);
 
-            var token = await _ficStateService.GetTokenAsync(refund.StoreId);
+            var token = await _stateService.GetTokenAsync(refund.StoreId);
             if (!token.HasToken)
                 return (null, null, "Token di autenticazione non disponibile.");
 
@@ -964,26 +930,26 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 var reason = await GetRejectionReasonAsync(connection, record.DocumentId);
                 record.EInvoiceError = CommonHelper.EnsureMaximumLength($"{raw}|{reason ?? FattureInCloudDefaults.UnknownRejectionReason}", 4000);
 
-                await _ficLogService.LogAsync(settings, record.StoreId,
+                await _logService.LogAsync(settings, record.StoreId,
                     message: $"{FattureInCloudDefaults.LogLog.eInvNotReceived}: {GetDocumentNumber(record)} (Order #{record.OrderId}) {FattureInCloudDefaults.LogLog.eInvRejectedReason} {raw} - {reason ?? FattureInCloudDefaults.UnknownRejectionReason} {FattureInCloudDefaults.LogLog.correctAndResend}", logType: FicLogType.EInvoice, logLevel: FicLogLevel.Error, orderId: record.OrderId);
 
                 await AddOrderNoteAsync(record.OrderId, $"{FattureInCloudDefaults.OrderNote.eInvReadyToBeSend} {GetDocumentNumber(record)} {FattureInCloudDefaults.LogLog.eInvRejectedReason} {raw} - {reason ?? FattureInCloudDefaults.UnknownRejectionReason} {FattureInCloudDefaults.OrderNote.correctAndResend}.");
             }
             else if (string.Equals(raw, FattureInCloudDefaults.EInvoiceStatus.NotSent, StringComparison.InvariantCultureIgnoreCase))
             {
-                await _ficLogService.LogAsync(settings, record.StoreId,
+                await _logService.LogAsync(settings, record.StoreId,
                     message: $"eInvoice {GetDocumentNumber(record)} (Order #{record.OrderId}) {FattureInCloudDefaults.LogLog.eInvNotSent}.", logType: FicLogType.EInvoice, logLevel: FicLogLevel.Success, orderId: record.OrderId);
             }
             else if (string.Equals(raw, FattureInCloudDefaults.EInvoiceStatus.Sent, StringComparison.InvariantCultureIgnoreCase))
             {
-                await _ficLogService.LogAsync(settings, record.StoreId,
+                await _logService.LogAsync(settings, record.StoreId,
                     message: $"eInvoice {GetDocumentNumber(record)} (Order #{record.OrderId}) {FattureInCloudDefaults.LogLog.eInvSent} {FattureInCloudDefaults.LogLog.waitApprove}", logType: FicLogType.EInvoice, logLevel: FicLogLevel.Success, orderId: record.OrderId);
 
                 await AddOrderNoteAsync(record.OrderId, $"eInvoice {GetDocumentNumber(record)} {FattureInCloudDefaults.OrderNote.eInvSent}");
             }
             else
             {
-                await _ficLogService.LogAsync(settings, record.StoreId,
+                await _logService.LogAsync(settings, record.StoreId,
                     message: $"eInvoice {GetDocumentNumber(record)} (Order #{record.OrderId}) {FattureInCloudDefaults.LogLog.eInvChangedStatus}: {raw}", logType: FicLogType.EInvoice, logLevel: FicLogLevel.Success, orderId: record.OrderId);
             }
 
@@ -1026,14 +992,14 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 var reason = await GetRejectionReasonAsync(connection, refund.CreditNoteId);
                 refund.EInvoiceError = CommonHelper.EnsureMaximumLength($"{raw}: {reason ?? FattureInCloudDefaults.UnknownRejectionReason}", 4000);
 
-                await _ficLogService.LogAsync(settings, refund.StoreId,
+                await _logService.LogAsync(settings, refund.StoreId,
                     message: $"{FattureInCloudDefaults.LogLog.nCrEInvNotReceived}: {GetCreditNoteNumber(refund)} (Order #{refund.OrderId}) {FattureInCloudDefaults.LogLog.eInvRejectedReason} {raw} - {reason ?? FattureInCloudDefaults.UnknownRejectionReason} {FattureInCloudDefaults.LogLog.correctAndResend}", logType: FicLogType.EInvoice, logLevel: FicLogLevel.Error, orderId: refund.OrderId);
 
                 await AddOrderNoteAsync(refund.OrderId, $"{FattureInCloudDefaults.OrderNote.eInvReadyToBeSend} {GetCreditNoteNumber(refund)} {FattureInCloudDefaults.LogLog.nCrEInvRejectedReason} {raw}: {reason ?? FattureInCloudDefaults.UnknownRejectionReason}. {FattureInCloudDefaults.OrderNote.correctAndResend}.");
             }
             else
             {
-                await _ficLogService.LogAsync(settings, refund.StoreId,
+                await _logService.LogAsync(settings, refund.StoreId,
                     message: $"nCrEInvoice {GetCreditNoteNumber(refund)} (Order #{refund.OrderId}) {FattureInCloudDefaults.LogLog.eInvChangedStatus}: {raw}", logType: FicLogType.EInvoice, logLevel: FicLogLevel.Success, orderId: refund.OrderId);
             }
 
@@ -1069,8 +1035,6 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
         #endregion
         #region E-Invoice / Agenzia delle Entrate
 
-        private IFicLogService _ficLogService => _logService;
-        private IFicOrderSyncService _syncService => _orderSyncService;
 
         /// <summary>
         /// Manda a FIC la comunicazione al Sistema di Interscambio. Sui fallimenti riprova fino a
@@ -1083,21 +1047,21 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             if (attempt.StopRun)
             {
                 record.NextAttemptOnUtc = GetPostponeUntilUtc(attempt.RetryAtUtc);
-                await _syncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
                 return (null, true, attempt.Error);
             }
 
             if (attempt.NotEInvoice)
             {
                 record.EInvoiceState = FicEInvoiceStatus.NotCreated;
-                await _syncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
                 return (null, false, DataContent.ficEinvoiceNotEInvoice);
             }
 
             if (attempt.AlreadySent)
             {
                 if (await ApplyEInvoiceStatusAsync(record, attempt.RawStatus, settings, connection))
-                    await _syncService.UpdateAsync(record);
+                    await _orderSyncService.UpdateAsync(record);
                 return (null, false, $"{DataContent.ficEinvoiceAlreadySentPat}{attempt.RawStatus}{DataContent.ficEinvoiceAlreadySentPat2}");
             }
 
@@ -1109,9 +1073,9 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
                 record.EInvoiceState = abandoned ? FicEInvoiceStatus.Abandoned : FicEInvoiceStatus.Failed;
                 record.EInvoiceError = CommonHelper.EnsureMaximumLength(attempt.Error, 4000);
-                await _syncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
 
-                await _ficLogService.LogAsync(settings, record.StoreId, FicLogType.EInvoice, FicLogLevel.Error,
+                await _logService.LogAsync(settings, record.StoreId, FicLogType.EInvoice, FicLogLevel.Error,
                     $"{DataContent.ficEinvoiceUploadInvoicePat}{GetDocumentNumber(record)}{DataContent.ficEinvoiceUploadInvoicePat2}{record.OrderId}{DataContent.ficEinvoiceUploadInvoicePat3}{record.EInvoiceAttempts}{DataContent.ficEinvoiceUploadInvoicePat4}{maxAttempts}{DataContent.ficEinvoiceUploadInvoicePat5}{attempt.Error}",
                     attempt.Details, record.OrderId);
                 await AddOrderNoteAsync(record.OrderId,
@@ -1125,8 +1089,8 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             {
                 record.EInvoiceState = FicEInvoiceStatus.NotSent;
                 record.EInvoiceError = $"{DataContent.ficEinvoiceDryRunPat}{DateTime.UtcNow:u}{DataContent.ficEinvoiceDryRunPat2}";
-                await _syncService.UpdateAsync(record);
-                await _ficLogService.LogAsync(settings, record.StoreId, FicLogType.EInvoice, FicLogLevel.Success,
+                await _orderSyncService.UpdateAsync(record);
+                await _logService.LogAsync(settings, record.StoreId, FicLogType.EInvoice, FicLogLevel.Success,
                     $"{DataContent.ficEinvoiceUploadInvoicePat}{GetDocumentNumber(record)}{DataContent.ficEinvoiceUploadInvoicePat2}{record.OrderId}{DataContent.ficEinvoiceDryRunPat4}",
                     attempt.Details, record.OrderId);
                 return (true, false, null);
@@ -1136,9 +1100,9 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             record.EInvoiceStatus = DataContent.ficEinvoiceInvoiceStatus;
             record.EInvoiceSentOnUtc = DateTime.UtcNow;
             record.EInvoiceError = null;
-            await _syncService.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
 
-            await _ficLogService.LogAsync(settings, record.StoreId, FicLogType.EInvoice, FicLogLevel.Success,
+            await _logService.LogAsync(settings, record.StoreId, FicLogType.EInvoice, FicLogLevel.Success,
                 $"{DataContent.ficEinvoiceUploadInvoicePat}{GetDocumentNumber(record)}{DataContent.ficEinvoiceUploadInvoicePat2}{record.OrderId}{DataContent.ficEinvoicePat3}",
                 attempt.Details, record.OrderId);
             await AddOrderNoteAsync(record.OrderId,
@@ -1153,7 +1117,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
         protected virtual async Task<(bool? Sent, bool StopRun, string Error)> SendRefundEInvoiceAsync(
             FicRefundSync refund, FattureInCloudSettings settings, FicConnection connection)
         {
-            var order = await _syncService.GetByOrderIdAsync(refund.OrderId);
+            var order = await _orderSyncService.GetByOrderIdAsync(refund.OrderId);
             if (order != null && order.EInvoiceState != FicEInvoiceStatus.NotCreated
                 && order.EInvoiceState != FicEInvoiceStatus.Pending
                 && order.EInvoiceState != FicEInvoiceStatus.Accepted)
@@ -1163,21 +1127,21 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             if (attempt.StopRun)
             {
                 refund.NextAttemptOnUtc = GetPostponeUntilUtc(attempt.RetryAtUtc);
-                await _syncService.UpdateRefundAsync(refund);
+                await _orderSyncService.UpdateRefundAsync(refund);
                 return (null, true, attempt.Error);
             }
 
             if (attempt.NotEInvoice)
             {
                 refund.EInvoiceState = FicEInvoiceStatus.NotCreated;
-                await _syncService.UpdateRefundAsync(refund);
+                await _orderSyncService.UpdateRefundAsync(refund);
                 return (null, false, DataContent.ficEinvoiceRefundNotEInvoice);
             }
 
             if (attempt.AlreadySent)
             {
                 if (await ApplyEInvoiceStatusAsync(refund, attempt.RawStatus, settings, connection))
-                    await _syncService.UpdateRefundAsync(refund);
+                    await _orderSyncService.UpdateRefundAsync(refund);
                 return (null, false, $"{DataContent.ficEinvoiceRefundAlreadySentPat}{attempt.RawStatus}{DataContent.ficEinvoiceRefundAlreadySentPat2}");
             }
 
@@ -1189,9 +1153,9 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
                 refund.EInvoiceState = abandoned ? FicEInvoiceStatus.Abandoned : FicEInvoiceStatus.Failed;
                 refund.EInvoiceError = CommonHelper.EnsureMaximumLength(attempt.Error, 4000);
-                await _syncService.UpdateRefundAsync(refund);
+                await _orderSyncService.UpdateRefundAsync(refund);
 
-                await _ficLogService.LogAsync(settings, refund.StoreId, FicLogType.EInvoice, FicLogLevel.Error,
+                await _logService.LogAsync(settings, refund.StoreId, FicLogType.EInvoice, FicLogLevel.Error,
                     $"{DataContent.ficEinvoiceEmitRefund1}{GetCreditNoteNumber(refund)}{DataContent.ficEinvoiceEmitRefund2}{refund.OrderId}{DataContent.ficEinvoiceRefundUploadFailed1}{refund.EInvoiceAttempts}{DataContent.ficEinvoiceRefundUploadFailed2}{maxAttempts}{DataContent.ficEinvoiceRefundUploadFailed3}{attempt.Error}",
                     attempt.Details, refund.OrderId);
                 return (false, false, attempt.Error);
@@ -1202,8 +1166,8 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             {
                 refund.EInvoiceState = FicEInvoiceStatus.NotSent;
                 refund.EInvoiceError = $"{DataContent.ficEinvoiceRefundDryRunPat}{DateTime.UtcNow:u}{DataContent.ficEinvoiceRefundDryRunPat3}";
-                await _syncService.UpdateRefundAsync(refund);
-                await _ficLogService.LogAsync(settings, refund.StoreId, FicLogType.EInvoice, FicLogLevel.Success,
+                await _orderSyncService.UpdateRefundAsync(refund);
+                await _logService.LogAsync(settings, refund.StoreId, FicLogType.EInvoice, FicLogLevel.Success,
                     $"{DataContent.ficEinvoiceEmitRefund1}{GetCreditNoteNumber(refund)}{DataContent.ficEinvoiceEmitRefund2}{refund.OrderId}{DataContent.ficEinvoiceRefundDryRunPat2}",
                     attempt.Details, refund.OrderId);
                 return (true, false, null);
@@ -1213,9 +1177,9 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             refund.EInvoiceStatus = DataContent.ficEinvoiceRefundAlreadySentInvoiceStatus;
             refund.EInvoiceSentOnUtc = DateTime.UtcNow;
             refund.EInvoiceError = null;
-            await _syncService.UpdateRefundAsync(refund);
+            await _orderSyncService.UpdateRefundAsync(refund);
 
-            await _ficLogService.LogAsync(settings, refund.StoreId, FicLogType.EInvoice, FicLogLevel.Success,
+            await _logService.LogAsync(settings, refund.StoreId, FicLogType.EInvoice, FicLogLevel.Success,
                 $"{DataContent.ficEinvoiceEmitRefund1}{GetCreditNoteNumber(refund)}{DataContent.ficEinvoiceEmitRefund2}{refund.OrderId}{DataContent.ficEinvoiceRefundSentPat}",
                 attempt.Details, refund.OrderId);
             await AddOrderNoteAsync(refund.OrderId,
@@ -1230,7 +1194,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             Store store, FattureInCloudSettings settings, FicConnection connection,
             FicRunResult runResult)
         {
-            foreach (var sync in await l.GetDueEInvoicesAsync(store.Id, DateTime.UtcNow, 50))
+            foreach (var sync in await _orderSyncService.GetDueEInvoicesAsync(store.Id, DateTime.UtcNow, 50))
             {
                 try
                 {
@@ -1242,11 +1206,11 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 }
                 catch (Exception ex)
                 {
-                    await p.ErrorAsync($"{FattureInCloudDefaults.LogPrefix} E-invoice send failed for order #{sync.OrderId}", ex);
+                    await _logger.ErrorAsync($"{FattureInCloudDefaults.LogPrefix} E-invoice send failed for order #{sync.OrderId}", ex);
                 }
             }
 
-            foreach (var refund in await l.GetDueRefundEInvoicesAsync(store.Id, DateTime.UtcNow, 50))
+            foreach (var refund in await _orderSyncService.GetDueRefundEInvoicesAsync(store.Id, DateTime.UtcNow, 50))
             {
                 try
                 {
@@ -1258,7 +1222,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 }
                 catch (Exception ex)
                 {
-                    await p.ErrorAsync($"{FattureInCloudDefaults.LogPrefix} E-invoice send failed for refund on order #{refund.OrderId}", ex);
+                    await _logger.ErrorAsync($"{FattureInCloudDefaults.LogPrefix} E-invoice send failed for refund on order #{refund.OrderId}", ex);
                 }
             }
 
@@ -1429,18 +1393,18 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
         protected virtual async Task<(IList<FicVatType> VatTypes, string? ErrorMessage, string? ErrorDetails, bool IsConnectionProblem, DateTime? RetryAtUtc)> LoadVatTypesAsync(
             FattureInCloudSettings settings, FicConnection connection)
         {
-            var cacheKey = w.PrepareKeyForDefaultCache(FicCacheKeys.VatTypesCacheKey, connection.StoreId, connection.CompanyId);
+            var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(FicCacheKeys.VatTypesCacheKey, connection.StoreId, connection.CompanyId);
             cacheKey.CacheTime = 60;
 
-            var cached = await w.GetAsync<List<FicVatType>>(cacheKey, (List<FicVatType>?)null);
+            var cached = await _staticCacheManager.GetAsync<List<FicVatType>>(cacheKey, (List<FicVatType>?)null);
             if (cached is not null && cached.Any())
                 return (cached, null, null, false, null);
 
-            var response = await e.GetVatTypesAsync(connection);
+            var response = await _ficHttpClient.GetVatTypesAsync(connection);
             if (!response.IsSuccess || response.Data?.Data is null)
                 return (new List<FicVatType>(), $"Could not read the VAT types: {response.Error ?? "unknown error"}", response.FormatDetails(), response.IsConnectionProblem, response.RetryAtUtc);
 
-            await w.SetAsync(cacheKey, response.Data.Data);
+            await _staticCacheManager.SetAsync(cacheKey, response.Data.Data);
             return (response.Data.Data, null, null, false, null);
         }
 
@@ -1471,7 +1435,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
             while (page <= 10)
             {
-                var response = await _httpClient.ListDocumentsAsync(connection, documentType, filter, "date", page);
+                var response = await _ficHttpClient.ListDocumentsAsync(connection, documentType, filter, "date", page);
 
                 if (!response.IsSuccess && response.IsValidationError && filterIndex < filters.Count - 1)
                 {
@@ -1567,7 +1531,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
             if (!document.Number.HasValue || document.PaymentsList == null)
             {
-                var fetched = await _httpClient.GetDocumentAsync(connection, record.DocumentId);
+                var fetched = await _ficHttpClient.GetDocumentAsync(connection, record.DocumentId);
 
                 if (fetched.IsSuccess && fetched.Data?.Data != null)
                     document = fetched.Data.Data;
@@ -2066,7 +2030,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                     await _logger.ErrorAsync($"FattureInCloud run of store {store.Id} ({store.Name}) failed", exception);
 
                     var ficSettingsForStore = await _settingService.LoadSettingAsync<FattureInCloudSettings>(store.Id);
-                    await _log.LogAsync(ficSettingsForStore, store.Id, FicLogType.Connection, FicLogLevel.Error, "FattureInCloud run of store " + store.Name + " failed: " + exception.Message, exception.ToString());
+                    await _logService.LogAsync(ficSettingsForStore, store.Id, FicLogType.Connection, FicLogLevel.Error, "FattureInCloud run of store " + store.Name + " failed: " + exception.Message, exception.ToString());
                 }
             }
 
@@ -2105,7 +2069,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 if (!enabledByStore[order.StoreId])
                     continue;
 
-                var existing = await _syncService.GetByOrderIdAsync(order.Id);
+                var existing = await _orderSyncService.GetByOrderIdAsync(order.Id);
 
                 if (existing?.Status == FicSyncStatus.Uploaded && existing.DocumentId > 0)
                 {
@@ -2133,10 +2097,10 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                     if (requeued)
                     {
                         existing.LastSource = source;
-                        await _syncService.UpdateAsync(existing);
+                        await _orderSyncService.UpdateAsync(existing);
                     }
 
-                    foreach (var refund in await _syncService.GetRefundsByOrderIdAsync(order.Id))
+                    foreach (var refund in await _orderSyncService.GetRefundsByOrderIdAsync(order.Id))
                     {
                         var refundRequeued = false;
 
@@ -2165,7 +2129,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
                         if (refundRequeued)
                         {
-                            await _syncService.UpdateRefundAsync(refund);
+                            await _orderSyncService.UpdateRefundAsync(refund);
                             requeued = true;
                         }
                     }
@@ -2182,7 +2146,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 if (GetExportBlocker(order, settings, source) != null)
                     continue;
 
-                var sync = existing ?? await _syncService.GetOrCreateAsync(order, FicSyncStatus.Pending, source);
+                var sync = existing ?? await _orderSyncService.GetOrCreateAsync(order, FicSyncStatus.Pending, source);
 
                 // Human user intent: a retry on an order they look at resets the automatic attempts
                 if (sync.Status == FicSyncStatus.Abandoned || sync.Status == FicSyncStatus.Skipped)
@@ -2191,7 +2155,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 sync.Status = FicSyncStatus.Pending;
                 sync.NextAttemptOnUtc = null;
                 sync.LastSource = source;
-                await _syncService.UpdateAsync(sync);
+                await _orderSyncService.UpdateAsync(sync);
                 queued++;
                 settings = null;
             }
@@ -2370,9 +2334,9 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             refund.LastError = CommonHelper.EnsureMaximumLength(reason, 4000);
             refund.NextAttemptOnUtc = null;
 
-            await _syncService.UpdateRefundAsync(refund);
+            await _orderSyncService.UpdateRefundAsync(refund);
 
-            await _log.LogAsync(settings, refund.StoreId, FicLogType.CreditNote, FicLogLevel.Warning, DescribeRefund(refund, order) + " not issued: " + reason, orderId: refund.OrderId);
+            await _logService.LogAsync(settings, refund.StoreId, FicLogType.CreditNote, FicLogLevel.Warning, DescribeRefund(refund, order) + " not issued: " + reason, orderId: refund.OrderId);
         }
 
         /// <summary>
@@ -2388,11 +2352,11 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
             refund.Status = abandoned ? FicRefundStatus.Abandoned : FicRefundStatus.Failed;
 
-            await _syncService.UpdateRefundAsync(refund);
+            await _orderSyncService.UpdateRefundAsync(refund);
 
             var description = DescribeRefund(refund, order);
 
-            await _log.LogAsync(settings, refund.StoreId, FicLogType.CreditNote, FicLogLevel.Error, $"{description} failed (attempt {refund.Attempts}/{maxAttempts}): {error}", details, refund.OrderId);
+            await _logService.LogAsync(settings, refund.StoreId, FicLogType.CreditNote, FicLogLevel.Error, $"{description} failed (attempt {refund.Attempts}/{maxAttempts}): {error}", details, refund.OrderId);
 
             await AddOrderNoteAsync(refund.OrderId, $"{description} failed (attempt {refund.Attempts}/{maxAttempts}): {error}" + (abandoned ? " Maximum attempts reached, to retry with: nopCommerce:FattureInCloud:ForceOrderExport" : " Next attempt on " + $"{refund.NextAttemptOnUtc:f} UTC"), false);
         }
@@ -2405,8 +2369,8 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             refund.LastError = CommonHelper.EnsureMaximumLength(error, 4000);
             refund.NextAttemptOnUtc = GetPostponeUntilUtc(retryAtUtc);
 
-            await _syncService.UpdateRefundAsync(refund);
-            await _log.LogAsync(settings, refund.StoreId, FicLogType.Connection, FicLogLevel.Error, $"Credit note postponed: {error}. Next attempt on {refund.NextAttemptOnUtc:f} UTC", orderId: refund.OrderId);
+            await _orderSyncService.UpdateRefundAsync(refund);
+            await _logService.LogAsync(settings, refund.StoreId, FicLogType.Connection, FicLogLevel.Error, $"Credit note postponed: {error}. Next attempt on {refund.NextAttemptOnUtc:f} UTC", orderId: refund.OrderId);
         }
 
         /// <summary>
@@ -2422,8 +2386,8 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             refund.UncertainMarker = null;
             refund.CompletedOnUtc = DateTime.UtcNow;
 
-            await _syncService.UpdateRefundAsync(refund);
-            await _log.LogAsync(settings, refund.StoreId, FicLogType.CreditNote, string.IsNullOrEmpty(warning) ? FicLogLevel.Success : FicLogLevel.Warning, message + (string.IsNullOrEmpty(warning) ? string.Empty : ". " + warning), details, refund.OrderId);
+            await _orderSyncService.UpdateRefundAsync(refund);
+            await _logService.LogAsync(settings, refund.StoreId, FicLogType.CreditNote, string.IsNullOrEmpty(warning) ? FicLogLevel.Success : FicLogLevel.Warning, message + (string.IsNullOrEmpty(warning) ? string.Empty : ". " + warning), details, refund.OrderId);
             await AddOrderNoteAsync(refund.OrderId, message, false);
         }
 
@@ -2435,14 +2399,14 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
         /// </param>
         protected virtual async Task RequeueSkippedRefundsAsync(int orderId)
         {
-            foreach (var refund in await _syncService.GetRefundsByOrderIdAsync(orderId))
+            foreach (var refund in await _orderSyncService.GetRefundsByOrderIdAsync(orderId))
             {
                 if (refund.Status == FicRefundStatus.Skipped && refund.CreditNoteId <= 0)
                 {
                     refund.Status = FicRefundStatus.Pending;
                     refund.Attempts = 0;
                     refund.NextAttemptOnUtc = null;
-                    await _syncService.UpdateRefundAsync(refund);
+                    await _orderSyncService.UpdateRefundAsync(refund);
                 }
             }
         }
@@ -2475,7 +2439,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
         protected virtual async Task<(bool? Retry, bool IsCancellation)> CompleteKnownCreditNoteAsync(FicRefundSync refund, FicOrderSync record, Order order,
             FattureInCloudSettings settings, FicConnection connection)
         {
-            FicResponse<FicDataResponse<FicIssuedDocument>> creditNoteResponse = await HttpClient.GetDocumentAsync(connection, refund.CreditNoteId);
+            FicResponse<FicDataResponse<FicIssuedDocument>> creditNoteResponse = await _ficHttpClient.GetDocumentAsync(connection, refund.CreditNoteId);
 
             if (creditNoteResponse.IsSuccess && creditNoteResponse.Data?.Data is not null)
             {
@@ -2489,7 +2453,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             if (refund.RefundType == FicRefundType.Void && record.Status != FicSyncStatus.Voided)
             {
                 record.Status = FicSyncStatus.Voided;
-                await FicOrderSyncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
             }
 
             var createdBy = DescribeRefund(refund, order) +
@@ -2500,14 +2464,14 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
         protected virtual async Task<(bool? Retry, bool IsCancellation)> SendRefundAsync(FicRefundSync refund, FattureInCloudSettings settings, FicConnection connection, UploadSource source)
         {
-            var order = await OrderService.GetOrderByIdAsync(refund.OrderId);
+            var order = await _orderService.GetOrderByIdAsync(refund.OrderId);
             if (order is null)
             {
                 await SkipRefundAsync(refund, null, settings, "The nopCommerce order no longer exists.");
                 return (null, false);
             }
 
-            var record = await FicOrderSyncService.GetByOrderIdAsync(refund.OrderId);
+            var record = await _orderSyncService.GetByOrderIdAsync(refund.OrderId);
 
             if (record is not null && refund.CreditNoteId > 0)
                 return await CompleteKnownCreditNoteAsync(refund, record, order, settings, connection);
@@ -2518,7 +2482,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 {
                     refund.LastError = "The invoice has not been sent to Fatture in Cloud yet.";
                     refund.NextAttemptOnUtc = DateTime.UtcNow.AddMinutes(10);
-                    await FicOrderSyncService.UpdateRefundAsync(refund);
+                    await _orderSyncService.UpdateRefundAsync(refund);
                     return (null, false);
                 }
 
@@ -2539,7 +2503,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 return (null, false);
             }
 
-            var orderRefunds = await FicOrderSyncService.GetRefundsByOrderIdAsync(order.Id);
+            var orderRefunds = await _orderSyncService.GetRefundsByOrderIdAsync(order.Id);
             return await TrySyncRefundAsync(refund, record, order, orderRefunds, connection, settings);
         }
 
@@ -2577,8 +2541,8 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 CreatedOnUtc = now,
                 UpdatedOnUtc = now
             };
-            await FicOrderSyncService.InsertRefundAsync(refund);
-            await FicLogService.LogAsync(settings, order.StoreId, FicLogType.CreditNote, FicLogLevel.Warning,
+            await _orderSyncService.InsertRefundAsync(refund);
+            await _logService.LogAsync(settings, order.StoreId, FicLogType.CreditNote, FicLogLevel.Warning,
                 DescribeRefund(refund, order) + " detected: " + refund.LastError, orderId: order.Id);
             await AddOrderNoteAsync(order.Id, DescribeRefund(refund, order) + " detected: " + refund.LastError, false, 0);
         }
@@ -2610,9 +2574,9 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                         pageSize: 200);
 
                     var orderIds = orders.Select(order => order.Id).ToArray();
-                    var records = (await _ficOrderSyncService.GetByOrderIdsAsync(orderIds))
+                    var records = (await _orderSyncService.GetByOrderIdsAsync(orderIds))
                         .ToDictionary(record => record.OrderId);
-                    var refunds = (await _ficOrderSyncService.GetRefundsByOrderIdsAsync(orderIds))
+                    var refunds = (await _orderSyncService.GetRefundsByOrderIdsAsync(orderIds))
                         .ToLookup(refund => refund.OrderId);
 
                     foreach (var order in orders)
@@ -2629,7 +2593,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                         if (notes.Any(note => note.CreatedOnUtc > DateTime.UtcNow.AddMinutes(-10)))
                             continue;
 
-                        var orderRefunds = await _ficOrderSyncService.GetRefundsByOrderIdAsync(order.Id);
+                        var orderRefunds = await _orderSyncService.GetRefundsByOrderIdAsync(order.Id);
                         missedRefund = GetMissedRefund(order, record, orderRefunds, cancellation);
                         if (missedRefund == null)
                             continue;
@@ -2656,7 +2620,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 if (!settings.Enabled || !settings.SyncRefunds)
                     return;
 
-                var refunds = await _ficOrderSyncService.GetRefundsByOrderIdAsync(order.Id);
+                var refunds = await _orderSyncService.GetRefundsByOrderIdAsync(order.Id);
                 var hasNonVoidRefund = refunds
                     .Where(refund => refund.RefundType != FicRefundType.Void)
                     .ToList()
@@ -2666,7 +2630,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 var refundType = isFullRefund ? FicRefundType.Full : FicRefundType.Partial;
 
                 var now = DateTime.UtcNow;
-                await _ficOrderSyncService.InsertRefundAsync(new FicRefundSync
+                await _orderSyncService.InsertRefundAsync(new FicRefundSync
                 {
                     OrderId = order.Id,
                     StoreId = order.StoreId,
@@ -2695,18 +2659,18 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 if (!settings.Enabled || !settings.VoidCancelledOrders)
                     return;
 
-                var record = await _ficOrderSyncService.GetByOrderIdAsync(order.Id);
+                var record = await _orderSyncService.GetByOrderIdAsync(order.Id);
                 if (record?.Status != FicSyncStatus.Uploaded || record.DocumentId <= 0)
                     return;
 
-                var refunds = await _ficOrderSyncService.GetRefundsByOrderIdAsync(order.Id);
+                var refunds = await _orderSyncService.GetRefundsByOrderIdAsync(order.Id);
                 var hasActiveVoid = refunds.Any(refund => refund.RefundType == FicRefundType.Void && refund.Status != FicRefundStatus.Skipped);
                 var hasFullRefund = refunds.Any(refund => refund.RefundType == FicRefundType.Full && refund.Status != FicRefundStatus.Skipped);
                 if (hasActiveVoid || hasFullRefund)
                     return;
 
                 var now = DateTime.UtcNow;
-                await _ficOrderSyncService.InsertRefundAsync(new FicRefundSync
+                await _orderSyncService.InsertRefundAsync(new FicRefundSync
                 {
                     OrderId = order.Id,
                     StoreId = order.StoreId,
@@ -2739,9 +2703,9 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
             await _orderProcessingService.MarkOrderAsPaidAsync(order);
             record.MarkedPaidOnUtc = DateTime.UtcNow;
-            await _ficOrderSyncService.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
             var paidOn = record.PaidOnUtc.HasValue ? $" ({record.PaidOnUtc:O})." : ".";
-            await _ficLogService.LogAsync(settings, record.StoreId, FicLogType.Payment, FicLogLevel.Success,
+            await _logService.LogAsync(settings, record.StoreId, FicLogType.Payment, FicLogLevel.Success,
                 $"Order #{order.CustomOrderNumber} marked as paid from FIC document {GetDocumentNumber(record)}" + paidOn,
                 orderId: order.Id);
             await AddOrderNoteAsync(order.Id, $"Fatture in Cloud: order marked as paid from document {GetDocumentNumber(record)}.");
@@ -2755,7 +2719,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
             var markedPaid = 0;
             var createdFromUtc = DateTime.UtcNow.AddDays(-7);
-            foreach (var record in await _ficOrderSyncService.GetPaidNotMarkedAsync(storeId, createdFromUtc, 20))
+            foreach (var record in await _orderSyncService.GetPaidNotMarkedAsync(storeId, createdFromUtc, 20))
             {
                 if (await TryMarkOrderPaidAsync(record, settings))
                     markedPaid++;
@@ -2789,10 +2753,10 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
             var changed = requestChanged || !before.Equals((record.DocumentNumber, record.Numeration, record.DocumentTotal, record.PaymentStatusId, record.EInvoiceStatusId, record.EInvoiceStatus, record.DocumentDate, record.ClientId));
             if (changed)
-                await _ficOrderSyncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
 
             if (record.PaymentStatus == FicPaymentStatus.Reversed && oldPaymentStatus != FicPaymentStatus.Reversed)
-                await _ficLogService.LogAsync(settings, record.StoreId, FicLogType.Payment, FicLogLevel.Warning,
+                await _logService.LogAsync(settings, record.StoreId, FicLogType.Payment, FicLogLevel.Warning,
                     $"FIC document {GetDocumentNumber(record)} for order #{record.OrderId} was reversed.", orderId: record.OrderId);
 
             var markedPaid = record.PaymentStatus == FicPaymentStatus.Paid && await TryMarkOrderPaidAsync(record, settings);
@@ -2818,7 +2782,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
             var changed = requestChanged || !before.Equals((refund.CreditNoteNumber, refund.Numeration, refund.EInvoiceStatusId, refund.EInvoiceStatus));
             if (changed)
-                await _ficOrderSyncService.UpdateRefundAsync(refund);
+                await _orderSyncService.UpdateRefundAsync(refund);
 
             return changed;
         }
@@ -2832,7 +2796,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
         {
             var connectionId = connection.CompanyId;
             var stateName = I("3B2DC48DC72E5F17") + connectionId.ToString(CultureInfo.InvariantCulture);
-            var previousCheck = await m.GetValueAsync<string>(stateName, connection.StoreId) ?? string.Empty;
+            var previousCheck = await _stateService.GetValueAsync<string>(stateName, connection.StoreId) ?? string.Empty;
             var checkStart = FicHttpClient.ToItalianDateTime(DateTime.UtcNow);
             var state = previousCheck.Split('|');
             var startType = 0;
@@ -2863,15 +2827,15 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 {
                     if (pagesLeft-- <= 0)
                     {
-                        await m.SetValueAsync(stateName, FicHttpClient.FormatDateTime(from) + I("2B03C24F47D01F0A") + typeIndex + I("2B03C24F47D01F0A") + Math.Max(1, page - 1), connection.StoreId);
+                        await _stateService.SetValueAsync(stateName, FicHttpClient.FormatDateTime(from) + I("2B03C24F47D01F0A") + typeIndex + I("2B03C24F47D01F0A") + Math.Max(1, page - 1), connection.StoreId);
                         return null;
                     }
-                    var response = await e.ListDocumentsAsync(connection, type, filter, I("5DF38F931CDAC34230FC615A26A3A03A"), page);
+                    var response = await _ficHttpClient.ListDocumentsAsync(connection, type, filter, I("5DF38F931CDAC34230FC615A26A3A03A"), page);
                     if (!response.IsSuccess && response.IsValidationError && !dateOnly)
                     {
                         dateOnly = true;
                         filter = I("98DE2537CCEDD3A3C8C26CAF675DF92D") + FicHttpClient.FormatDate(from.Date) + I("E6EAE5F80273E25196AE5924F829A8E2");
-                        response = await e.ListDocumentsAsync(connection, type, filter, I("5DF38F931CDAC34230FC615A26A3A03A"), page);
+                        response = await _ficHttpClient.ListDocumentsAsync(connection, type, filter, I("5DF38F931CDAC34230FC615A26A3A03A"), page);
                     }
                     if (!response.IsSuccess && response.StatusCode == 403 && !response.IsRateLimited && !string.Equals(response.ErrorCode, I("3C1E7ADEF98AE151"), StringComparison.InvariantCultureIgnoreCase))
                     {
@@ -2882,7 +2846,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                     {
                         if (response.IsConnectionProblem)
                             return response.Error;
-                        await k.LogAsync(await LoadStoreSettingsAsync(connection.StoreId), connection.StoreId, MelveVo.Plugin.Misc.FattureInCloud.Domain.FicLogType.PaymentStatus, MelveVo.Plugin.Misc.FattureInCloud.Domain.FicLogLevel.Error, I("D34A81E33E1CF4D0A7ADB02AE366B22D") + response.Error, response.FormatDetails());
+                        await _logService.LogAsync(await LoadStoreSettingsAsync(connection.StoreId), connection.StoreId, MelveVo.Plugin.Misc.FattureInCloud.Domain.FicLogType.PaymentStatus, MelveVo.Plugin.Misc.FattureInCloud.Domain.FicLogLevel.Error, I("D34A81E33E1CF4D0A7ADB02AE366B22D") + response.Error, response.FormatDetails());
                         return null;
                     }
                     var documents = (response.Data?.Data ?? new List<FicIssuedDocument>()).Where(i => i is { Id: > 0 }).ToList();
@@ -2890,7 +2854,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                     {
                         var byId = documents.GroupBy(item => item.Id!.Value).ToDictionary(group => group.Key, group => group.Last());
                         var ids = byId.Keys.ToArray();
-                        foreach (var record in await l.GetByDocumentIdsAsync(ids))
+                        foreach (var record in await _orderSyncService.GetByDocumentIdsAsync(ids))
                         {
                             if (record.CompanyId <= 0 || record.CompanyId == connection.CompanyId)
                             {
@@ -2899,7 +2863,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                                     runResult.OrdersMarkedPaid++;
                             }
                         }
-                        foreach (var refundRecord in await l.GetRefundsByCreditNoteIdsAsync(ids))
+                        foreach (var refundRecord in await _orderSyncService.GetRefundsByCreditNoteIdsAsync(ids))
                         {
                             if (refundRecord.CompanyId <= 0 || refundRecord.CompanyId == connection.CompanyId)
                                 await ApplyRefundStatusAsync(refundRecord, byId[refundRecord.CreditNoteId], await LoadStoreSettingsAsync(refundRecord.StoreId), connection);
@@ -2909,14 +2873,14 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                         break;
                 }
             }
-            await m.SetValueAsync(stateName, FicHttpClient.FormatDateTime(checkStart), connection.StoreId);
+            await _stateService.SetValueAsync(stateName, FicHttpClient.FormatDateTime(checkStart), connection.StoreId);
             return null;
 
             async Task<FattureInCloudSettings> LoadStoreSettingsAsync(int storeId)
             {
                 if (!settingsByStore.TryGetValue(storeId, out var storeSettings))
                 {
-                    storeSettings = await v.LoadSettingAsync<FattureInCloudSettings>(storeId);
+                    storeSettings = await _settingService.LoadSettingAsync<FattureInCloudSettings>(storeId);
                     settingsByStore[storeId] = storeSettings;
                 }
                 return storeSettings;
@@ -2987,21 +2951,21 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
         public virtual async Task<(MelveVo.Plugin.Misc.FattureInCloud.Domain.FicOrderSync? Sync, string? Error)> RefreshStatusManuallyAsync(int orderId)
         {
-            var record = await l.GetByOrderIdAsync(orderId);
+            var record = await _orderSyncService.GetByOrderIdAsync(orderId);
             if (record is not { DocumentId: > 0 })
                 return (record, I("8D0118B1E9DE372ED9BFB3E27535201260AD2A4A7F21533D"));
-            var settings = await v.LoadSettingAsync<FattureInCloudSettings>(record.StoreId);
-            if (!(await m.GetTokenAsync(record.StoreId)).HasToken)
+            var settings = await _settingService.LoadSettingAsync<FattureInCloudSettings>(record.StoreId);
+            if (!(await _stateService.GetTokenAsync(record.StoreId)).HasToken)
                 return (record, I("DFB4LFB9FDG0"));
             var connection = await GetConnectionAsync(settings, record.StoreId);
-            var response = await e.GetDocumentAsync(connection, record.DocumentId);
+            var response = await _ficHttpClient.GetDocumentAsync(connection, record.DocumentId);
             if (!response.IsSuccess || response.Data?.Data == null)
                 return (record, response.Error ?? I("44506EB9EDA7ACB9F60153B2B0C4FDF066B07491135500EDF8B9F890F80F39A3"));
             await ApplyDocumentStatusAsync(record, response.Data.Data, settings, connection);
-            var refunds = await l.GetRefundsByOrderIdAsync(orderId);
+            var refunds = await _orderSyncService.GetRefundsByOrderIdAsync(orderId);
             foreach (var refund in refunds.Where(refund => refund.CreditNoteId > 0))
             {
-                var refundResponse = await e.GetDocumentAsync(connection, refund.CreditNoteId);
+                var refundResponse = await _ficHttpClient.GetDocumentAsync(connection, refund.CreditNoteId);
                 if (refundResponse.IsSuccess && refundResponse.Data?.Data != null)
                     await ApplyRefundStatusAsync(refund, refundResponse.Data.Data, settings, connection);
             }
@@ -3021,19 +2985,19 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             if (string.IsNullOrWhiteSpace(state) || state.Length > 64 || !state.All(char.IsLetterOrDigit))
                 return (false, null, true);
 
-            var cacheKey = cacheService.PrepareKeyForDefaultCache(FicCacheKeys.OAuthStateCacheKey, state);
-            var storedStoreId = await cacheService.GetAsync(cacheKey, (string)null);
+            var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(FicCacheKeys.OAuthStateCacheKey, state);
+            var storedStoreId = await _staticCacheManager.GetAsync(cacheKey, (string)null);
             if (string.IsNullOrEmpty(storedStoreId) || !int.TryParse(storedStoreId, out var storeId))
                 return (false, null, true);
 
-            await cacheService.RemoveAsync(FicCacheKeys.OAuthStateCacheKey, state);
+            await _staticCacheManager.RemoveAsync(FicCacheKeys.OAuthStateCacheKey, state);
 
             if (string.IsNullOrWhiteSpace(code))
                 return (false, "", false);
 
-            var settings = await settingService.LoadSettingAsync<FattureInCloudSettings>(storeId);
+            var settings = await _settingService.LoadSettingAsync<FattureInCloudSettings>(storeId);
 
-            var response = await apiService.TokenAsync(new FicTokenRequest
+            var response = await _ficHttpClient.TokenAsync(new FicTokenRequest
             {
                 GrantType = FicGrantType.AuthorizationCode,
                 ClientId = settings.ClientId?.Trim(),
@@ -3044,7 +3008,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
             if (!response.IsSuccess)
             {
-                await logService.LogAsync(settings, storeId, FicLogType.Connection, FicLogLevel.Error,
+                await _logService.LogAsync(settings, storeId, FicLogType.Connection, FicLogLevel.Error,
                     "" + response.Error, response.FormatDetails(), 0, null);
                 return (false, response.Error, false);
             }
@@ -3053,14 +3017,14 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             var expiresAt = DateTime.UtcNow.AddSeconds(token.ExpiresIn is int seconds && seconds > 0 ? seconds : 86400);
 
             settings.AuthMode = FicAuthMode.OAuth;
-            await settingService.SaveSettingAsync(settings, x => x.AuthMode, storeId, false);
+            await _settingService.SaveSettingAsync(settings, x => x.AuthMode, storeId, false);
 
-            await repository.SaveTokenAsync(storeId, token.AccessToken.Trim(), token.RefreshToken?.Trim() ?? string.Empty, expiresAt);
+            await _stateService.SaveTokenAsync(storeId, token.AccessToken.Trim(), token.RefreshToken?.Trim() ?? string.Empty, expiresAt);
 
-            await settingService.ClearCacheAsync();
+            await _settingService.ClearCacheAsync();
             await ClearCacheAsync();
 
-            await logService.LogAsync(settings, storeId, FicLogType.Connection, FicLogLevel.Success,
+            await _logService.LogAsync(settings, storeId, FicLogType.Connection, FicLogLevel.Success,
                 $"{expiresAt}", response.FormatDetails(), 0, null);
 
             var (_, _, message) = await SyncCompanyAsync(storeId);
@@ -3074,7 +3038,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
         {
             var settings = await _settingService.LoadSettingAsync<FattureInCloudSettings>(storeScope);
 
-            var storeId = (await _ficTokenService.GetTokenAsync(storeScope)).StoreId;
+            var storeId = (await _stateService.GetTokenAsync(storeScope)).StoreId;
             if (storeScope > 0 && storeId == 0)
                 return (false, "Plugins.MelveVo.FattureInCloud.Store.NotOverriden");
 
@@ -3083,14 +3047,14 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 settings.ManualAccessToken = string.Empty;
                 await _settingService.SaveSettingAsync(settings, setting => setting.ManualAccessToken, 0, false);
 
-                await _ficTokenService.SaveTokenAsync(0, string.Empty, string.Empty, null);
+                await _stateService.SaveTokenAsync(0, string.Empty, string.Empty, null);
                 await UpdateCompanyAsync(null, null, 0);
             }
             else
             {
                 await _settingService.DeleteSettingAsync(settings, setting => setting.ManualAccessToken, storeScope);
 
-                await _ficTokenService.DeleteTokenAsync(storeScope);
+                await _stateService.DeleteTokenAsync(storeScope);
 
                 await _settingService.DeleteSettingAsync(settings, setting => setting.CompanyId, storeScope);
                 await _settingService.DeleteSettingAsync(settings, setting => setting.CompanyName, storeScope);
@@ -3149,7 +3113,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 if (order == null || order.Deleted)
                     return (null, ErrorResult($"Ordine {orderId} non trovato."));
 
-                var sync = await _syncService.GetOrCreateAsync(order, FicSyncStatus.Pending, UploadSource.Manual);
+                var sync = await _orderSyncService.GetOrCreateAsync(order, FicSyncStatus.Pending, UploadSource.Manual);
 
                 if (sync.Status == FicSyncStatus.Uploaded && sync.DocumentId > 0)
                     return (sync, GetExistingResult(sync));
@@ -3195,7 +3159,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 record.Status = FicSyncStatus.Uploaded;
                 record.LastError = null;
                 record.NextAttemptOnUtc = null;
-                await _ficOrderSyncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
                 return GetExistingResult(record);
             }
 
@@ -3269,7 +3233,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             //verify totals (prices, taxes, shipping costs...)
             if (settings.VerifyTotals)
             {
-                var totals = await _helper.GetTotalsAsync(connection, invoice.Document);
+                var totals = await _ficHttpClient.GetTotalsAsync(connection, invoice.Document);
 
                 if (totals.IsConnectionProblem)
                     return await PostponeAsync(record, order, settings, totals.Error, totals.RetryAtUtc);
@@ -3296,10 +3260,10 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             record.UncertainMarker = uncertainMarker;
             record.DocumentType = settings.DocumentType;
             invoice.Document.Subject = FicInvoiceBuilder.GetOrderSubject(order, uncertainMarker);
-            await _ficOrderSyncService.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
 
             //create document
-            var createResult = await _helper.CreateDocumentAsync(connection, invoice.Document);
+            var createResult = await _ficHttpClient.CreateDocumentAsync(connection, invoice.Document);
 
             if (createResult.IsSuccess && createResult.Data?.Data?.Id > 0)
                 return await LinkUploadedAsync(record, order, settings, connection, createResult.Data.Data, invoice,
@@ -3318,7 +3282,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 return await PostponeAsync(record, order, settings, createResult.Error, createResult.RetryAtUtc);
 
             if (!string.IsNullOrEmpty(clientOutcome?.CacheKey))
-                await _cacheManager.RemoveAsync(FicCacheKeys.ClientIdCacheKey, connection.CompanyId, clientOutcome.CacheKey);
+                await _staticCacheManager.RemoveAsync(FicCacheKeys.ClientIdCacheKey, connection.CompanyId, clientOutcome.CacheKey);
 
             string errorMessage = (createResult.IsSuccess
                 ? "Unable to read the created document id"
@@ -3457,7 +3421,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
             if (keys.Any())
             {
-                var cached = await _cache.GetAsync(BuildClientCacheKey(keys[0].CacheKey), (string)null);
+                var cached = await _staticCacheManager.GetAsync(BuildClientCacheKey(keys[0].CacheKey), (string)null);
                 if (int.TryParse(cached, out var id) && id > 0)
                 {
                     outcome.ClientId = id;
@@ -3469,16 +3433,16 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             if (await FindExistingClientAsync(connection, data, keys, outcome)) return outcome;
             if (!string.IsNullOrEmpty(outcome.Error)) return outcome;
 
-            var create = await _client.CreateClientAsync(connection, draft.Client);
+            var create = await _ficHttpClient.CreateClientAsync(connection, draft.Client);
             if (create.IsSuccess && create.Data?.Data?.Id > 0)
             {
                 outcome.ClientId = create.Data.Data.Id.Value;
                 if (keys.Any())
                 {
                     outcome.CacheKey = keys[0].CacheKey;
-                    await _cache.SetAsync(BuildClientCacheKey(keys[0].CacheKey), outcome.ClientId.ToString());
+                    await _staticCacheManager.SetAsync(BuildClientCacheKey(keys[0].CacheKey), outcome.ClientId.ToString());
                 }
-                await _log.LogAsync(settings, order.StoreId, FicLogType.Client, FicLogLevel.Success, "Client created on Fatture in Cloud: " + draft.Client.Name + " for order " + order.CustomOrderNumber, create.FormatDetails(), order.Id, null);
+                await _logService.LogAsync(settings, order.StoreId, FicLogType.Client, FicLogLevel.Success, "Client created on Fatture in Cloud: " + draft.Client.Name + " for order " + order.CustomOrderNumber, create.FormatDetails(), order.Id, null);
                 return outcome;
             }
 
@@ -3490,7 +3454,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             outcome.RetryAtUtc = create.RetryAtUtc;
             return outcome;
 
-            CacheKey BuildClientCacheKey(string name) => _cache.PrepareKeyForDefaultCache(FicCacheKeys.ClientIdCacheKey, connection.CompanyId, name);
+            CacheKey BuildClientCacheKey(string name) => _staticCacheManager.PrepareKeyForDefaultCache(FicCacheKeys.ClientIdCacheKey, connection.CompanyId, name);
         }
 
         private const string CacheNamePrefix = "fic";
@@ -3505,7 +3469,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             foreach (var key in keys)
             {
                 var field = key.Kind switch { "vat" => "vat_number", "tax" => "tax_code", _ => "email" };
-                var search = await _client.FindClientsAsync(connection, field, key.Value);
+                var search = await _ficHttpClient.FindClientsAsync(connection, field, key.Value);
                 if (!search.IsSuccess)
                 {
                     outcome.Error = search.Error;
@@ -3527,7 +3491,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
                 outcome.ClientId = client.Id!.Value;
                 outcome.CacheKey = keys[0].CacheKey;
-                await _cache.SetAsync(_cache.PrepareKeyForDefaultCache(FicCacheKeys.ClientIdCacheKey, connection.CompanyId, keys[0].CacheKey),
+                await _staticCacheManager.SetAsync(_staticCacheManager.PrepareKeyForDefaultCache(FicCacheKeys.ClientIdCacheKey, connection.CompanyId, keys[0].CacheKey),
                     outcome.ClientId.ToString());
                 return true;
             }
@@ -3551,7 +3515,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
                 if (!int.TryParse(cachedProductId, out var productId) || productId <= 0)
                 {
-                    var search = await _httpClient.FindProductsAsync(connection, group.Key);
+                    var search = await _ficHttpClient.FindProductsAsync(connection, group.Key);
                     if (!search.IsSuccess)
                     {
                         draft.Warnings.Add($"Impossibile cercare il prodotto {group.Key} su Fatture in Cloud: {search.Error}");
@@ -3565,7 +3529,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                         productId = existing.Id!.Value;
                     else if (settings.ItemSyncMode == ItemSyncMode.MatchAndCreate)
                     {
-                        var create = await _httpClient.CreateProductAsync(connection, new FicProduct
+                        var create = await _ficHttpClient.CreateProductAsync(connection, new FicProduct
                         {
                             Name = first.Name,
                             Code = group.Key,
@@ -3645,7 +3609,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             FicRefundSync refund, FicOrderSync record, Order order, IList<FicRefundSync> orderRefunds,
             FicConnection connection, FattureInCloudSettings settings)
         {
-            var response = await _client.GetDocumentAsync(connection, record.DocumentId);
+            var response = await _ficHttpClient.GetDocumentAsync(connection, record.DocumentId);
             var original = response.Data?.Data;
 
             if (!response.IsSuccess || original == null)
@@ -3670,7 +3634,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             }
 
             ApplyDocument(record, original);
-            await _db.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
 
             decimal? voidGross = null;
             if (refund.RefundType == FicRefundType.Void)
@@ -3756,9 +3720,9 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 refund.UncertainSinceUtc = DateTime.UtcNow;
                 refund.UncertainMarker = marker;
                 payload.Subject = FicInvoiceBuilder.GetRefundSubject(order, refund, marker);
-                await _db.UpdateRefundAsync(refund);
+                await _orderSyncService.UpdateRefundAsync(refund);
 
-                var createResponse = await _client.CreateDocumentAsync(connection, payload);
+                var createResponse = await _ficHttpClient.CreateDocumentAsync(connection, payload);
                 auditDetails.Add(createResponse.FormatDetails());
 
                 if (!createResponse.IsSuccess || createResponse.Data?.Data?.Id is not > 0)
@@ -3796,12 +3760,12 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             refund.EInvoiceState = sdiAccepted ? ToEInvoiceStatus(existingCreditNote.EiStatus) : FicEInvoiceStatus.NotCreated;
             refund.EInvoiceAttempts = 0;
             refund.EInvoiceError = null;
-            await _db.UpdateRefundAsync(refund);
+            await _orderSyncService.UpdateRefundAsync(refund);
 
             if (refund.RefundType == FicRefundType.Void)
             {
                 record.Status = FicSyncStatus.Voided;
-                await _db.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
             }
 
             await CompleteRefundAsync(refund, order, settings,
@@ -3833,7 +3797,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             if (order == null || order.Deleted)
             {
                 record.DocumentStatus = FicDocumentStatus.Skipped;
-                await _ficOrderSyncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
                 return (false, false, string.Empty);
             }
 
@@ -3844,7 +3808,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             if (!sendEmailForThisRun && !addPdfNoteForThisRun)
             {
                 record.DocumentStatus = FicDocumentStatus.None;
-                await _ficOrderSyncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
 
                 return (false, false, null);
             }
@@ -3865,7 +3829,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 {
                     record.NextAttemptOnUtc = GetPostponeUntilUtc(postponeUntilUtc);
 
-                    await _ficOrderSyncService.UpdateAsync(record);
+                    await _orderSyncService.UpdateAsync(record);
 
                     return (false, true, pdfError);
                 }
@@ -3904,7 +3868,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                         message,
                         GetDocumentNumber(record)), true, download.Id);
 
-                await _ficOrderSyncService.UpdateAsync(record);
+                await _orderSyncService.UpdateAsync(record);
 
                 errors.Add(FattureInCloudDefaults.OrderNoteAddedMessage);
             }
@@ -3925,7 +3889,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             {
                 record.DocumentSentOnUtc = DateTime.UtcNow;
 
-                await _ficLogService.LogAsync(settings, record.StoreId, FicLogType.Document, FicLogLevel.Success,
+                await _logService.LogAsync(settings, record.StoreId, FicLogType.Document, FicLogLevel.Success,
                     $"{string.Format(FattureInCloudDefaults.FormatLogSuccessMessage, GetDocumentNumber(record), order.CustomOrderNumber)} - " +
                     $"{string.Join(FattureInCloudDefaults.FormatMessageSeparator, errors)}",
                     orderId: order.Id);
@@ -3949,7 +3913,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             record.DocumentStatus = FicDocumentStatus.Sent;
             record.Attempts = 0;
             record.NextAttemptOnUtc = null;
-            await _ficOrderSyncService.UpdateAsync(record);
+            await _orderSyncService.UpdateAsync(record);
 
             return (errors.Any(), false, null);
         }
@@ -3962,7 +3926,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
         /// </summary>
         public async Task<(FicOrderSync Sync, string Error)> SendDocumentManuallyAsync(int orderId)
         {
-            var sync = await _repository.GetByOrderIdAsync(orderId);
+            var sync = await _orderSyncService.GetByOrderIdAsync(orderId);
             if (sync == null || sync.Status != FicSyncStatus.Uploaded || sync.DocumentId <= 0)
                 return (sync, "FIC sync is not ready yet: the order has not been uploaded to FIC. Please Prepare & upload this order to FIC first.");
 
@@ -3981,7 +3945,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             try
             {
                 //re-read the sync row under the lock (the in-memory object may be stale)
-                sync = await _repository.GetByOrderIdAsync(orderId);
+                sync = await _orderSyncService.GetByOrderIdAsync(orderId);
                 if (sync == null || sync.Status != FicSyncStatus.Uploaded || sync.DocumentId <= 0)
                     return (sync, "FIC sync is not ready yet: the order has not been uploaded to FIC. Please Prepare & upload this order to FIC first.");
 
@@ -4002,7 +3966,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
         {
             var attempt = new EInvoiceAttempt();
 
-            var documentResponse = await _api.GetDocumentAsync(connection, documentId);
+            var documentResponse = await _ficHttpClient.GetDocumentAsync(connection, documentId);
             if (!documentResponse.IsSuccess || documentResponse.Data?.Data == null)
             {
                 attempt.Error = $"Unable to read electronic invoice state: {documentResponse.Error}";
@@ -4034,7 +3998,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
             if (settings.VerifyEInvoiceXml)
             {
-                var verifyResponse = await _api.VerifyEInvoiceXmlAsync(connection, documentId);
+                var verifyResponse = await _ficHttpClient.VerifyEInvoiceXmlAsync(connection, documentId);
                 if (!verifyResponse.IsSuccess || verifyResponse.Data?.Data?.Success == false)
                 {
                     attempt.Error = $"Electronic invoice XML verification failed: {verifyResponse.Error ?? "XML generation verification failed."}" +
@@ -4048,7 +4012,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 }
             }
 
-            var sendResponse = await _api.SendEInvoiceAsync(connection, documentId, settings.EInvoiceDryRun);
+            var sendResponse = await _ficHttpClient.SendEInvoiceAsync(connection, documentId, settings.EInvoiceDryRun);
             attempt.Details = sendResponse.FormatDetails();
 
             if (!sendResponse.IsSuccess)
@@ -4069,7 +4033,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
         /// <inheritdoc />
         public async Task<(FicOrderSync Sync, string Error)> SendEInvoiceManuallyAsync(int orderId)
         {
-            var sync = await _syncRepository.GetByOrderIdAsync(orderId);
+            var sync = await _orderSyncService.GetByOrderIdAsync(orderId);
             if (sync is null || sync.DocumentId <= 0 || sync.Status is not (FicSyncStatus.Uploaded or FicSyncStatus.Voided))
                 return (sync, "FattureInCloud.EInvoice.RetryUnavailable");
             if (sync.EInvoiceState == FicEInvoiceStatus.NotCreated)
@@ -4090,7 +4054,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             {
                 // riallinea lo stato aggiornato dal disco prima dell'invio, per evitare
                 // overwrite con la copia in memoria potenzialmente precedente.
-                sync = await _syncRepository.GetByOrderIdAsync(orderId);
+                sync = await _orderSyncService.GetByOrderIdAsync(orderId);
                 if (sync is null || sync.DocumentId <= 0)
                     return (sync, "FattureInCloud.EInvoice.RetryUnavailable");
                 sync.EInvoiceAttempts = 0;
@@ -4113,7 +4077,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
         /// </summary>
         public async Task<(FicRefundSync Sync, string Error)> SendRefundEInvoiceManuallyAsync(int refundId)
         {
-            var sync = await _refundService.GetRefundByIdAsync(refundId);
+            var sync = await _orderSyncService.GetRefundByIdAsync(refundId);
             if (sync == null || sync.CreditNoteId <= 0 || sync.Status != FicRefundStatus.Created)
                 return (sync, "Originale non ancora sincronizzato.");
 
@@ -4134,7 +4098,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             {
                 // Rilettura del rimborso sotto lock: guardia
                 // contro doppio invio concorrente.
-                sync = await _refundService.GetRefundByIdAsync(refundId);
+                sync = await _orderSyncService.GetRefundByIdAsync(refundId);
                 if (sync == null || sync.CreditNoteId <= 0)
                     return (sync, "Originale non ancora sincronizzato.");
 
@@ -4148,7 +4112,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
         public async Task<(FicRefundSync Sync, string Error)> SendRefundManuallyAsync(int refundId)
         {
-            var refundSync = await _refundSyncService.GetRefundByIdAsync(refundId);
+            var refundSync = await _orderSyncService.GetRefundByIdAsync(refundId);
             if (refundSync == null)
                 return (null, "Rimborso non trovato.");
 
@@ -4172,7 +4136,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             try
             {
                 // Ricarica e verifica stato corrente (evita doppioni se nel frattempo è partito il job)
-                refundSync = await _refundSyncService.GetRefundByIdAsync(refundId);
+                refundSync = await _orderSyncService.GetRefundByIdAsync(refundId);
                 if (refundSync == null)
                     return (null, "Rimborso non trovato.");
 
@@ -4203,12 +4167,12 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
             settings = await _settingService.LoadSettingAsync<FattureInCloudSettings>(storeScope);
 
-            if (!(await _tokenService.GetTokenAsync(storeScope)).HasToken)
+            if (!(await _stateService.GetTokenAsync(storeScope)).HasToken)
                 return (null, null, "Plugins.FattureInCloud.Errors.NotConnected");
 
             connection = await GetConnectionAsync(settings, storeScope);
 
-            var userCompaniesResult = await _apiClient.GetUserCompaniesAsync(connection);
+            var userCompaniesResult = await _ficHttpClient.GetUserCompaniesAsync(connection);
             if (!userCompaniesResult.IsSuccess)
             {
                 await _logService.LogAsync(
@@ -4258,7 +4222,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             }
 
             connection.CompanyId = selectedCompany.Id ?? 0;
-            var companyInfoResult = await _apiClient.GetCompanyInfoAsync(connection);
+            var companyInfoResult = await _ficHttpClient.GetCompanyInfoAsync(connection);
             var companyInfo = companyInfoResult.IsSuccess ? companyInfoResult.Data?.Data : null;
             if (!companyInfoResult.IsSuccess)
             {

@@ -62,9 +62,6 @@ public partial class FicInvoiceBuilder
     private readonly IRewardPointService _rewardPointService;
     private readonly IStateProvinceService _stateProvinceService;
     private readonly TaxSettings _taxSettings;
-    private IAddressService f => _addressService;
-    private IFicTaxMappingService _ficTaxMappingService => _taxMappingService;
-    private IProductService _productFormatter => _productService;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="FicInvoiceBuilder"/> class.
@@ -547,7 +544,7 @@ public partial class FicInvoiceBuilder
         if (string.IsNullOrWhiteSpace(template))
             return null;
 
-        var billingAddress = await f.GetAddressByIdAsync(order.BillingAddressId);
+        var billingAddress = await _addressService.GetAddressByIdAsync(order.BillingAddressId);
         var paidDate = order.PaidDateUtc.HasValue
             ? FicDocumentTexts.FormatDate(language, FicHttpClient.ToItalianDate(order.PaidDateUtc.Value))
             : IsPaid(order)
@@ -1520,7 +1517,7 @@ public partial class FicInvoiceBuilder
         // Zero-rate aliquota: default "escluso art. 15", explicit ID overrides.
         decision.ZeroVatType = ResolveVatType(vatTypes, settings.ZeroRateVatTypeId, FattureInCloudDefaults.NaturaZeroRate);
 
-        var mapping = await _ficTaxMappingService.ResolveAsync(
+        var mapping = await _taxMappingService.ResolveAsync(
             order.StoreId, taxAddress?.CountryId ?? 0, decision.IsBusiness);
         decision.DocumentNote = string.IsNullOrWhiteSpace(mapping?.DocumentNote)
             ? null
@@ -1613,10 +1610,10 @@ public partial class FicInvoiceBuilder
     {
         return (settings.ProductKey switch
         {
-            ProductKey.ManufacturerPartNumber => await _productFormatter.FormatMpnAsync(product, attributesXml),
+            ProductKey.ManufacturerPartNumber => await _productService.FormatMpnAsync(product, attributesXml),
             ProductKey.Id => product.Id.ToString(),
-            ProductKey.Gtin => await _productFormatter.FormatGtinAsync(product, attributesXml),
-            _ => await _productFormatter.FormatSkuAsync(product, attributesXml)
+            ProductKey.Gtin => await _productService.FormatGtinAsync(product, attributesXml),
+            _ => await _productService.FormatSkuAsync(product, attributesXml)
         })?.Trim() ?? string.Empty;
     }
 
