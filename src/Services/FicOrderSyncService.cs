@@ -1,5 +1,6 @@
 using MelveVo.Plugin.Misc.FattureInCloud.Domain;
 using Nop.Core;
+using Nop.Core.Domain.Payments;
 using Nop.Data;
 
 namespace MelveVo.Plugin.Misc.FattureInCloud.Services;
@@ -159,8 +160,8 @@ public class FicOrderSyncService(
     /// contain up to the number of records specified by batchSize, or fewer if fewer records are available.</returns>
     public virtual async Task<IList<FicOrderSync>> GetDueAsync(int storeId, DateTime utcNow, int batchSize)
     {
-        const int pendingId = 10;
-        const int failedId = 30;
+        const int pendingId = (int)FicSyncStatus.Pending;
+        const int failedId = (int)FicSyncStatus.Failed;
         return await orderSyncRepository.Table
             .Where(record => record.StoreId == storeId)
             .Where(record => record.StatusId == pendingId || record.StatusId == failedId)
@@ -185,9 +186,9 @@ public class FicOrderSyncService(
     /// contain up to the specified batch size.</returns>
     public virtual async Task<IList<FicOrderSync>> GetDueDocumentsAsync(int storeId, DateTime utcNow, int batchSize)
     {
-        const int uploadedId = 20;
-        const int pendingId = 10;
-        const int failedId = 30;
+        const int uploadedId = (int)FicSyncStatus.Uploaded;
+        const int pendingId = (int)FicDocumentStatus.Pending;
+        const int failedId = (int)FicDocumentStatus.Failed;
         return await orderSyncRepository.Table
             .Where(record => record.StoreId == storeId)
             .Where(record => record.StatusId == uploadedId && record.DocumentId > 0)
@@ -212,10 +213,10 @@ public class FicOrderSyncService(
     /// contain up to the specified batch size.</returns>
     public virtual async Task<IList<FicOrderSync>> GetDueEInvoicesAsync(int storeId, DateTime utcNow, int batchSize)
     {
-        const int uploadedId = 20;
-        const int voidedId = 50;
-        const int notSentId = 10;
-        const int failedId = 50;
+        const int uploadedId = (int)FicSyncStatus.Uploaded;
+        const int voidedId = (int)FicSyncStatus.Voided;
+        const int notSentId = (int)FicEInvoiceStatus.NotSent;
+        const int failedId = (int)FicEInvoiceStatus.Failed;
         return await orderSyncRepository.Table
             .Where(record => record.StoreId == storeId)
             .Where(record => record.StatusId == uploadedId || record.StatusId == voidedId)
@@ -247,10 +248,10 @@ public class FicOrderSyncService(
         DateTime paidFromUtc,
         int batchSize)
     {
-        const int uploadedId = 20;
-        const int paidId = 20;
-        const int pendingId = 10;
-        const int authorizedId = 20;
+        const int uploadedId = (int)FicSyncStatus.Uploaded;
+        const int paidId = (int)FicPaymentStatus.Paid;
+        const int pendingId = (int)PaymentStatus.Pending;
+        const int authorizedId = (int)PaymentStatus.Authorized;
         return await orderSyncRepository.Table
             .Join(orderRepository.Table, record => record.OrderId, order => order.Id,
                 (record, order) => new { record, order })
@@ -420,8 +421,8 @@ public class FicOrderSyncService(
     /// store. The list will contain up to the specified batch size.</returns>
     public virtual async Task<IList<FicRefundSync>> GetDueRefundsAsync(int storeId, DateTime utcNow, int batchSize)
     {
-        const int pendingId = 10;
-        const int failedId = 30;
+        const int pendingId = (int)FicRefundStatus.Pending;
+        const int failedId = (int)FicRefundStatus.Failed;
         return await refundSyncRepository.Table
             .Where(record => record.StoreId == storeId)
             .Where(record => record.StatusId == pendingId || record.StatusId == failedId)
@@ -446,9 +447,9 @@ public class FicOrderSyncService(
     /// contain up to the specified batch size.</returns>
     public virtual async Task<IList<FicRefundSync>> GetDueRefundEInvoicesAsync(int storeId, DateTime utcNow, int batchSize)
     {
-        const int createdId = 20;
-        const int notSentId = 10;
-        const int failedId = 50;
+        const int createdId = (int)FicRefundStatus.Created;
+        const int notSentId = (int)FicEInvoiceStatus.NotSent;
+        const int failedId = (int)FicEInvoiceStatus.Failed;
         return await refundSyncRepository.Table
             .Where(record => record.StoreId == storeId)
             .Where(record => record.StatusId == createdId && record.CreditNoteId > 0)
