@@ -62,8 +62,8 @@ public class FattureInCloudTaxMappingController : BaseAdminController
 
     private async Task NotifyAboutLicenceAsync()
     {
-        string message;
-        if (!string.IsNullOrEmpty((message = await this._licenceService.GetMessageAboutLicenceAsync())))
+        string message = await this._licenceService.GetMessageAboutLicenceAsync();
+        if (!string.IsNullOrEmpty(message))
             this._notificationService.ErrorNotification(message, true);
     }
 
@@ -78,7 +78,7 @@ public class FattureInCloudTaxMappingController : BaseAdminController
         FicTaxMappingSearchModel searchModel = new FicTaxMappingSearchModel();
         searchModel.SetGridPageSize();
         await this.NotifyAboutLicenceAsync();
-        return (IActionResult) this.View(FattureInCloudTaxMappingController.GetViewPath("FicTaxMapping/List"), (object) searchModel);
+        return this.View(GetViewPath("FicTaxMapping/List"), searchModel);
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
@@ -89,8 +89,8 @@ public class FattureInCloudTaxMappingController : BaseAdminController
         string automaticText = await this._localizationService.GetResourceAsync("Admin.Common.AutomaticallyDetermined");
         IList<FicVatType> vatTypes = await this.GetVatTypesAsync(false);
         IPagedList<FicTaxMapping> mappings = await this._taxMappingService.GetAllAsync(searchModel.Page - 1, searchModel.PageSize);
-        FicTaxMappingListModel model = await new FicTaxMappingListModel().PrepareToGridAsync(searchModel, (IPagedList<FicTaxMapping>) mappings, (Func<IAsyncEnumerable<FicTaxMappingModel>>) (() => mappings.SelectAwait<FicTaxMapping, FicTaxMappingModel>((Func<FicTaxMapping, ValueTask<FicTaxMappingModel>>) (async mapping => await this.PrepareListItemModelAsync(mapping, anyText, automaticText, vatTypes)))));
-        return (IActionResult) this.Json((object) model);
+        FicTaxMappingListModel model = await new FicTaxMappingListModel().PrepareToGridAsync(searchModel, mappings, () => mappings.SelectAwait(async mapping => await this.PrepareListItemModelAsync(mapping, anyText, automaticText, vatTypes)));
+        return this.Json(model);
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
@@ -99,7 +99,7 @@ public class FattureInCloudTaxMappingController : BaseAdminController
         FicTaxMappingModel model = new FicTaxMappingModel();
         await this.PrepareModelAsync(model);
         await this.NotifyAboutLicenceAsync();
-        return (IActionResult) this.View(FattureInCloudTaxMappingController.GetViewPath("FicTaxMapping/Create"), (object) model);
+        return this.View(GetViewPath("FicTaxMapping/Create"), model);
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
@@ -107,51 +107,44 @@ public class FattureInCloudTaxMappingController : BaseAdminController
     [ParameterBasedOnFormName("save-continue", "continueEditing")]
     public async Task<IActionResult> Create(FicTaxMappingModel model, bool continueEditing)
     {
-        if (FattureInCloudTaxMappingController.IsMissingVatTypeAndNote(model))
+        if (IsMissingVatTypeAndNote(model))
             this.ModelState.AddModelError(string.Empty, await this._localizationService.GetResourceAsync("Admin.Common.MappingMustSpecifyVatType"));
         if (!this.ModelState.IsValid)
         {
             await this.PrepareModelAsync(model);
-            return (IActionResult) this.View(FattureInCloudTaxMappingController.GetViewPath("FicTaxMapping/Create"), (object) model);
+            return this.View(GetViewPath("FicTaxMapping/Create"), model);
         }
         FicTaxMapping entity = new FicTaxMapping();
         await this.UpdateEntityAsync(entity, model);
         await this._taxMappingService.InsertAsync(entity);
         this._notificationService.SuccessNotification(await this._localizationService.GetResourceAsync("Admin.Common.MappingAdded"));
-        IActionResult actionResult = continueEditing ? (IActionResult) this.RedirectToAction("Edit", (object) new
+        return continueEditing ? this.RedirectToAction("Edit", new
         {
             id = entity.Id
-        }) : (IActionResult) this.RedirectToAction("List");
-        return actionResult;
+        }) : this.RedirectToAction("List");
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> Edit(int id)
     {
         FicTaxMapping mapping = await this._taxMappingService.GetByIdAsync(id);
-        IActionResult actionResult;
         if (mapping == null)
+            return this.RedirectToAction("List");
+
+        FicTaxMappingModel model = new FicTaxMappingModel()
         {
-            actionResult = (IActionResult) this.RedirectToAction("List");
-        }
-        else
-        {
-            FicTaxMappingModel model = new FicTaxMappingModel()
-            {
-                Id = mapping.Id,
-                StoreId = mapping.StoreId,
-                CountryId = mapping.CountryId,
-                CustomerTypeId = mapping.CustomerTypeId,
-                VatTypeId = mapping.VatTypeId,
-                VatTypeName = mapping.VatTypeName,
-                DocumentNote = mapping.DocumentNote,
-                DisplayOrder = mapping.DisplayOrder
-            };
-            await this.PrepareModelAsync(model);
-            await this.NotifyAboutLicenceAsync();
-            actionResult = (IActionResult) this.View(FattureInCloudTaxMappingController.GetViewPath("FicTaxMapping/Edit"), (object) model);
-        }
-        return actionResult;
+            Id = mapping.Id,
+            StoreId = mapping.StoreId,
+            CountryId = mapping.CountryId,
+            CustomerTypeId = mapping.CustomerTypeId,
+            VatTypeId = mapping.VatTypeId,
+            VatTypeName = mapping.VatTypeName,
+            DocumentNote = mapping.DocumentNote,
+            DisplayOrder = mapping.DisplayOrder
+        };
+        await this.PrepareModelAsync(model);
+        await this.NotifyAboutLicenceAsync();
+        return this.View(GetViewPath("FicTaxMapping/Edit"), model);
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
@@ -161,9 +154,9 @@ public class FattureInCloudTaxMappingController : BaseAdminController
     {
         FicTaxMapping fullEntity = await this._taxMappingService.GetByIdAsync(model.Id);
         if (fullEntity == null)
-            return (IActionResult) this.RedirectToAction("List");
+            return this.RedirectToAction("List");
 
-        if (FattureInCloudTaxMappingController.IsMissingVatTypeAndNote(model))
+        if (IsMissingVatTypeAndNote(model))
             this.ModelState.AddModelError(string.Empty, await this._localizationService.GetResourceAsync("Admin.Common.MappingMustSpecifyVatType"));
         if (this.ModelState.IsValid)
         {
@@ -171,14 +164,14 @@ public class FattureInCloudTaxMappingController : BaseAdminController
             await this.UpdateEntityAsync(fullEntity, model);
             await this._taxMappingService.UpdateAsync(fullEntity);
             this._notificationService.SuccessNotification(await this._localizationService.GetResourceAsync("Admin.Common.MappingUpdated"));
-            return continueEditing ? (IActionResult) this.RedirectToAction("Edit", (object) new
+            return continueEditing ? this.RedirectToAction("Edit", new
             {
                 id = fullEntity.Id
-            }) : (IActionResult) this.RedirectToAction("List");
+            }) : this.RedirectToAction("List");
         }
         model.VatTypeName = fullEntity.VatTypeName;
         await this.PrepareModelAsync(model);
-        return (IActionResult) this.View(FattureInCloudTaxMappingController.GetViewPath("FicTaxMapping/Edit"), (object) model);
+        return this.View(GetViewPath("FicTaxMapping/Edit"), model);
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
@@ -186,30 +179,22 @@ public class FattureInCloudTaxMappingController : BaseAdminController
     public async Task<IActionResult> Delete(int id)
     {
         FicTaxMapping mapping = await this._taxMappingService.GetByIdAsync(id);
-        IActionResult actionResult;
         if (mapping == null)
-        {
-            actionResult = (IActionResult) this.RedirectToAction("List");
-        }
-        else
-        {
-            await this._taxMappingService.DeleteAsync(mapping);
-            this._notificationService.SuccessNotification(await this._localizationService.GetResourceAsync("Admin.Common.MappingDeleted"));
-            actionResult = (IActionResult) this.RedirectToAction("List");
-        }
-        return actionResult;
+            return this.RedirectToAction("List");
+
+        await this._taxMappingService.DeleteAsync(mapping);
+        this._notificationService.SuccessNotification(await this._localizationService.GetResourceAsync("Admin.Common.MappingDeleted"));
+        return this.RedirectToAction("List");
     }
 
     private async Task<IList<FicVatType>> GetVatTypesAsync(bool notify)
     {
         int storeId = await this._storeContext.GetActiveStoreScopeConfigurationAsync();
         FattureInCloudSettings setting = await this._settingService.LoadSettingAsync<FattureInCloudSettings>(storeId);
-        (IList<FicVatType> VatTypes, string Error) valueTuple = await this._fattureInCloudService.GetVatTypesAsync(setting, storeId);
-        IList<FicVatType> vatTypes = valueTuple.VatTypes;
-        string error = valueTuple.Error;
-        if (!string.IsNullOrEmpty(error) & notify)
+        (IList<FicVatType> vatTypes, string error) = await this._fattureInCloudService.GetVatTypesAsync(setting, storeId);
+        if (!string.IsNullOrEmpty(error) && notify)
             this._notificationService.ErrorNotification(error);
-        return (IList<FicVatType>) vatTypes.Where<FicVatType>((Func<FicVatType, bool>) (vatType => vatType.Id.HasValue && vatType.Value.GetValueOrDefault() == 0M && !vatType.IsDisabled.GetValueOrDefault())).OrderBy<FicVatType, string>((Func<FicVatType, string>) (vatType => vatType.EiType)).ThenBy<FicVatType, string>((Func<FicVatType, string>) (vatType => vatType.Description)).ToList<FicVatType>();
+        return vatTypes.Where(vatType => vatType.Id.HasValue && vatType.Value.GetValueOrDefault() == 0M && !vatType.IsDisabled.GetValueOrDefault()).OrderBy(vatType => vatType.EiType).ThenBy(vatType => vatType.Description).ToList();
     }
 
     private async Task PrepareModelAsync(FicTaxMappingModel model)
@@ -217,18 +202,18 @@ public class FattureInCloudTaxMappingController : BaseAdminController
         string allText = await this._localizationService.GetResourceAsync("Admin.Common.DisplayOnAllStores");
         string anyText = await this._localizationService.GetResourceAsync("Admin.Common.Any");
         model.AvailableStores.Add(new SelectListItem(allText, "0"));
-        foreach (Nop.Core.Domain.Stores.Store store in (IEnumerable<Nop.Core.Domain.Stores.Store>) await this._storeService.GetAllStoresAsync())
+        foreach (Nop.Core.Domain.Stores.Store store in await this._storeService.GetAllStoresAsync())
             model.AvailableStores.Add(new SelectListItem(store.Name, store.Id.ToString()));
         model.AvailableCountries.Add(new SelectListItem(anyText, "0"));
         IList<Country> countries = await this._countryService.GetAllCountriesAsync(showHidden: true);
-        foreach (Country country in (IEnumerable<Country>) countries)
+        foreach (Country country in countries)
             model.AvailableCountries.Add(new SelectListItem(country.Name, country.Id.ToString()));
-        SelectList selectList = await CustomerType.Any.ToSelectListAsync<CustomerType>(markCurrentAsSelected: false);
-        model.AvailableCustomerTypes = selectList.Select<SelectListItem, SelectListItem>((Func<SelectListItem, SelectListItem>) (item => new SelectListItem(item.Text, item.Value))).ToList<SelectListItem>();
+        SelectList selectList = await CustomerType.Any.ToSelectListAsync(markCurrentAsSelected: false);
+        model.AvailableCustomerTypes = selectList.Select(item => new SelectListItem(item.Text, item.Value)).ToList();
         IList<FicVatType> vatTypes = await this.GetVatTypesAsync(true);
-        model.AvailableVatTypes = (IList<SelectListItem>) vatTypes.Select<FicVatType, SelectListItem>((Func<FicVatType, SelectListItem>) (vatType => new SelectListItem(FicInvoiceBuilder.DescribeVatType(vatType), vatType.Id.Value.ToString((IFormatProvider) CultureInfo.InvariantCulture)))).ToList<SelectListItem>();
-        if (model.VatTypeId > 0 && !model.AvailableVatTypes.Any<SelectListItem>((Func<SelectListItem, bool>) (item => item.Value == model.VatTypeId.ToString((IFormatProvider) CultureInfo.InvariantCulture))))
-            model.AvailableVatTypes.Add(new SelectListItem(string.IsNullOrWhiteSpace(model.VatTypeName) ? model.VatTypeId.ToString((IFormatProvider) CultureInfo.InvariantCulture) : model.VatTypeName, model.VatTypeId.ToString((IFormatProvider) CultureInfo.InvariantCulture)));
+        model.AvailableVatTypes = vatTypes.Select(vatType => new SelectListItem(FicInvoiceBuilder.DescribeVatType(vatType), vatType.Id.Value.ToString(CultureInfo.InvariantCulture))).ToList();
+        if (model.VatTypeId > 0 && !model.AvailableVatTypes.Any(item => item.Value == model.VatTypeId.ToString(CultureInfo.InvariantCulture)))
+            model.AvailableVatTypes.Add(new SelectListItem(string.IsNullOrWhiteSpace(model.VatTypeName) ? model.VatTypeId.ToString(CultureInfo.InvariantCulture) : model.VatTypeName, model.VatTypeId.ToString(CultureInfo.InvariantCulture)));
         model.AvailableVatTypes.Insert(0, new SelectListItem(anyText, "0"));
     }
 
@@ -236,24 +221,19 @@ public class FattureInCloudTaxMappingController : BaseAdminController
     {
         entity.StoreId = model.StoreId;
         entity.CountryId = model.CountryId;
-        entity.CustomerTypeId = Enum.IsDefined(typeof (CustomerType), (object) model.CustomerTypeId) ? model.CustomerTypeId : 0;
+        entity.CustomerTypeId = Enum.IsDefined(typeof(CustomerType), model.CustomerTypeId) ? model.CustomerTypeId : 0;
         entity.VatTypeId = Math.Max(0, model.VatTypeId);
         entity.DocumentNote = CommonHelper.EnsureMaximumLength(model.DocumentNote?.Trim() ?? string.Empty, 1000);
         entity.DisplayOrder = model.DisplayOrder;
         FicVatType vatType;
         if (entity.VatTypeId <= 0)
         {
-            vatType = (FicVatType) null;
+            vatType = null;
         }
         else
         {
             IList<FicVatType> vatTypes = await this.GetVatTypesAsync(false);
-            vatType = vatTypes.FirstOrDefault<FicVatType>((Func<FicVatType, bool>) (x =>
-            {
-                int? id = x.Id;
-                int vatTypeId = entity.VatTypeId;
-                return id.GetValueOrDefault() == vatTypeId & id.HasValue;
-            }));
+            vatType = vatTypes.FirstOrDefault(x => x.Id == entity.VatTypeId);
         }
         entity.VatTypeName = entity.VatTypeId <= 0 ? string.Empty : CommonHelper.EnsureMaximumLength(vatType == null ? entity.VatTypeName ?? string.Empty : FicInvoiceBuilder.DescribeVatType(vatType), 200);
     }
@@ -272,25 +252,18 @@ public class FattureInCloudTaxMappingController : BaseAdminController
             CountryId = mapping.CountryId,
             CountryName = (mapping.CountryId == 0 ? anyText : (await this._countryService.GetCountryByIdAsync(mapping.CountryId))?.Name) ?? anyText,
             CustomerTypeId = mapping.CustomerTypeId,
-            CustomerTypeName = await this._localizationService.GetLocalizedEnumAsync<CustomerType>(mapping.CustomerType),
+            CustomerTypeName = await this._localizationService.GetLocalizedEnumAsync(mapping.CustomerType),
             VatTypeId = mapping.VatTypeId
         };
-        string str;
         if (mapping.VatTypeId <= 0)
         {
-            str = automaticText;
+            model.VatTypeName = automaticText;
         }
         else
         {
-            FicVatType vatType = vatTypes.FirstOrDefault<FicVatType>((Func<FicVatType, bool>) (x =>
-            {
-                int? id = x.Id;
-                int vatTypeId = mapping.VatTypeId;
-                return id.GetValueOrDefault() == vatTypeId & id.HasValue;
-            }));
-            str = vatType != null ? FicInvoiceBuilder.DescribeVatType(vatType) : !string.IsNullOrWhiteSpace(mapping.VatTypeName) ? mapping.VatTypeName : mapping.VatTypeId.ToString((IFormatProvider) CultureInfo.InvariantCulture);
+            FicVatType vatType = vatTypes.FirstOrDefault(x => x.Id == mapping.VatTypeId);
+            model.VatTypeName = vatType != null ? FicInvoiceBuilder.DescribeVatType(vatType) : !string.IsNullOrWhiteSpace(mapping.VatTypeName) ? mapping.VatTypeName : mapping.VatTypeId.ToString(CultureInfo.InvariantCulture);
         }
-        model.VatTypeName = str;
         model.DocumentNote = mapping.DocumentNote;
         model.DisplayOrder = mapping.DisplayOrder;
         return model;
