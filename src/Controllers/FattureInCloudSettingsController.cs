@@ -896,12 +896,12 @@ public partial class FattureInCloudSettingsController(
 		fattureInCloudSettings.ExcludedPaymentMethods = string.Join(", ", (model.SelectedExcludedPaymentMethods ?? new List<string>()).Where((string systemName) => !string.IsNullOrWhiteSpace(systemName)).Select((string systemName) => systemName.Trim()).Distinct(StringComparer.InvariantCultureIgnoreCase));
 		fattureInCloudSettings.SkipZeroTotalOrders = model.SkipZeroTotalOrders;
 		fattureInCloudSettings.MaxUploadAttempts = Math.Clamp(model.MaxUploadAttempts, 1, 100);
-		fattureInCloudSettings.Numeration = CommonHelper.EnsureMaximumLength(model.Numeration?.Trim() ?? string.Empty, 50);
+		fattureInCloudSettings.Numeration = CommonHelper.EnsureMaximumLength(model.Numeration?.Trim() ?? string.Empty, FattureInCloudDefaults.MaxNumerationLength);
 		fattureInCloudSettings.InvoiceDateSource = ParseEnum<InvoiceDateSource>(model.InvoiceDateSourceId, InvoiceDateSource.ExportDate);
 		fattureInCloudSettings.TaxMode = ParseEnum<TaxMode>(model.TaxModeId, TaxMode.Auto);
 		fattureInCloudSettings.DocumentLanguage = ParseEnum<DocumentLanguage>(model.DocumentLanguageId, DocumentLanguage.Italian);
 		fattureInCloudSettings.TemplateId = Math.Max(0, model.TemplateId);
-		fattureInCloudSettings.VisibleSubject = CommonHelper.EnsureMaximumLength(model.VisibleSubject?.Trim() ?? string.Empty, 500);
+		fattureInCloudSettings.VisibleSubject = CommonHelper.EnsureMaximumLength(model.VisibleSubject?.Trim() ?? string.Empty, FattureInCloudDefaults.MaxSubjectLength);
 		fattureInCloudSettings.DocumentNotes = model.DocumentNotes?.Trim() ?? string.Empty;
 		fattureInCloudSettings.UnitName = CommonHelper.EnsureMaximumLength(model.UnitName?.Trim() ?? string.Empty, 50);
 		fattureInCloudSettings.PaymentTermDays = Math.Clamp(model.PaymentTermDays, 0, 365);

@@ -517,7 +517,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             var key = _staticCacheManager
                 .PrepareKeyForDefaultCache(FicCacheKeys.CompaniesCacheKey, FicHttpClient.GetHash(token.AccessToken));
 
-            key.CacheTime = 60;
+            key.CacheTime = FattureInCloudDefaults.ListCacheMinutes;
 
             var cached = await _staticCacheManager.GetAsync<List<FicCompany>>(key);
 
@@ -569,7 +569,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             var cacheKey = _staticCacheManager
                 .PrepareKeyForDefaultCache(FicCacheKeys.OAuthStateCacheKey, state);
 
-            cacheKey.CacheTime = 10;
+            cacheKey.CacheTime = FattureInCloudDefaults.OAuthStateMinutes;
 
             await _staticCacheManager.SetAsync(cacheKey, storeScope.ToString());
 
@@ -1194,7 +1194,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             Store store, FattureInCloudSettings settings, FicConnection connection,
             FicRunResult runResult)
         {
-            foreach (var sync in await _orderSyncService.GetDueEInvoicesAsync(store.Id, DateTime.UtcNow, 50))
+            foreach (var sync in await _orderSyncService.GetDueEInvoicesAsync(store.Id, DateTime.UtcNow, FattureInCloudDefaults.QueueBatchSize))
             {
                 try
                 {
@@ -1210,7 +1210,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 }
             }
 
-            foreach (var refund in await _orderSyncService.GetDueRefundEInvoicesAsync(store.Id, DateTime.UtcNow, 50))
+            foreach (var refund in await _orderSyncService.GetDueRefundEInvoicesAsync(store.Id, DateTime.UtcNow, FattureInCloudDefaults.QueueBatchSize))
             {
                 try
                 {
@@ -1394,7 +1394,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             FattureInCloudSettings settings, FicConnection connection)
         {
             var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(FicCacheKeys.VatTypesCacheKey, connection.StoreId, connection.CompanyId);
-            cacheKey.CacheTime = 60;
+            cacheKey.CacheTime = FattureInCloudDefaults.ListCacheMinutes;
 
             var cached = await _staticCacheManager.GetAsync<List<FicVatType>>(cacheKey, (List<FicVatType>?)null);
             if (cached is not null && cached.Any())
@@ -1433,7 +1433,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             var filter = filters[filterIndex];
             var page = 1;
 
-            while (page <= 10)
+            while (page <= FattureInCloudDefaults.MaxLookupPages)
             {
                 var response = await _ficHttpClient.ListDocumentsAsync(connection, documentType, filter, "date", page);
 
@@ -1460,7 +1460,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
                 var lastPage = response.Data?.LastPage ?? page;
 
-                if (page >= lastPage || items.Count < 100)
+                if (page >= lastPage || items.Count < FattureInCloudDefaults.ListPageSize)
                     return lookup;
 
                 page++;
@@ -1487,10 +1487,10 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 return;
 
             if (document.Number > 0)
-                record.DocumentNumber = Nop.Core.CommonHelper.EnsureMaximumLength(document.Number.ToString(), 100);
+                record.DocumentNumber = Nop.Core.CommonHelper.EnsureMaximumLength(document.Number.ToString(), FattureInCloudDefaults.MaxNumberLength);
 
             if (document.Numeration != null)
-                record.Numeration = Nop.Core.CommonHelper.EnsureMaximumLength(document.Numeration, 50);
+                record.Numeration = Nop.Core.CommonHelper.EnsureMaximumLength(document.Numeration, FattureInCloudDefaults.MaxNumerationLength);
 
             var date = FicHttpClient.ParseDate(document.Date);
 
@@ -1753,7 +1753,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             while (true)
             {
                 IPagedList<Order> orders = await _orderService.SearchOrdersAsync(store.Id, 0, 0, 0, 0, 0, 0, null,
-                    createdFromUtc, createdToUtc, orderStatusIds, paymentStatus, shippingStatusIds, null, null, string.Empty, null, pageIndex, 200);
+                    createdFromUtc, createdToUtc, orderStatusIds, paymentStatus, shippingStatusIds, null, null, string.Empty, null, pageIndex, FattureInCloudDefaults.ScanPageSize);
 
                 var records = (await _orderSyncService.GetByOrderIdsAsync(orders.Select(order => order.Id).ToArray())).ToDictionary(record => record.OrderId);
 
@@ -1850,7 +1850,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 FicConnection connection = await GetConnectionAsync(settings, store.Id);
 
                 var now = DateTime.UtcNow;
-                foreach (var record in await _orderSyncService.GetDueAsync(store.Id, now, 50))
+                foreach (var record in await _orderSyncService.GetDueAsync(store.Id, now, FattureInCloudDefaults.QueueBatchSize))
                 {
                     runResult.Processed++;
 
@@ -1888,7 +1888,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
                 runResult.OrdersMarkedPaid += await RetryMarkOrdersPaidAsync(store.Id, settings);
 
-                foreach (var record in await _orderSyncService.GetDueDocumentsAsync(store.Id, DateTime.UtcNow, 50))
+                foreach (var record in await _orderSyncService.GetDueDocumentsAsync(store.Id, DateTime.UtcNow, FattureInCloudDefaults.QueueBatchSize))
                 {
                     try
                     {
@@ -1909,7 +1909,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                     }
                 }
 
-                foreach (var refund in await _orderSyncService.GetDueRefundsAsync(store.Id, DateTime.UtcNow, 50))
+                foreach (var refund in await _orderSyncService.GetDueRefundsAsync(store.Id, DateTime.UtcNow, FattureInCloudDefaults.QueueBatchSize))
                 {
                     try
                     {
@@ -2426,10 +2426,10 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 return;
 
             if (creditNote.Number.HasValue && creditNote.Number.Value > 0)
-                refund.CreditNoteNumber = CommonHelper.EnsureMaximumLength(creditNote.Number.Value.ToString(), 100);
+                refund.CreditNoteNumber = CommonHelper.EnsureMaximumLength(creditNote.Number.Value.ToString(), FattureInCloudDefaults.MaxNumberLength);
 
             if (creditNote.Numeration != null)
-                refund.Numeration = CommonHelper.EnsureMaximumLength(creditNote.Numeration, 50);
+                refund.Numeration = CommonHelper.EnsureMaximumLength(creditNote.Numeration, FattureInCloudDefaults.MaxNumerationLength);
         }
 
         #endregion
@@ -2718,8 +2718,8 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 return 0;
 
             var markedPaid = 0;
-            var createdFromUtc = DateTime.UtcNow.AddDays(-7);
-            foreach (var record in await _orderSyncService.GetPaidNotMarkedAsync(storeId, createdFromUtc, 20))
+            var createdFromUtc = DateTime.UtcNow.AddDays(-FattureInCloudDefaults.MarkPaidRetryDays);
+            foreach (var record in await _orderSyncService.GetPaidNotMarkedAsync(storeId, createdFromUtc, FattureInCloudDefaults.MarkPaidRetryBatchSize))
             {
                 if (await TryMarkOrderPaidAsync(record, settings))
                     markedPaid++;
@@ -2813,13 +2813,13 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             else
             {
                 from = TryParse(state[0], out var previousRun)
-                    ? previousRun.AddDays(-1)
-                    : checkStart.Date.AddDays(-30);
+                    ? previousRun.AddDays(-FattureInCloudDefaults.StatusCheckOverlapDays)
+                    : checkStart.Date.AddDays(-FattureInCloudDefaults.StatusCheckInitialDays);
             }
             var settingsByStore = new Dictionary<int, FattureInCloudSettings>();
             var filter = I("98DE2537CCEDD3A3C8C26CAF675DF92D") + FicHttpClient.FormatDateTime(from) + I("E6EAE5F80273E25196AE5924F829A8E2");
             var dateOnly = false;
-            var pagesLeft = 20;
+            var pagesLeft = FattureInCloudDefaults.StatusCheckMaxPages;
             for (var typeIndex = startType; typeIndex < StatusCheckTypes.Length; typeIndex++)
             {
                 var type = StatusCheckTypes[typeIndex];
@@ -3315,7 +3315,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
             //try to get data from the cache
             var preparedKey = _staticCacheManager.PrepareKeyForDefaultCache(cacheKey, keyParameters);
-            preparedKey.CacheTime = 60;
+            preparedKey.CacheTime = FattureInCloudDefaults.ListCacheMinutes;
             var data = await _staticCacheManager.GetAsync<T>(preparedKey, default);
             if (data is not null)
                 return (Response: data, Error: null);

@@ -411,7 +411,7 @@ public class FicHttpClient
                 if (json != null)
                     request.Content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                using (var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(60)))
+                using (var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(FattureInCloudDefaults.RequestTimeoutSeconds)))
                 {
                     HttpResponseMessage response = null;
                     retry = false;
@@ -451,7 +451,7 @@ public class FicHttpClient
                     catch (OperationCanceledException)
                     {
                         stopwatch.Stop();
-                        result.Error = $"FIC non ha risposto entro {60}s.";
+                        result.Error = $"FIC non ha risposto entro {FattureInCloudDefaults.RequestTimeoutSeconds}s.";
                         result.IsTimeout = true;
                         result.IsUncertain = !isGet;
                         retry = isGet;
@@ -468,7 +468,7 @@ public class FicHttpClient
                     result.DurationMs = (int)stopwatch.ElapsedMilliseconds;
                     await LogRequestAsync(result, attempt, connection.AccessToken);
 
-                    if (result.HourlyRemaining is { } remainingHour && remainingHour < 20)
+                    if (result.HourlyRemaining is { } remainingHour && remainingHour < FattureInCloudDefaults.HourlyRemainingFloor)
                         SetHold(gateKey);
 
                     if (result.StatusCode == 401 && !refreshed
@@ -492,7 +492,7 @@ public class FicHttpClient
                         SetHold(gateKey, DateTime.UtcNow.Add(delay));
                     response?.Dispose();
 
-                    if (!retry || attempt >= 4 || delay > FattureInCloudDefaults.MaxRetryDelay)
+                    if (!retry || attempt >= FattureInCloudDefaults.MaxAttemptsPerRequest || delay > FattureInCloudDefaults.MaxRetryDelay)
                     {
                         if (serverRateLimited)
                         {
@@ -535,7 +535,7 @@ public class FicHttpClient
         {
             request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             request.Content = new StringContent(json, Encoding.UTF8, "application/json");
-            using (var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(60)))
+            using (var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(FattureInCloudDefaults.RequestTimeoutSeconds)))
             {
                 var stopwatch = Stopwatch.StartNew();
 
@@ -581,7 +581,7 @@ public class FicHttpClient
                 catch (OperationCanceledException)
                 {
                     stopwatch.Stop();
-                    result.Error = $"FIC non ha risposto entro {60}s.";
+                    result.Error = $"FIC non ha risposto entro {FattureInCloudDefaults.RequestTimeoutSeconds}s.";
                     result.IsTimeout = true;
                 }
                 catch (HttpRequestException exception)
@@ -615,7 +615,7 @@ public class FicHttpClient
                 request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/pdf"));
                 request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/xml", 0.5));
 
-                using (var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(60)))
+                using (var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(FattureInCloudDefaults.RequestTimeoutSeconds)))
                 {
                     var stopwatch = Stopwatch.StartNew();
                     try
@@ -649,7 +649,7 @@ public class FicHttpClient
                     catch (OperationCanceledException)
                     {
                         stopwatch.Stop();
-                        result.Error = $"FIC non ha risposto entro {60}s.";
+                        result.Error = $"FIC non ha risposto entro {FattureInCloudDefaults.RequestTimeoutSeconds}s.";
                         result.IsTimeout = true;
                     }
                     catch (HttpRequestException exception)
@@ -705,7 +705,7 @@ public class FicHttpClient
     {
         return SendAsync<FicListResponse<FicEntity>>(connection, HttpMethod.Get, CompanyPath(connection, "/entities/clients"), new List<KeyValuePair<string, string>>
         {
-            new("fieldset", "detailed"), new("per_page", 100.ToString(CultureInfo.InvariantCulture)), new("q", field + " = '" + EscapeQueryValue(value) + "'")
+            new("fieldset", "detailed"), new("per_page", FattureInCloudDefaults.ListPageSize.ToString(CultureInfo.InvariantCulture)), new("q", field + " = '" + EscapeQueryValue(value) + "'")
         });
     }
 
@@ -746,7 +746,7 @@ public class FicHttpClient
     {
         return SendAsync<FicListResponse<FicIssuedDocument>>(connection, HttpMethod.Get, CompanyPath(connection, "/issued_documents"), new List<KeyValuePair<string, string>>
         {
-            new("type", type), new("fieldset", "detailed"), new("per_page", 100.ToString(CultureInfo.InvariantCulture)), new("page", Math.Max(1, page).ToString(CultureInfo.InvariantCulture)), new("sort", sort), new("q", filter)
+            new("type", type), new("fieldset", "detailed"), new("per_page", FattureInCloudDefaults.ListPageSize.ToString(CultureInfo.InvariantCulture)), new("page", Math.Max(1, page).ToString(CultureInfo.InvariantCulture)), new("sort", sort), new("q", filter)
         });
     }
 

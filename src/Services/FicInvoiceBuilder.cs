@@ -688,8 +688,8 @@ public partial class FicInvoiceBuilder
         var item = new FicDocumentItem
         {
             Code = Cut(line.Code, 255),
-            Name = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(line.Name) ? "Articolo" : line.Name.Trim(), 255),
-            Description = Cut(line.Description, 2000),
+            Name = CommonHelper.EnsureMaximumLength(string.IsNullOrWhiteSpace(line.Name) ? "Articolo" : line.Name.Trim(), FattureInCloudDefaults.MaxLineNameLength),
+            Description = Cut(line.Description, FattureInCloudDefaults.MaxLineDescriptionLength),
             Qty = quantity,
             Measure = Cut(line.Measure, 50),
             NetPrice = useGross ? null : unitPrice,
@@ -707,7 +707,7 @@ public partial class FicInvoiceBuilder
     {
         return new FicDocumentItem
         {
-            Name = CommonHelper.EnsureMaximumLength(name, 255),
+            Name = CommonHelper.EnsureMaximumLength(name, FattureInCloudDefaults.MaxLineNameLength),
             Qty = 1,
             NetPrice = useGross ? null : Round2(amount),
             GrossPrice = useGross ? Round2(amount) : null,
@@ -863,7 +863,7 @@ public partial class FicInvoiceBuilder
 
         //riga di adeguamento documento: ciò che il sorgente aggiunge oltre gli importi per aliquota
         var difference = draft.ExpectedTotal - SimulateTotal(items, decision.UseGross, draft.VatRates);
-        if (Math.Abs(difference) > 1.00m)
+        if (Math.Abs(difference) > FattureInCloudDefaults.MaxAdjustment)
         {
             //oltre 1 euro è incoerenza di sorgente, non arrotondamento
             draft.Error = GetDifferenceError(draft.ExpectedTotal, difference);
@@ -881,19 +881,19 @@ public partial class FicInvoiceBuilder
                 return draft;
             }
 
-            if (Math.Abs(difference) > 0.05m)
+            if (Math.Abs(difference) > FattureInCloudDefaults.RoundingTolerance)
                 draft.Warnings.Add($"Totale documento {draft.ExpectedTotal:0.00} EUR: differenza di {difference:0.00} EUR assorbita in riga di adeguamento" +
                     " (oltre la soglia FIC implicita di 5 centesimi del documento).");
 
-            items.Add(ToAmountItem(Math.Abs(difference) > 0.05m
+            items.Add(ToAmountItem(Math.Abs(difference) > FattureInCloudDefaults.RoundingTolerance
                     ? FicDocumentTexts.Get(language, "Difference due to currency conversion")
                     : FicDocumentTexts.Get(language, "Adjustment"),
                 difference, draft.RoundingVatType.Id, decision.UseGross));
         }
 
-        if (items.Count > 300)
+        if (items.Count > FattureInCloudDefaults.MaxLineItems)
         {
-            draft.Error = $"Il documento ha {items.Count} righe, oltre il limite di {300}: generare una nota di dettaglio esterna o ridurre l'ordine.";
+            draft.Error = $"Il documento ha {items.Count} righe, oltre il limite di {FattureInCloudDefaults.MaxLineItems}: generare una nota di dettaglio esterna o ridurre l'ordine.";
             draft.Retryable = false;
             return draft;
         }
@@ -916,7 +916,7 @@ public partial class FicInvoiceBuilder
                 .Select(vatType => vatType.Id!.Value).ToHashSet();
             var exemptGross = items.Where(item => item.Vat?.Id is { } vatId && natures.Contains(vatId))
                 .Sum(item => GetItemGross(item, decision.UseGross, draft.VatRates));
-            if (exemptGross > 77.47m)
+            if (exemptGross > FattureInCloudDefaults.StampDutyThreshold)
                 stampDuty = Round2(settings.StampDutyAmount);
         }
 
@@ -975,9 +975,9 @@ public partial class FicInvoiceBuilder
             Subject = GetOrderSubject(order, null),
             VisibleSubject = Cut(await FormatTemplateAsync(settings.VisibleSubject, order, store, language)
                 ?? FicDocumentTexts.Format(language, "Order {0} - {1}", order.CustomOrderNumber,
-                    FicDocumentTexts.FormatDate(language, FicHttpClient.ToItalianDate(order.CreatedOnUtc))), 500),
+                    FicDocumentTexts.FormatDate(language, FicHttpClient.ToItalianDate(order.CreatedOnUtc))), FattureInCloudDefaults.MaxSubjectLength),
             Notes = notes.Any() ? Cut(string.Join("\n", notes.Select(text => text.Replace("<br />", "<br/>")
-                .Replace("<br/>", "\n"))), 4000) : null,
+                .Replace("<br/>", "\n"))), FattureInCloudDefaults.MaxNotesLength) : null,
             UseGrossPrices = decision.UseGross,
             EInvoice = draft.IsEInvoice,
             EiData = draft.IsEInvoice ? new FicEiData { VatKind = FattureInCloudDefaults.EiVatKind, PaymentMethod = eInvoiceCode } : null,
@@ -999,7 +999,7 @@ public partial class FicInvoiceBuilder
         + global::b.a("", 59913)
         + difference.ToString(global::b.a("", 61292))
         + global::b.a("", 57862)
-        + new decimal(100, 0, 0, false, (byte)2).ToString(global::b.a("", 61292))
+        + FattureInCloudDefaults.MaxAdjustment.ToString(global::b.a("", 61292))
         + global::b.a("", 58723)
         + global::b.a("", 58588);
 
@@ -1031,13 +1031,13 @@ public partial class FicInvoiceBuilder
         if (difference == decimal.Zero)
             return (null, decimal.Zero);
 
-        if (Math.Abs(difference) > new decimal(100, 0, 0, false, (byte)2))
+        if (Math.Abs(difference) > FattureInCloudDefaults.MaxAdjustment)
             return (GetDifferenceError(draft.ExpectedTotal, difference), decimal.Zero);
 
         if (draft.RoundingVatType == null)
             return (global::b.a("", 57353), decimal.Zero);
 
-        if (Math.Abs(difference) > new decimal(5, 0, 0, false, (byte)2))
+        if (Math.Abs(difference) > FattureInCloudDefaults.RoundingTolerance)
             draft.Warnings.Add(global::b.a("", 58724)
                 + draft.ExpectedTotal.ToString(global::b.a("", 57904))
                 + global::b.a("", 60953)
@@ -1913,7 +1913,7 @@ public partial class FicInvoiceBuilder
             Currency = new FicCurrency { Id = FicDefaults.CurrencyId },
             Language = GetFicLanguage(language),
             Subject = GetRefundSubject(order, refund, null),
-            VisibleSubject = Cut(text, 500),
+            VisibleSubject = Cut(text, FattureInCloudDefaults.MaxSubjectLength),
             UseGrossPrices = useGross,
             EInvoice = invoice.EInvoice == true,
             EiData = invoice.EInvoice != true ? null : new FicEiData

@@ -42,8 +42,8 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             if (string.IsNullOrWhiteSpace(name))
                 throw new System.ArgumentNullException(nameof(name));
 
-            if (name.Length > 200)
-                throw new System.ArgumentException($"State name is longer than {200} characters.", nameof(name));
+            if (name.Length > FattureInCloudDefaults.StateNameLength)
+                throw new System.ArgumentException($"State name is longer than {FattureInCloudDefaults.StateNameLength} characters.", nameof(name));
         }
 
         protected static T ConvertValue<T>(string value, T defaultValue)
