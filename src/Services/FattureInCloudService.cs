@@ -107,8 +107,6 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
         private static readonly ConcurrentDictionary<int, SemaphoreSlim> AccessTokenLocks = new();
         private static readonly ConcurrentDictionary<int, SemaphoreSlim> OrderSyncLocks = new();
 
-        //other names under which parts of this service use the fields above
-
         #endregion
 
         #region Constructor
@@ -1035,10 +1033,9 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
         #endregion
         #region E-Invoice / Agenzia delle Entrate
 
-
         /// <summary>
         /// Manda a FIC la comunicazione al Sistema di Interscambio. Sui fallimenti riprova fino a
-        /// <see cref="FicSettings.MaxUploadAttempts"/>, poi abbandona (<see cref="FicEInvoiceStatus.Abandoned"/>).
+        /// <see cref="FattureInCloudSettings.MaxUploadAttempts"/>, poi abbandona (<see cref="FicEInvoiceStatus.Abandoned"/>).
         /// </summary>
         protected virtual async Task<(bool? Sent, bool StopRun, string Error)> SendEInvoiceAsync(
             FicOrderSync record, FattureInCloudSettings settings, FicConnection connection)
