@@ -15,7 +15,7 @@ public class ZENDATRALogger(bool showDebugInfo = false)
 		{
 			var safeName = PluginLog.SystemName.Replace(".", "_");
 			if (safeName.Length == 0) safeName = "default";
-			_logFilePath = EngineContext.Current.Resolve<Nop.Core.Infrastructure.INopFileProvider>().MapPath($"~/App_Data/zendatra_{safeName}.log");
+			_logFilePath = EngineContext.Current.Resolve<INopFileProvider>().MapPath($"~/App_Data/zendatra_{safeName}.log");
 		}
 		return _logFilePath;
 	}

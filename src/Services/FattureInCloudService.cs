@@ -1064,7 +1064,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
             if (!attempt.Sent)
             {
-                var maxAttempts = System.Math.Max(1, settings.MaxUploadAttempts);
+                var maxAttempts = Math.Max(1, settings.MaxUploadAttempts);
                 var abandoned = RegisterEInvoiceFailure(() => ++record.EInvoiceAttempts,
                     next => record.NextAttemptOnUtc = next, settings, true);
 
@@ -1144,7 +1144,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
 
             if (!attempt.Sent)
             {
-                var maxAttempts = System.Math.Max(1, settings.MaxUploadAttempts);
+                var maxAttempts = Math.Max(1, settings.MaxUploadAttempts);
                 var abandoned = RegisterEInvoiceFailure(() => ++refund.EInvoiceAttempts,
                     next => refund.NextAttemptOnUtc = next, settings, true);
 
@@ -1295,7 +1295,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 return "The order no longer exists.";
 
             // A cancelled or voided order must never be invoiced.
-            if (order.OrderStatus == Nop.Core.Domain.Orders.OrderStatus.Cancelled)
+            if (order.OrderStatus == OrderStatus.Cancelled)
                 return $"Order {order.CustomOrderNumber} is cancelled.";
 
             // A full refund blocks the export; a partial refund does not.
@@ -1333,7 +1333,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                         return $"Order {order.CustomOrderNumber} is not shipped ({order.ShippingStatus}).";
                     break;
                 case ExportTrigger.OrderCompleted:
-                    if (order.OrderStatus != Nop.Core.Domain.Orders.OrderStatus.Complete)
+                    if (order.OrderStatus != OrderStatus.Complete)
                         return $"Order {order.CustomOrderNumber} is not completed ({order.OrderStatus}).";
                     break;
             }
@@ -1484,10 +1484,10 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 return;
 
             if (document.Number > 0)
-                record.DocumentNumber = Nop.Core.CommonHelper.EnsureMaximumLength(document.Number.ToString(), FattureInCloudDefaults.MaxNumberLength);
+                record.DocumentNumber = CommonHelper.EnsureMaximumLength(document.Number.ToString(), FattureInCloudDefaults.MaxNumberLength);
 
             if (document.Numeration != null)
-                record.Numeration = Nop.Core.CommonHelper.EnsureMaximumLength(document.Numeration, FattureInCloudDefaults.MaxNumerationLength);
+                record.Numeration = CommonHelper.EnsureMaximumLength(document.Numeration, FattureInCloudDefaults.MaxNumerationLength);
 
             var date = FicHttpClient.ParseDate(document.Date);
 
@@ -1552,7 +1552,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
                 record.PaidOnUtc ??= GetPaidDate(document.PaymentsList) ?? DateTime.UtcNow;
 
             var isEInvoice = document.EInvoice ?? draft.IsEInvoice;
-            record.EInvoiceStatus = Nop.Core.CommonHelper.EnsureMaximumLength(document.EiStatus, 50);
+            record.EInvoiceStatus = CommonHelper.EnsureMaximumLength(document.EiStatus, 50);
             record.EInvoiceState = isEInvoice ? ToEInvoiceStatus(document.EiStatus) : FicEInvoiceStatus.None;
             record.EInvoiceAttempts = 0;
             record.EInvoiceError = null;
@@ -1600,7 +1600,7 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             FattureInCloudSettings settings, string reason)
         {
             record.Status = FicSyncStatus.Skipped;
-            record.LastError = Nop.Core.CommonHelper.EnsureMaximumLength(reason, 4000)!;
+            record.LastError = CommonHelper.EnsureMaximumLength(reason, 4000)!;
             record.NextAttemptOnUtc = null;
             await _orderSyncService.UpdateAsync(record);
             await _logService.LogAsync(settings, record.StoreId, FicLogType.OrderUpload, FicLogLevel.Warning,
@@ -2550,11 +2550,11 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             if (!settings.SyncRefunds && !settings.VoidCancelledOrders)
                 return;
 
-            var refundFilters = new System.Collections.Generic.List<(System.Collections.Generic.List<int>? OrderStatusIds, System.Collections.Generic.List<int>? PaymentStatusIds)>();
+            var refundFilters = new List<(List<int>? OrderStatusIds, List<int>? PaymentStatusIds)>();
             if (settings.SyncRefunds)
-                refundFilters.Add((null, new System.Collections.Generic.List<int> { (int)PaymentStatus.PartiallyRefunded, (int)PaymentStatus.Refunded }));
+                refundFilters.Add((null, new List<int> { (int)PaymentStatus.PartiallyRefunded, (int)PaymentStatus.Refunded }));
             if (settings.VoidCancelledOrders)
-                refundFilters.Add((new System.Collections.Generic.List<int> { (int)OrderStatus.Cancelled }, null));
+                refundFilters.Add((new List<int> { (int)OrderStatus.Cancelled }, null));
 
             foreach (var filter in refundFilters)
             {

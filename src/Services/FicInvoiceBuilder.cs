@@ -184,7 +184,7 @@ public partial class FicInvoiceBuilder
             return null;
         }
 
-        return number.Value.ToString(System.Globalization.CultureInfo.InvariantCulture) + numeration?.Trim();
+        return number.Value.ToString(CultureInfo.InvariantCulture) + numeration?.Trim();
     }
 
     /// <summary>
@@ -275,7 +275,7 @@ public partial class FicInvoiceBuilder
             return "(non mappata)";
         }
 
-        var percentage = vatType.Value.GetValueOrDefault().ToString("G29", System.Globalization.CultureInfo.InvariantCulture);
+        var percentage = vatType.Value.GetValueOrDefault().ToString("G29", CultureInfo.InvariantCulture);
 
         return string.Join(" ", new[] { percentage + "% IVA", vatType.EiType, vatType.Description }
             .Where(part => !string.IsNullOrWhiteSpace(part)));

@@ -19,16 +19,16 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
             nameof(FicToken.AccessTokenExpiresOnUtc)
         };
 
-        private readonly Nop.Data.IRepository<FicState> _stateRepository;
-        private readonly Nop.Services.Configuration.ISettingService _settingService;
+        private readonly IRepository<FicState> _stateRepository;
+        private readonly ISettingService _settingService;
 
         #endregion
         #endregion
         #region  Ctor
 
         public FicStateService(
-            Nop.Data.IRepository<FicState> stateRepository,
-            Nop.Services.Configuration.ISettingService settingService)
+            IRepository<FicState> stateRepository,
+            ISettingService settingService)
         {
             _stateRepository = stateRepository;
             _settingService = settingService;
@@ -40,10 +40,10 @@ namespace MelveVo.Plugin.Misc.FattureInCloud.Services
         protected static void ValidateName(string name)
         {
             if (string.IsNullOrWhiteSpace(name))
-                throw new System.ArgumentNullException(nameof(name));
+                throw new ArgumentNullException(nameof(name));
 
             if (name.Length > FattureInCloudDefaults.StateNameLength)
-                throw new System.ArgumentException($"State name is longer than {FattureInCloudDefaults.StateNameLength} characters.", nameof(name));
+                throw new ArgumentException($"State name is longer than {FattureInCloudDefaults.StateNameLength} characters.", nameof(name));
         }
 
         protected static T ConvertValue<T>(string value, T defaultValue)
